@@ -168,8 +168,8 @@ public static class HtmlWriter
                 // SemiBold and anything heavier is written as bold.
                 if (r.FontWeight >= FontWeights.SemiBold && r.ReadLocalValue(TextElement.FontWeightProperty) != DependencyProperty.UnsetValue) style.Append("font-weight:bold;");
                 if (r.FontStyle != FontStyles.Normal && r.ReadLocalValue(TextElement.FontStyleProperty) != DependencyProperty.UnsetValue) style.Append("font-style:italic;");
-                if (r.TextDecorations?.Any(d => d.Location == System.Windows.TextDecorationLocation.Underline) == true) style.Append("text-decoration:underline;");
-                if (r.TextDecorations?.Any(d => d.Location == System.Windows.TextDecorationLocation.Strikethrough) == true) style.Append("text-decoration:line-through;");
+                bool under = r.TextDecorations?.Any(d => d.Location == System.Windows.TextDecorationLocation.Underline) == true, strike = r.TextDecorations?.Any(d => d.Location == System.Windows.TextDecorationLocation.Strikethrough) == true;
+                if (under || strike) style.Append("text-decoration:").Append(under && strike ? "underline line-through" : under ? "underline" : "line-through").Append(';');
                 // The sup or sub element wraps the text inside any style span.
                 if (r.BaselineAlignment == System.Windows.BaselineAlignment.Superscript) text = "<sup>" + text + "</sup>"; else if (r.BaselineAlignment == System.Windows.BaselineAlignment.Subscript) text = "<sub>" + text + "</sub>";
                 if (style.Length > 0) sb.Append("<span style=\"").Append(style).Append("\">").Append(text).Append("</span>");
