@@ -24,7 +24,7 @@ public sealed record ParagraphStyleDef(
     uint Color, double BeforePt, double AfterPt, string? Font = null,
     double IndentLeftDip = 0, int OutlineLevel = -1);
 
-public static class FlowFactory
+public static partial class FlowFactory
 {
     /// <summary>Schlüssel, der Einfügemarkern "Neue Seite" im FlowDocument zugeordnet ist.</summary>
     public const string PageBreakTag = "ralsatia:pagebreak";
@@ -149,6 +149,7 @@ public static class FlowFactory
         // Fill stretches the picture to exactly the given box. The Tag keeps the source bytes so
         // GetImageData can return them.
         var img = new Image { Stretch = Stretch.Fill, Tag = new ImageData(bytes, contentType) };
+        SetSource(img, bytes);
         // A zero or negative width or height asks for the size stored in the image.
         if (width <= 0 || height <= 0)
         {
@@ -168,6 +169,12 @@ public static class FlowFactory
         img.Height = Math.Max(4, height);
         return new InlineUIContainer(img) { BaselineAlignment = BaselineAlignment.Bottom };
     }
+
+    /// <summary>
+    /// Gives the image a source to show. Only the Windows build defines it (with Decode); the
+    /// Linux editor draws pictures from the stored bytes.
+    /// </summary>
+    static partial void SetSource(Image img, byte[] bytes);
 
     /// <summary>Liefert die Bilddaten eines eingebetteten Image-Elements.</summary>
     public static ImageData? GetImageData(Image img) => img.Tag as ImageData;
