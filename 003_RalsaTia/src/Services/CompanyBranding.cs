@@ -4,7 +4,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using RalsaTia.Core.Branding;
 using RalsaTia.Dialogs;
-using RalsaTia.Localization;
 
 using System.IO;
 using System.IO.Compression;

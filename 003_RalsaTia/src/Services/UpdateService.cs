@@ -8,7 +8,6 @@ using System.Windows;
 using RalsaTia.Core.Branding;
 using RalsaTia.Core.Updates;
 using RalsaTia.Dialogs;
-using RalsaTia.Localization;
 
 using System.Reflection;
 using System.Threading;
