@@ -10,8 +10,8 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Material.Icons;
+using Material.Icons.Avalonia;
 using Neo.Ui;
-using Neo.Ui.Dialogs;
 using RalsaTia.App.Dialogs;
 using RalsaTia.App.Editor;
 using RalsaTia.App.Services;
@@ -160,20 +160,20 @@ public sealed partial class MainView : UserControl
         add(MaterialIconKind.FormatBold, "Fett", Editor.ToggleBold);
         add(MaterialIconKind.FormatItalic, "Kursiv", Editor.ToggleItalic);
         add(MaterialIconKind.FormatUnderline, "Unterstrichen", Editor.ToggleUnderline);
-        add(MaterialIconKind.Marker, "Hervorheben", () => Editor.ApplyFormat(new CharStyle(), FormatMask.Highlight));
-        add(MaterialIconKind.FormatListBulleted, "Aufzählung", () => Editor.SetListForSelection(false));
-        add(MaterialIconKind.FormatListNumbered, "Nummerierung", () => Editor.SetListForSelection(true));
-        add(MaterialIconKind.FormatIndentDecrease, "Einzug verkleinern", () => Editor.ChangeIndent(-720));
-        add(MaterialIconKind.FormatIndentIncrease, "Einzug vergrößern", () => Editor.ChangeIndent(720));
-        add(MaterialIconKind.FormatHeader1, "Überschrift 1", () => Editor.ApplyParaStyle(Styles.GetOrAdd("Heading 1", new ParaStyle { Bold = true, Size = 28, Color = 0x1F4E79 })));
-        add(MaterialIconKind.FormatClear, "Standard", () => Editor.ApplyParaStyle(Styles.Get("Normal")));
-        add(MaterialIconKind.Palette, "Weitere Formatierung …", () => _ = FormattingController.ShowDialogAsync(TopLevel.GetTopLevel(this) as Window, Editor));
+        add(MaterialIconKind.Marker, "Hervorheben", () => Editor.SetHighlight(_settings.HighlightColor));
+        add(MaterialIconKind.FormatListBulleted, "Aufzählung", () => Editor.ToggleList(System.Windows.TextMarkerStyle.Disc));
+        add(MaterialIconKind.FormatListNumbered, "Nummerierung", () => Editor.ToggleList(System.Windows.TextMarkerStyle.Decimal));
+        add(MaterialIconKind.FormatIndentDecrease, "Einzug verkleinern", () => Editor.ChangeIndent(-1));
+        add(MaterialIconKind.FormatIndentIncrease, "Einzug vergrößern", () => Editor.ChangeIndent(1));
+        add(MaterialIconKind.FormatHeader1, "Überschrift 1", () => Editor.SetStyle("Heading1"));
+        add(MaterialIconKind.FormatClear, "Standard", () => Editor.SetStyle("Normal"));
+        add(MaterialIconKind.Palette, "Weitere Formatierung …", () => _ = ShowFormatSheetAsync());
 
         // trailing keyboard controls (pinned right, always visible)
         DockPanel dock = new();
         StackPanel keys = new() { Orientation = Orientation.Horizontal, Spacing = 2, Margin = new Thickness(0, 2, 4, 2) };
         Button undoBtn = UiKit.Tool(MaterialIconKind.Undo, "Rückgängig", Editor.Undo);
-        Button hide = UiKit.Tool(MaterialIconKind.Keyboard, "Tastatur ausblenden", () => SetKeyboardVisible(false));
+        Button hide = UiKit.Tool(MaterialIconKind.Keyboard, "Tastatur ausblenden", () => Focus());
         undoBtn.Focusable = hide.Focusable = false; // preserve the text field's focus
         keys.Children.Add(undoBtn);
         keys.Children.Add(hide);
@@ -202,14 +202,14 @@ public sealed partial class MainView : UserControl
         StackPanel zoom = new() { Orientation = Orientation.Horizontal };
         // Zooming out divides by the same factor that zooming in multiplies by, so one step each
         // way returns to the start. For example, 1.0 becomes 1.1, and 1.1 becomes 1.0 again.
-        zoom.Children.Add(UiKit.Tool(MaterialIconKind.Minus, "Verkleinern", () => Editor.SetZoom(Editor.Zoom / 1.1)));
+        zoom.Children.Add(UiKit.Tool(MaterialIconKind.Minus, "Verkleinern", () => Editor.SetZoom(Editor.Zoom / 1.1, null)));
         Button pct = new() { Content = ZoomText, Padding = new Thickness(2) };
         pct.Classes.Add("tool");
         ToolTip.SetTip(pct, "Zoom auf 100 %");
-        pct.Click += (_, _) => Editor.SetZoom(1);
+        pct.Click += (_, _) => Editor.SetZoom(1, null);
         zoom.Children.Add(pct);
-        zoom.Children.Add(UiKit.Tool(MaterialIconKind.Plus, "Vergrößern", () => Editor.SetZoom(Editor.Zoom * 1.1)));
-        zoom.Children.Add(UiKit.Tool(MaterialIconKind.FormatWidth, "Seitenbreite", () => { Editor.FitWidth = true; }));
+        zoom.Children.Add(UiKit.Tool(MaterialIconKind.Plus, "Vergrößern", () => Editor.SetZoom(Editor.Zoom * 1.1, null)));
+        zoom.Children.Add(UiKit.Tool(MaterialIconKind.ArrowExpandHorizontal, "Seitenbreite", () => { Editor.FitWidth = true; }));
         DockPanel.SetDock(zoom, Dock.Right);
         row.Children.Add(zoom);
         StatusText.Margin = new Thickness(16, 0, 8, 0);

@@ -90,11 +90,11 @@ public sealed partial class MainView : UserControl
             if (_formatPainter != null) { CancelFormatPainter(); e.Handled = true; }
             return;
         }
-        if (e.Key == Key.F12) { SaveDocumentAsync(asCopy: true); e.Handled = true; return; }
+        if (e.Key == Key.F12) { SaveDocumentAsync(saveAs: true); e.Handled = true; return; }
         if (!ctrl) return;
         switch (e.Key)
         {
-            case Key.S: SaveDocumentAsync(asCopy: shift); break;
+            case Key.S: SaveDocumentAsync(saveAs: shift); break;
             case Key.O: OpenAsync(); break;
             case Key.N: NewAsync(); break;
             case Key.P: ExportPdfAsync(); break;
@@ -176,7 +176,7 @@ public sealed partial class MainView : UserControl
             for (int i = 0; i < cells.Count; i++)
             {
                 int rr = i / 8 + 1, cc = i % 8 + 1;
-                cells[i].Background = rr <= r && cc <= c ? SkiaTheme.Primary : SolidColorBrush.Parse("#e7ebf0");
+                cells[i].Background = rr <= r && cc <= c ? Neo.Ui.Palette.Brush("Accent") : SolidColorBrush.Parse("#e7ebf0");
             }
             hint.Text = $"{r} × {c}";
         }

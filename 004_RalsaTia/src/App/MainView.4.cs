@@ -8,7 +8,6 @@ using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using Material.Icons;
 using Neo.Ui;
-using RalsaTia.App.Document;
 using RalsaTia.App.Editor;
 using RalsaTia.Core.Formats;
 using RalsaTia.Core.Model;
@@ -24,10 +23,10 @@ public sealed partial class MainView : UserControl
     {
         var s = Editor.Settings;
         var panel = new StackPanel { Spacing = 2, MinWidth = 340 };
-        var header = Box(s.HeaderText);
-        var headerAlign = Align(s.HeaderAlign);
-        var footer = Box(s.FooterText);
-        var footerAlign = Align(s.FooterAlign);
+        var header = MultiLineBox(s.HeaderText);
+        var headerAlign = AlignBox(s.HeaderAlign);
+        var footer = MultiLineBox(s.FooterText);
+        var footerAlign = AlignBox(s.FooterAlign);
         // Placeholder buttons insert into whichever text box last had focus. Only the two text
         // boxes update this, so clicking a button does not change the target, and the footer is
         // the target until the header is focused.
@@ -136,10 +135,10 @@ public sealed partial class MainView : UserControl
             SelectedIndex = d.Landscape ? 1 : 0,
             MinWidth = 220
         };
-        var ml = MarginBox(d.MarginLeft);
-        var mr = MarginBox(d.MarginRight);
-        var mt = MarginBox(d.MarginTop);
-        var mb = MarginBox(d.MarginBottom);
+        var ml = CmBox(d.MarginLeft);
+        var mr = CmBox(d.MarginRight);
+        var mt = CmBox(d.MarginTop);
+        var mb = CmBox(d.MarginBottom);
 
         panel.Children.Add(Label("Papierformat"));
         panel.Children.Add(size);
@@ -174,7 +173,6 @@ public sealed partial class MainView : UserControl
             // swap done when the dialog opened.
             x.PageWidth = landscape ? pageHeight : pageWidth;
             x.PageHeight = landscape ? pageWidth : pageHeight;
-            x.Landscape = landscape;
             x.MarginLeft = MarginDip(ml.Value, x.MarginLeft);
             x.MarginRight = MarginDip(mr.Value, x.MarginRight);
             x.MarginTop = MarginDip(mt.Value, x.MarginTop);
@@ -206,11 +204,11 @@ public sealed partial class MainView : UserControl
         HideBackstage();
         var s = Editor.Settings;
         var panel = new StackPanel { Spacing = 2, MinWidth = 320 };
-        var title = Plain(s.Title);
+        var title = TextField(s.Title);
         // When the document has no author, the application default is offered instead.
-        var author = Plain(s.Author.Length > 0 ? s.Author : _settings.AuthorName);
-        var subject = Plain(s.Subject);
-        var keywords = Plain(s.Keywords);
+        var author = TextField(s.Author.Length > 0 ? s.Author : _settings.AuthorName);
+        var subject = TextField(s.Subject);
+        var keywords = TextField(s.Keywords);
         panel.Children.Add(Label("Titel"));
         panel.Children.Add(title);
         panel.Children.Add(Label("Autor"));
@@ -280,12 +278,7 @@ public sealed partial class MainView : UserControl
             var style_ = style;
             var b = UiKit.Ghost(style.Name, () =>
             {
-                var next = new TextStyle();
-                // Order matters: the style is applied after the current format's scalar values are
-                // copied, so whatever ApplyStyle writes replaces them.
-                CopySettings.ApplyScalars(format, next);
-                CopySettings.ApplyStyle(style_, next);
-                Editor.SetCurrentFormat(next);
+                Editor.SetStyle(style_.Id);
                 FocusEditor();
             });
             b.Margin = new Thickness(0, 0, 6, 6);
@@ -302,7 +295,7 @@ public sealed partial class MainView : UserControl
         family.SelectionChanged += (_, _) =>
         {
             if (family.SelectedItem is string f)
-                Editor.SetCurrentFormat(new TextStyle { Family = f });
+                Editor.SetFontFamily(f);
             FocusEditor();
         };
         var size = new ComboBox
@@ -321,7 +314,7 @@ public sealed partial class MainView : UserControl
             // are ignored.
             if (size.SelectedItem is string t && double.TryParse(t,
                 NumberStyles.Float, CultureInfo.CurrentCulture, out double pt) && pt > 0)
-                Editor.SetCurrentFormat(new TextStyle { Size = Units.PointsToDip(pt) });
+                Editor.SetFontSize(pt);
             FocusEditor();
         };
         var fonts = new WrapPanel();
@@ -335,24 +328,18 @@ public sealed partial class MainView : UserControl
         Toggle(MaterialIconKind.FormatItalic, "Kursiv", format.Italic, Editor.ToggleItalic);
         Toggle(MaterialIconKind.FormatUnderline, "Unterstrichen", format.Underline, Editor.ToggleUnderline);
         Toggle(MaterialIconKind.FormatStrikethrough, "Durchgestrichen", format.Strike, Editor.ToggleStrike);
-        // If the snapshot is already superscript, clicking returns to the normal baseline;
-        // otherwise it sets superscript.
         Toggle(MaterialIconKind.FormatSuperscript, "Hochgestellt",
             format.Baseline == System.Windows.BaselineAlignment.Superscript, () =>
-                Editor.SetCurrentFormat(format.Baseline == System.Windows.BaselineAlignment.Superscript
-                    ? new TextStyle { Baseline = System.Windows.BaselineAlignment.Baseline }
-                    : new TextStyle { Baseline = System.Windows.BaselineAlignment.Superscript }));
+                Editor.ToggleBaseline(System.Windows.BaselineAlignment.Superscript));
         Toggle(MaterialIconKind.FormatSubscript, "Tiefgestellt",
             format.Baseline == System.Windows.BaselineAlignment.Subscript, () =>
-                Editor.SetCurrentFormat(format.Baseline == System.Windows.BaselineAlignment.Subscript
-                    ? new TextStyle { Baseline = System.Windows.BaselineAlignment.Baseline }
-                    : new TextStyle { Baseline = System.Windows.BaselineAlignment.Subscript }));
+                Editor.ToggleBaseline(System.Windows.BaselineAlignment.Subscript));
         // The handler is attached through Click after creation because the lambda needs the button
         // itself as the menu anchor. That variable cannot be used inside its own initializer.
         var color = UiKit.Tool(MaterialIconKind.FormatColorText, "Schriftfarbe", () => { });
-        color.Click += (_, _) => ShowColorMenu(color, highlight: false);
+        color.Click += (_, _) => PickFontColor(color);
         var hl = UiKit.Tool(MaterialIconKind.FormatColorHighlight, "Hervorhebung", () => { });
-        hl.Click += (_, _) => ShowColorMenu(hl, highlight: true);
+        hl.Click += (_, _) => PickHighlight(hl);
         toggles.Children.Add(color);
         toggles.Children.Add(hl);
         toggles.Children.Add(UiKit.Tool(MaterialIconKind.FormatClear, "Formatierung löschen", Editor.ClearFormatting));
@@ -370,19 +357,19 @@ public sealed partial class MainView : UserControl
         align.Children.Add(UiKit.Tool(MaterialIconKind.FormatListBulleted, "Aufzählung", () =>
         {
             if (p is null) return;
-            Editor.SetParagraphList(System.Windows.TextMarkerStyle.Disc);
-            RefreshParagraphState();
+            Editor.ToggleList(System.Windows.TextMarkerStyle.Disc);
+            UpdateFormatUi();
         }));
         align.Children.Add(UiKit.Tool(MaterialIconKind.FormatListNumbered, "Nummerierung", () =>
         {
             if (p is null) return;
-            Editor.SetParagraphList(System.Windows.TextMarkerStyle.Decimal);
-            RefreshParagraphState();
+            Editor.ToggleList(System.Windows.TextMarkerStyle.Decimal);
+            UpdateFormatUi();
         }));
         align.Children.Add(UiKit.Tool(MaterialIconKind.FormatIndentDecrease, "Einzug verkleinern",
-            () => Indent(-24)));
+            () => Editor.ChangeIndent(-1)));
         align.Children.Add(UiKit.Tool(MaterialIconKind.FormatIndentIncrease, "Einzug vergrößern",
-            () => Indent(24)));
+            () => Editor.ChangeIndent(1)));
         panel.Children.Add(align);
 
         var spacing = new ComboBox
@@ -390,7 +377,7 @@ public sealed partial class MainView : UserControl
             ItemsSource = new[] { "Zeilenabstand 1,0", "1,15", "1,5", "2,0" },
             MinWidth = 200
         };
-        double lineHeight = p.LineHeight;
+        double lineHeight = p?.LineHeight ?? double.NaN;
         int spacingIndex;
         // NaN line height means no explicit spacing and is shown as single spacing.
         if (double.IsNaN(lineHeight))
@@ -408,12 +395,9 @@ public sealed partial class MainView : UserControl
         spacing.SelectedIndex = spacingIndex;
         spacing.SelectionChanged += (_, _) =>
         {
-            if (p is null) return;
-            double point = SpacingValue(spacing.SelectedIndex);
-            // NaN is passed through unconverted, the same value read above as single spacing.
-            Editor.SetParagraphLineHeight(double.IsNaN(point) ? double.NaN
-                : Units.PointsToDip(point));
-            RefreshParagraphState();
+            if (p is null || spacing.SelectedIndex < 0) return;
+            Editor.SetLineSpacing(new[] { 1.0, 1.15, 1.5, 2.0 }[spacing.SelectedIndex]);
+            UpdateFormatUi();
         };
         panel.Children.Add(spacing);
 
@@ -431,8 +415,8 @@ public sealed partial class MainView : UserControl
             align.Children.Add(UiKit.Tool(kind, tip, () =>
             {
                 if (p is null) return;
-                Editor.SetParagraphAlignment(alignment);
-                RefreshParagraphState();
+                Editor.SetAlignment(alignment);
+                UpdateFormatUi();
             }, null, p?.TextAlignment == alignment));
         }
     }

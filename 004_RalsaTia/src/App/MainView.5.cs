@@ -16,13 +16,9 @@ using Material.Icons;
 using Material.Icons.Avalonia;
 using RalsaTia.App.Dialogs;
 using RalsaTia.App.Editor;
-using RalsaTia.App.Editor.Note;
 using RalsaTia.App.Services;
 using RalsaTia.Core.Docx;
 using RalsaTia.Core.Formats;
-using RalsaTia.Core.Log;
-using RalsaTia.Flow;
-using RalsaTia.Flow.Implementation;
 using Neo.Ui;
 using RalsaTia.App;
 
@@ -328,7 +324,7 @@ namespace RalsaTia.App
         private void OnDrop(object? sender, DragEventArgs e)
         {
             // OfType keeps files only; dropped folders are skipped.
-            var files = e.Data.GetFiles()?.OfType<IStorageFile>().ToList();
+            var files = e.DataTransfer.TryGetFiles()?.OfType<IStorageFile>().ToList();
             if (files == null || files.Count == 0)
                 return;
             // If any image is dropped, only the images are inserted and every other dropped file
@@ -392,31 +388,19 @@ namespace RalsaTia.App
             var panel = new Border();
             _ = panel.Bind(Border.BackgroundProperty, panel.GetResourceObservable("AppBackground"));
             var commands = new StackPanel { Spacing = 2 };
-            Item(MaterialIconKind.FilePlus, "Neu", "Leeres Dokument", () => this.NewDocument(null));
+            Item(MaterialIconKind.FilePlus, "Neu", "Leeres Dokument", () => _ = NewAsync(null));
             Item(MaterialIconKind.FolderOpen, "Öffnen …", ".docx, .odt, .rtf, .txt, .html", () => this.OpenAsync());
             Item(MaterialIconKind.ContentSave, "Speichern", _location?.FileName, () => SaveDocumentAsync(false));
-            Item(MaterialIconKind.ContentSaveAs, "Speichern unter …", "Word, OpenDocument, RTF, HTML, Text", () => SaveDocumentAsync(true));
-            Item(MaterialIconKind.Pdf, "Als PDF exportieren …", "Seiten wie angezeigt, Text durchsuchbar", () => this.ExportPdfAsync());
+            Item(MaterialIconKind.ContentSaveEdit, "Speichern unter …", "Word, OpenDocument, RTF, HTML, Text", () => SaveDocumentAsync(true));
+            Item(MaterialIconKind.FilePdfBox, "Als PDF exportieren …", "Seiten wie angezeigt, Text durchsuchbar", () => this.ExportPdfAsync());
             if (!_mobile)
                 Item(MaterialIconKind.Printer, "Drucken …", "Öffnet das PDF im Standardprogramm", () => this.PrintAsync());
-            Item(MaterialIconKind.FileDocumentOutline, "Eigenschaften …", "Titel, Autor, Betreff, Stichwörter", () =>
-            {
-                HideBackstage();
-                Dialogs.DocumentPropertiesDialog.Show(TopLevel.GetTopLevel(this)!, Editor.Document, Editor.DocumentSettings, MarkModified);
-            });
+            Item(MaterialIconKind.FileDocumentOutline, "Eigenschaften …", "Titel, Autor, Betreff, Stichwörter", () => _ = EditPropertiesAsync());
             commands.Children.Add(Spacer());
-            Item(MaterialIconKind.Update, "Nach Updates suchen", "Aktuelle Version: " + UpdateService.DisplayVersion, () =>
-            {
-                HideBackstage();
-                Dialogs.UpdateDialog.Show(TopLevel.GetTopLevel(this)!);
-            });
+            Item(MaterialIconKind.Update, "Nach Updates suchen", "Aktuelle Version: " + UpdateService.DisplayVersion, () => _ = CheckUpdatesAsync(true));
             if (!_mobile)
-                Item(MaterialIconKind.Keyboard, "Tastenkürzel", null, () =>
-                {
-                    HideBackstage();
-                    Dialogs.ShortcutsDialog.Show(TopLevel.GetTopLevel(this)!);
-                });
-            Item(MaterialIconKind.Information, "Über RalsaTia", null, AboutView.Shows);
+                Item(MaterialIconKind.Keyboard, "Tastenkürzel", null, () => _ = ShowShortcutsAsync());
+            Item(MaterialIconKind.Information, "Über RalsaTia", null, () => _ = ShowAboutAsync());
             if (!_mobile)
                 Item(MaterialIconKind.ExitToApp, "Beenden", null, () => this.QuitAsync());
 
@@ -437,13 +421,12 @@ namespace RalsaTia.App
                 ("letter", MaterialIconKind.EmailOutline, "Brief", "Geschäftsbrief nach DIN 5008"),
                 ("report", MaterialIconKind.FileChartOutline, "Bericht", "Titel, Kapitel, Seitenzahlen"),
                 ("minutes", MaterialIconKind.FormatListChecks, "Protokoll", "Besprechung mit Tagesordnung"),
-                ("cv", MaterialIconKind.AccountCardDetailsOutline, "Lebenslauf", "Tabellarisch"),
+                ("cv", MaterialIconKind.CardAccountDetailsOutline, "Lebenslauf", "Tabellarisch"),
             })
             {
                 templates.Children.Add(UiKit.Row(icon, title, desc, () =>
                 {
-                    HideBackstage();
-                    NewDocument(key);
+                    _ = NewAsync(key);
                 }));
             }
 

@@ -21,26 +21,26 @@ public sealed partial class MainView : UserControl
         if (_mobile) { ShowSelectionToolbar(pt); return; }
         var menu = new ContextMenu();
         bool sel = Editor.HasSelection;
-        Item("Ausschneiden", () => Editor.Cut(), sel, "Ctrl+X");
-        Item("Kopieren", () => Editor.Copy(), sel, "Ctrl+C");
-        Item("Einfügen", () => Editor.Paste(), true, "Ctrl+V");
-        Item("Nur Text einfügen", () => Editor.PasteText(), true, "Ctrl+Shift+V");
+        Item("Ausschneiden", () => _ = Editor.CutAsync(), sel, "Ctrl+X");
+        Item("Kopieren", () => _ = Editor.CopyAsync(), sel, "Ctrl+C");
+        Item("Einfügen", () => _ = Editor.PasteAsync(false), true, "Ctrl+V");
+        Item("Nur Text einfügen", () => _ = Editor.PasteAsync(true), true, "Ctrl+Shift+V");
         menu.Items.Add(new Separator());
         var link = Editor.HyperlinkAtCaret();
         if (link?.NavigateUri is { } linkUri)
         {
-            Item("Link öffnen", () => TryOpenLink(linkUri.ToString()));
-            Item("Link bearbeiten …", () => _ = InsertLinkFlyout());
+            Item("Link öffnen", () => Services.Platform.Current.OpenUrl(linkUri.ToString()));
+            Item("Link bearbeiten …", () => _ = InsertLinkAsync());
             Item("Link entfernen", () => Editor.RemoveLink());
             menu.Items.Add(new Separator());
         }
-        else Item("Link einfügen …", () => _ = InsertLinkFlyout(), key: "Ctrl+K");
+        else Item("Link einfügen …", () => _ = InsertLinkAsync(), key: "Ctrl+K");
         var img = Editor.ImageAtCaret();
-        if (img != null) { Item("Bildgröße …", () => _ = ImageSizeFlyout(img)); menu.Items.Add(new Separator()); }
+        if (img != null) { Item("Bildgröße …", () => _ = ImageSizeAsync(img)); menu.Items.Add(new Separator()); }
         if (EditOps.TableContext(Editor.Caret.Para).HasValue)
         {
             var tbl = new MenuItem { Header = "Tabelle" };
-            void MI(string label, string act) { var it = new MenuItem { Header = label }; it.Click += (_, _) => { TableCommand(act); Editor.Focus(); }; tbl.Items.Add(it); }
+            void MI(string label, string act) { var it = new MenuItem { Header = label }; it.Click += (_, _) => { TableCmd(act); Editor.Focus(); }; tbl.Items.Add(it); }
             MI("Zeile oberhalb einfügen", "RowAbove");
             MI("Zeile unterhalb einfügen", "RowBelow");
             MI("Spalte links einfügen", "ColLeft");
@@ -54,7 +54,7 @@ public sealed partial class MainView : UserControl
             menu.Items.Add(tbl);
             menu.Items.Add(new Separator());
         }
-        Item("Schrift und Absatz …", () => ShowParaDialog());
+        Item("Schrift und Absatz …", () => _ = ShowFormatSheetAsync());
         Item("Formatierung löschen", () => Editor.ClearFormatting(), key: null);
         Item("Alles markieren", () => Editor.SelectAll(), key: "Ctrl+A");
         menu.PlacementTarget = Editor;
@@ -78,16 +78,16 @@ public sealed partial class MainView : UserControl
         bool sel = Editor.HasSelection;
         // Each button hides the toolbar before running its action, then returns focus to the
         // editor.
-        void Add(string t, Action a) => row.Children.Add(Neo.Ui.UiKit.SelectionToolbarButton(t, () => { HideSelectionToolbar(); a(); Editor.Focus(); }));
-        if (sel) { Add("Ausschneiden", () => Editor.Cut()); Add("Kopieren", () => Editor.Copy()); }
-        Add("Einfügen", () => Editor.Paste());
+        void Add(string t, Action a) => row.Children.Add(Neo.Ui.UiKit.TextTool(t, t, () => { HideSelectionToolbar(); a(); Editor.Focus(); }));
+        if (sel) { Add("Ausschneiden", () => _ = Editor.CutAsync()); Add("Kopieren", () => _ = Editor.CopyAsync()); }
+        Add("Einfügen", () => _ = Editor.PasteAsync(false));
         // After selecting the word this calls ShowEditorMenu again, which on mobile rebuilds the
         // toolbar, so Cut and Copy now appear.
-        if (!sel) Add("Markieren", () => { Editor.SelectWordAtCaret(); ShowEditorMenu(pt); });
+        if (!sel) Add("Markieren", () => { var (ws, we) = Editor.WordBounds(Editor.Caret); Editor.SetSelection(ws, we); ShowEditorMenu(pt); });
         Add("Alles", () => Editor.SelectAll());
-        if (Editor.HyperlinkAtCaret()?.NavigateUri is { } linkUri) Add("Link öffnen", () => TryOpenLink(linkUri.ToString()));
-        if (Editor.ImageAtCaret() is { } img) Add("Bildgröße", () => _ = ImageSizeFlyout(img));
-        Add("Format", () => _ = FormatDrawer());
+        if (Editor.HyperlinkAtCaret()?.NavigateUri is { } linkUri) Add("Link öffnen", () => Services.Platform.Current.OpenUrl(linkUri.ToString()));
+        if (Editor.ImageAtCaret() is { } img) Add("Bildgröße", () => _ = ImageSizeAsync(img));
+        Add("Format", () => _ = ShowFormatSheetAsync());
 
         var toolbar = new Border
         {

@@ -109,7 +109,7 @@ public sealed partial class MainView : UserControl
             t => ColorPalette.Show(t, "Keine Füllung", c => Run(() => Editor.SetCellShading(c.HasValue ? ToRgb(c.Value) : null)), _mobile),
             out _);
         row5 = Strip(shadeBtn,
-            Tool(MaterialIconKind.TableBorderAll, "Rahmenlinien ein/aus", () => Run(() => Editor.ToggleTableBorders())));
+            Tool(MaterialIconKind.TableBorder, "Rahmenlinien ein/aus", () => Run(() => Editor.ToggleTableBorders())));
         // Collected here so UpdateFormatUi can disable these rows outside tables.
         foreach (var c in new Control[] { row2, row3, row4, row5 })
             _tableOnly.Add(c);
@@ -213,9 +213,9 @@ public sealed partial class MainView : UserControl
         // Each step multiplies or divides by 1.1, so one step in followed by one step out returns
         // to about the same zoom.
         var zoom = Strip(
-            Tool(MaterialIconKind.Minus, "Verkleinern", () => Editor.SetZoom(Editor.Zoom / 1.1)),
-            Tool(MaterialIconKind.Plus, "Vergrößern", () => Editor.SetZoom(Editor.Zoom * 1.1)),
-            Tool(MaterialIconKind.Percent, "100 %", () => Editor.SetZoom(1.0), ViewLabel("100 %")),
+            Tool(MaterialIconKind.Minus, "Verkleinern", () => Editor.SetZoom(Editor.Zoom / 1.1, null)),
+            Tool(MaterialIconKind.Plus, "Vergrößern", () => Editor.SetZoom(Editor.Zoom * 1.1, null)),
+            Tool(MaterialIconKind.Percent, "100 %", () => Editor.SetZoom(1.0, null), ViewLabel("100 %")),
             Tool(MaterialIconKind.ArrowExpandHorizontal, "Seitenbreite", () => Editor.FitWidth = true, ViewLabel("Seitenbreite")));
         NavToggle = Toggle(MaterialIconKind.TextBoxOutline, "Navigationsbereich (Überschriften)", () => ToggleNavigation(), ViewLabel("Navigation"));
         NeonToggle = Toggle(MaterialIconKind.Flower, RalsaTia.App.Services.CompanyBranding.CompanyPalette() != null ? "Firmen-Design" : "Neon-Design", () => SetTheme("Neon"), ViewLabel(RalsaTia.App.Services.CompanyBranding.CompanyPalette() != null ? "Firma" : "Neon"));

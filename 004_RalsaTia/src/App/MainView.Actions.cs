@@ -4,12 +4,7 @@ using System.Threading.Tasks;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Neo.Ui;
-using RalsaTia.Flow;
-using RalsaTia.Flow.Docx;
-using RalsaTia.Flow.Html;
-using RalsaTia.Flow.Odx;
-using RalsaTia.Flow.Plain;
-using RalsaTia.Flow.Rtf;
+using RalsaTia.Core.Formats;
 using RalsaTia.App.Services;
 using IOPath = System.IO.Path;
 
@@ -25,7 +20,7 @@ public sealed partial class MainView
     /// Returns true only after the file was written and committed. Cancelling the dialog, a failed
     /// picker or a write error all return false.
     /// </summary>
-    private async Task<bool> SaveAsync(bool saveAs)
+    private async Task<bool> SaveDocumentAsync(bool saveAs)
     {
         HideBackstage();
         var location = _location;
@@ -98,15 +93,7 @@ public sealed partial class MainView
             var doc = Editor.Document.Clone();
             var settings = Editor.Settings.Clone();
             if (settings.Author.Length == 0) settings.Author = _settings.AuthorName;
-            await Task.Run(() =>
-            {
-                var ext = IOPath.GetExtension(format).ToLowerInvariant();
-                if (ext is ".txt" or ".md") PlainText.Write(doc, settings, working);
-                else if (ext is ".html" or ".htm") HtmlIo.Write(doc, settings, working);
-                else if (ext == ".rtf") RtfIo.Write(doc, settings, working);
-                else if (ext == ".odt") OdtIo.Write(doc, settings, working);
-                else DocxIo.Write(doc, settings, working);
-            });
+            await Task.Run(() => DocumentIO.WriteAtomic(working, DocumentIO.Write(doc, settings, format)));
             await target.CommitAsync(working);
 
             // State changes only after CommitAsync succeeded, so a failed save keeps the previous

@@ -36,6 +36,7 @@ public sealed partial class MainView
         var pasteOptions = Menu(
             MaterialIconKind.ChevronDown,
             "Einfügen-Optionen",
+            "",
             items: new (string, Action)[]
             {
                 ("Mit Formatierung einfügen", () => _ = Editor.PasteAsync(false)),
@@ -168,7 +169,7 @@ public sealed partial class MainView
             () => Run(() => Editor.ToggleList(System.Windows.TextMarkerStyle.Disc)));
         NumberingButton = UiKit.Toggle(MaterialIconKind.FormatListNumbered, "Nummerierung",
             () => Run(() => Editor.ToggleList(System.Windows.TextMarkerStyle.Decimal)));
-        var listKinds = Menu(MaterialIconKind.FormatListBulletedType, "Listenart",
+        var listKinds = Menu(MaterialIconKind.FormatListBulletedType, "Listenart", "",
             items:
             [
                 ("• Punkt", () => Run(() => Editor.ToggleList(System.Windows.TextMarkerStyle.Disc))),
@@ -191,7 +192,7 @@ public sealed partial class MainView
         AlignJustifyButton = UiKit.Toggle(MaterialIconKind.FormatAlignJustify, "Blocksatz (Strg+J)",
             () => Run(() => Editor.SetAlignment(global::System.Windows.TextAlignment.Justify)));
 
-        var spacing = Menu(MaterialIconKind.FormatLineSpacing, "Zeilen- und Absatzabstand",
+        var spacing = Menu(MaterialIconKind.FormatLineSpacing, "Zeilen- und Absatzabstand", "",
             items:
             [
                 ("Zeilenabstand 1,0", () => Run(() => Editor.SetLineSpacing(1.0))),
@@ -199,10 +200,10 @@ public sealed partial class MainView
                 ("Zeilenabstand 1,5", () => Run(() => Editor.SetLineSpacing(1.5))),
                 ("Zeilenabstand 2,0", () => Run(() => Editor.SetLineSpacing(2.0))),
                 ("-", null!),
-                ("Abstand vor dem Absatz: 0 pt", () => Run(() => Editor.SetSpacing(spaceBefore: 0))),
-                ("Abstand vor dem Absatz: 12 pt", () => Run(() => Editor.SetSpacing(spaceBefore: 12))),
-                ("Abstand nach dem Absatz: 0 pt", () => Run(() => Editor.SetSpacing(spaceAfter: 0))),
-                ("Abstand nach dem Absatz: 8 pt", () => Run(() => Editor.SetSpacing(spaceAfter: 8))),
+                ("Abstand vor dem Absatz: 0 pt", () => Run(() => Editor.SetSpacing(0, null))),
+                ("Abstand vor dem Absatz: 12 pt", () => Run(() => Editor.SetSpacing(12, null))),
+                ("Abstand nach dem Absatz: 0 pt", () => Run(() => Editor.SetSpacing(null, 0))),
+                ("Abstand nach dem Absatz: 8 pt", () => Run(() => Editor.SetSpacing(null, 8))),
             ]);
 
         var shading = ColorSplit(
@@ -211,7 +212,7 @@ public sealed partial class MainView
             pick: PickShading,
             out var shadingBar);
         ShadingBar = shadingBar;
-        var borders = Menu(MaterialIconKind.BorderAllOutline, "Rahmenlinie",
+        var borders = Menu(MaterialIconKind.BorderAll, "Rahmenlinie", "",
             items:
             [
                 ("Linie unter dem Absatz", () => Run(() => Editor.ToggleParagraphBorder(false))),
@@ -262,7 +263,7 @@ public sealed partial class MainView
                 items.Add((style.Name, () => Run(() => Editor.SetStyle(id))));
             }
 
-            styles.Children.Add(Menu(MaterialIconKind.FormatTitle, "Formatvorlage", items: items.ToArray()));
+            styles.Children.Add(Menu(MaterialIconKind.FormatTitle, "Formatvorlage", "", items: items.ToArray()));
         }
         // These ids must match style ids in FlowFactory.Styles. They are passed as literals, not
         // looked up.
@@ -355,36 +356,36 @@ public sealed partial class MainView
     }
 
     /// <summary>
-    /// Builds the insert tab. Sz supplies each button's label.
+    /// Builds the insert tab. InsertLabel supplies each button's label.
     /// </summary>
     private Control BuildInsertTab()
     {
         var table = Strip(
-            UiKit.Tool(MaterialIconKind.TableLarge, "Tabelle einfügen", () => InsertTableAsync(), Sz("Tabelle")));
+            UiKit.Tool(MaterialIconKind.TableLarge, "Tabelle einfügen", () => InsertTableAsync(), InsertLabel("Tabelle")));
 
         var media = Strip(
-            UiKit.Tool(MaterialIconKind.ImageOutline, "Bild einfügen", () => InsertImageAsync(), Sz("Bild")),
-            UiKit.Tool(MaterialIconKind.Link, "Link (Strg+K)", () => InsertLinkAsync(), Sz("Link")));
+            UiKit.Tool(MaterialIconKind.ImageOutline, "Bild einfügen", () => InsertImageAsync(), InsertLabel("Bild")),
+            UiKit.Tool(MaterialIconKind.Link, "Link (Strg+K)", () => InsertLinkAsync(), InsertLabel("Link")));
 
         var flow = Strip(
             UiKit.Tool(MaterialIconKind.FormatPageBreak, "Seitenumbruch (Strg+Enter)",
-                () => Run(Editor.InsertPageBreak), Sz("Seitenumbruch")),
+                () => Run(Editor.InsertPageBreak), InsertLabel("Seitenumbruch")),
             UiKit.Tool(MaterialIconKind.KeyboardReturn, "Zeilenumbruch (Umschalt+Enter)", () => Run(Editor.InsertLineBreak)),
             UiKit.Tool(MaterialIconKind.Minus, "Horizontale Linie", () => Run(() => Editor.ToggleParagraphBorder(false))));
 
         var extra = Strip(
-            DateMenu(Sz("Datum")),
-            UiKit.Tool(MaterialIconKind.OmegaCircle, "Sonderzeichen", () => InsertSymbolAsync(), Sz("Symbol")));
+            DateMenu(InsertLabel("Datum")),
+            UiKit.Tool(MaterialIconKind.Omega, "Sonderzeichen", () => InsertSymbolAsync(), InsertLabel("Symbol")));
 
         var header = Strip(
-            UiKit.Tool(MaterialIconKind.PageLayoutHeaderFooter, "Kopf- und Fußzeile", () => EditHeaderFooterAsync(), Sz("Kopf-/Fußzeile")),
-            Menu(MaterialIconKind.Numeric, "Seitenzahlen", Sz("Seitenzahlen"),
+            UiKit.Tool(MaterialIconKind.PageLayoutHeaderFooter, "Kopf- und Fußzeile", () => EditHeaderFooterAsync(), InsertLabel("Kopf-/Fußzeile")),
+            Menu(MaterialIconKind.Numeric, "Seitenzahlen", InsertLabel("Seitenzahlen"),
                 items:
                 [
                     ("Unten zentriert: „Seite X von Y“",
-                        () => SetPageNumbers("Seite {SEITE} von {SEITEN}", HeaderFooterAlign.Center, top: false)),
-                    ("Unten rechts: „X“", () => SetPageNumbers("{SEITE}", HeaderFooterAlign.Right, top: false)),
-                    ("Oben rechts: „X“", () => SetPageNumbers("{SEITE}", HeaderFooterAlign.Right, top: true)),
+                        () => SetPageNumbers("Seite {SEITE} von {SEITEN}", HeaderFooterAlign.Center, header: false)),
+                    ("Unten rechts: „X“", () => SetPageNumbers("{SEITE}", HeaderFooterAlign.Right, header: false)),
+                    ("Oben rechts: „X“", () => SetPageNumbers("{SEITE}", HeaderFooterAlign.Right, header: true)),
                     ("-", null!),
                     ("Seitenzahlen entfernen", RemovePageNumbers),
                 ]));

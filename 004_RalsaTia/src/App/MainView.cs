@@ -13,8 +13,6 @@ using Material.Icons;
 using RalsaTia.App.Dialogs;
 using RalsaTia.App.Editor;
 using RalsaTia.App.Services;
-using RalsaTia.Common.Convert;
-using RalsaTia.Common.Model;
 using Neo.Ui;
 using System.Threading.Tasks;
 using Avalonia.Input.Platform;
@@ -58,6 +56,31 @@ public sealed partial class MainView : UserControl
     Button UndoButton = null!;
     Button RedoButton = null!;
 
+    // find bar
+    readonly Border _find = new() { IsVisible = false, Padding = new Thickness(8, 4), BorderThickness = new Thickness(0, 0, 0, 1) };
+    readonly TextBox _findBox = new() { Width = 220, Watermark = "Suchen …" };
+    readonly TextBox _replaceBox = new() { Width = 220, Watermark = "Ersetzen durch …" };
+    readonly TextBlock _findCount = new() { Classes = { "dim" }, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0) };
+    readonly CheckBox _matchCase = new() { Content = "Groß-/Kleinschreibung", Margin = new Thickness(4, 0) };
+    readonly CheckBox _wholeWord = new() { Content = "Ganzes Wort", Margin = new Thickness(4, 0) };
+    StackPanel _replaceRow = null!;
+
+    // ribbon state
+    readonly Dictionary<string, Control> _tabs = new();
+    readonly List<Control> _tableOnly = new();
+    AutoCompleteBox FontFamilyBox = null!;
+    ComboBox FontSizeBox = null!, StyleBox = null!;
+    ToggleButton BoldButton = null!, ItalicButton = null!, UnderlineButton = null!, StrikeButton = null!, SuperButton = null!, SubButton = null!,
+        AlignLeftButton = null!, AlignCenterButton = null!, AlignRightButton = null!, AlignJustifyButton = null!,
+        BulletsButton = null!, NumberingButton = null!, FormatPainterButton = null!, NavToggle = null!, NeonToggle = null!, DarkToggle = null!;
+    Border FontColorBar = null!, HighlightBar = null!, ShadingBar = null!;
+    (System.Windows.Documents.Run Char, System.Windows.Documents.Paragraph Para)? _formatPainter;
+    Border? _selectionToolbar;
+    (TextPos Start, TextPos End) _toolbarSelection;
+    Vector _lastScrollOffset;
+    DispatcherTimer? _selectionTimer, _statsTimer;
+    bool _updateRunning;
+
     public event EventHandler<string>? TitleChanged;
     public event EventHandler? QuitRequested;
 
@@ -70,28 +93,25 @@ public sealed partial class MainView : UserControl
         _mobile = Platform.Current.IsMobile;
         if (_mobile) Classes.Add("touch");
         Focusable = true;
-        Bind(ForegroundProperty, this.GetResourceObservableSafe("Text"));
-        Bind(BackgroundProperty, this.GetResourceObservableSafe("Bg0"));
+        Bind(ForegroundProperty, this.GetResourceObservable("Text"));
+        Bind(BackgroundProperty, this.GetResourceObservable("Bg0"));
         FontSize = 13;
 
         Editor.TouchMode = _mobile;
-        Editor.Changed += (_, _) => { OnEditorChanged(); MaybeRefreshFind(); };
-        Editor.SelectionChanged += (_, _) => { UpdateFormattingState(); OnSelectionChanged(); };
-        // Adding 0.5 rounds to the nearest percent, for example a zoom of 0.995 shows "100%"
-        // instead of "99%".
-        Editor.ZoomChanged += (_, _) => ZoomText.Text = $"{(int)(Editor.Zoom * 100 + 0.5)}%";
-        Editor.ScrollChanged += (_, _) => SyncScrollbar();
+        Editor.Changed += (_, _) => { OnDocumentChanged(); ScheduleStats(); };
+        Editor.SelectionChanged += (_, _) => OnSelectionChanged();
+        Editor.ZoomChanged += (_, _) => UpdateZoomUi();
+        Editor.ScrollChanged += (_, _) => SyncScrollBars();
         // Any failure while building the context menu is swallowed so it cannot escape the
         // editor's event.
-        Editor.MenuRequested += (_, pt) => { try { ShowContextMenu(pt); } catch { } };
+        Editor.MenuRequested += (_, pt) => { try { ShowEditorMenu(pt); } catch { } };
         Editor.LinkActivated += (_, uri) => Platform.Current.OpenUrl(uri.ToString());
-        Editor.DocumentLaidOut += (_, _) => RefreshOverlays();
         if (_mobile)
         {
             // On touch devices editor focus is treated as the on-screen keyboard being open, and
             // the chrome adapts to it.
             Editor.GotFocus += (_, _) => { _keyboardOpen = true; ApplyAdaptiveChrome(); };
-            Editor.LostFocus += (_, _) => { _keyboardOpen = false; ApplyAdaptiveChrome(); CloseSelectionToolbar(); };
+            Editor.LostFocus += (_, _) => { _keyboardOpen = false; ApplyAdaptiveChrome(); HideSelectionToolbar(); };
         }
         // The setting is stored as a percentage; zero or negative falls back to 100%. On mobile
         // the editor's own zoom is left unchanged.
@@ -162,7 +182,7 @@ public sealed partial class MainView : UserControl
             // has finished opening.
             _startedTcs.TrySetResult();
             if (startupFile is not null)
-                await OpenLocalPathAsync(startupFile, null, silent: true);
+                await OpenLocalPathAsync(startupFile, null, fallbackToNew: true);
             else if (_location is null)
                 NewDocument(null); // start with a fresh document
             if (!_mobile) Editor.Focus();
@@ -171,6 +191,9 @@ public sealed partial class MainView : UserControl
     }
 
     static Control Row(Control c, int row) { Grid.SetRow(c, row); return c; }
+
+    /// <summary>On touch devices the accessory bar stands in for the ribbon while the keyboard is open.</summary>
+    void ApplyAdaptiveChrome() => _accessoryBar.IsVisible = _keyboardOpen;
 
     protected override void OnSizeChanged(SizeChangedEventArgs e)
     {
@@ -219,7 +242,7 @@ public sealed partial class MainView : UserControl
         RedoButton = UiKit.Tool(MaterialIconKind.Redo, "Wiederholen (Strg+Y)", () => { Editor.Redo(); FocusEditor(); });
         actions.Children.Add(UndoButton);
         actions.Children.Add(RedoButton);
-        actions.Children.Add(UiKit.Tool(MaterialIconKind.ContentSave, "Speichern (Strg+S)", () => _ = SaveDocumentAsync(saveAs: false)));
+        actions.Children.Add(UiKit.Tool(MaterialIconKind.ContentSave, "Speichern (Strg+S)", () => _ = SaveDocumentAsync(false)));
         actions.Children.Add(UiKit.Tool(MaterialIconKind.Magnify, "Suchen (Strg+F)", () => ShowFind(false)));
         actions.Children.Add(UiKit.Tool(MaterialIconKind.Menu, "Datei-Menü", ShowBackstage));
         DockPanel.SetDock(actions, Dock.Right);

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Input.TextInput;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -158,7 +159,7 @@ public sealed class ActivationPanel : Border
         try
         {
             var clip = TopLevel.GetTopLevel(this)?.Clipboard;
-            string? clipText = clip == null ? null : await clip.GetTextAsync();
+            string? clipText = clip == null ? null : await clip.TryGetTextAsync();
             if (string.IsNullOrWhiteSpace(clipText))
             {
                 ShowError("Die Zwischenablage enthält keinen Text.");

@@ -101,7 +101,7 @@ public sealed class DialogHost : Panel
 			tcs.TrySetResult(result);
 			// Fokus zurück dahin, wo er vor dem Dialog war — nur, falls der alte Fokus
 			// noch im Visual-Tree sitzt.
-			if (previousFocus is InputElement ie && ie.GetVisualRoot() is not null)
+			if (previousFocus is InputElement ie && TopLevel.GetTopLevel(ie) is not null)
 				ie.Focus();
 		}
 
