@@ -24,8 +24,9 @@ public static partial class FlowFactory
             image.Freeze();
             return image;
         }
-        catch (Exception ex) when (ex is NotSupportedException or IOException or ArgumentException or InvalidOperationException)
+        catch
         {
+            // WIC reports unreadable data in several ways (NotSupported, FileFormat, COM errors).
             return null;
         }
     }
