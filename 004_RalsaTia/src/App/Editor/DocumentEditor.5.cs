@@ -173,8 +173,8 @@ public sealed partial class DocumentEditor
         {
             // Tab selects the content of the next cell, in row order across all row groups, and
             // Shift+Tab the previous one. Tab in the last cell adds a row below.
-            var cells = ctx.Table.RowGroups.SelectMany(g => g.Rows).SelectMany(r => r.Cells).ToList();
-            int i = cells.IndexOf(ctx.Cell) + (shift ? -1 : 1);
+            var cells = ctx.table.RowGroups.SelectMany(g => g.Rows).SelectMany(r => r.Cells).ToList();
+            int i = cells.IndexOf(ctx.cell) + (shift ? -1 : 1);
             if (i >= 0 && i < cells.Count)
             {
                 // A paragraph directly in the cell is preferred, otherwise the first nested one.
@@ -188,7 +188,7 @@ public sealed partial class DocumentEditor
                 {
                     var cs = cells;
                     var last = cs[^1].Blocks.OfType<Paragraph>().LastOrDefault() ?? p;
-                    return (new TextPos(ops.InsertRow(last, after: true), 0), null);
+                    return (new TextPos(ops.InsertRow(last, below: true), 0), null);
                 });
             }
             return;
@@ -526,10 +526,10 @@ public sealed partial class DocumentEditor
         {
             Paragraph? focus = command switch
             {
-                "RowAbove" => ops.InsertRow(para, after: false),
-                "RowBelow" => ops.InsertRow(para, after: true),
-                "ColLeft" => ops.InsertColumn(para, after: false),
-                "ColRight" => ops.InsertColumn(para, after: true),
+                "RowAbove" => ops.InsertRow(para, below: false),
+                "RowBelow" => ops.InsertRow(para, below: true),
+                "ColLeft" => ops.InsertColumn(para, right: false),
+                "ColRight" => ops.InsertColumn(para, right: true),
                 "DeleteRow" => ops.DeleteRow(para),
                 "DeleteCol" => ops.DeleteColumn(para),
                 "DeleteTable" => ops.DeleteTable(para),
@@ -551,7 +551,7 @@ public sealed partial class DocumentEditor
         if (EditOps.TableContext(_caret.Para) is not var (table, _, _)) return;
         var cells = SelectedParagraphs().Select(EditOps.CellOf).Where(c => c != null).Distinct().ToList();
         // With no cells found in the selection, the caret's cell is shaded.
-        if (cells.Count == 0) cells.Add(EditOps.TableContext(_caret.Para)!.Value.Cell);
+        if (cells.Count == 0) cells.Add(EditOps.TableContext(_caret.Para)!.Value.cell);
         var c = _caret;
         var anchor = _anchor;
         Edit(ops =>
@@ -679,7 +679,7 @@ public sealed partial class DocumentEditor
             // A table is copied in full, never partially.
             if (EditOps.TableContext(para) is { } ctx)
             {
-                var cp = DocumentIO.Walk(new[] { ctx.Table }).OfType<Paragraph>().ToList();
+                var cp = DocumentIO.Walk(new[] { ctx.table }).OfType<Paragraph>().ToList();
                 // A table is copied whole only when all its paragraphs lie in range and the copy
                 // does not start inside its first paragraph. Otherwise its paragraphs are copied
                 // as loose paragraphs.
@@ -687,7 +687,7 @@ public sealed partial class DocumentEditor
                     && (s.Offset == 0 || cp[0] != s.Para))
                 {
                     // Each table is added once, though its paragraphs are visited one by one.
-                    if (tables.Add(ctx.Table)) doc.Blocks.Add((Table)ctx.Table.Clone());
+                    if (tables.Add(ctx.table)) doc.Blocks.Add((Table)ctx.table.Clone());
                     currentList = null;
                     continue;
                 }
@@ -748,7 +748,7 @@ public sealed partial class DocumentEditor
         if (TopLevel.GetTopLevel(this)?.Clipboard is not { } cb) return;
         string? text = null;
         // A failed clipboard read counts as no text, so the internal fragment can still be pasted.
-        try { text = await cb.GetTextAsync(); } catch { }
+        try { text = await cb.TryGetTextAsync(); } catch { }
         // Internal fragment wins when its text matches the clipboard (unless plain text is requested).
         if (!plain && _clip is { } clip && (text == null || Norm(text) == Norm(clip.Text)))
         {

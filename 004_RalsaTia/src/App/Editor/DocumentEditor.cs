@@ -741,13 +741,13 @@ public sealed partial class DocumentEditor : Control
         if (IsFocused || IsKeyboardFocusWithin) _blink.Start();
     }
 
-    protected override void OnGotFocus(Avalonia.Input.GotFocusEventArgs e)
+    protected override void OnGotFocus(FocusChangedEventArgs e)
     {
         base.OnGotFocus(e);
         RestartBlink();
     }
 
-    protected override void OnLostFocus(Avalonia.Interactivity.RoutedEventArgs e)
+    protected override void OnLostFocus(FocusChangedEventArgs e)
     {
         base.OnLostFocus(e);
         _blink.Stop();

@@ -802,7 +802,7 @@ public sealed class EditOps
             else
             {
                 // Otherwise its blocks go after the shortened list, in order.
-                var anchor = list;
+                Block anchor = list;
                 foreach (var b in lead)
                 {
                     container.InsertAfter(anchor, b);

@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
 using RalsaTia.Core.Model;
 
@@ -39,4 +40,14 @@ public sealed class ImageTextRun : DrawableTextRun
     public override int Length => 1;
     public override TextRunProperties Properties { get; }
     public override Size Size => _size;
+    /// <summary>The picture stands on the baseline: all of its height lies above it.</summary>
+    public override double Baseline => _size.Height;
+
+    /// <summary>Draws the decoded picture into its box; origin is the box's top left.</summary>
+    public override void Draw(DrawingContext drawingContext, Point origin)
+    {
+        var image = _container.Child as System.Windows.Controls.Image;
+        if (ImageCache.Get(image == null ? null : FlowFactory.GetImageData(image)) is { } bitmap)
+            drawingContext.DrawImage(bitmap, new Rect(origin, _size));
+    }
 }
