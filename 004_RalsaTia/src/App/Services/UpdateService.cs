@@ -26,7 +26,7 @@ public static class UpdateService
             var parts = UpdateCheck.SplitInformational(InformationalVersion);
             // The build part is cut to 7 characters, e.g. version "1.4.2" with build "3f9a2c1d8e"
             // gives "1.4.2 (3f9a2c1)". Builds shorter than 7 are left out.
-            return parts.build.Length >= 7 ? parts.version + " (" + parts.build.Substring(0, 7) + ")" : parts.version;
+            return parts.Commit.Length >= 7 ? parts.Version + " (" + parts.Commit.Substring(0, 7) + ")" : parts.Version;
         }
     }
 
@@ -35,7 +35,7 @@ public static class UpdateService
         // Ten minutes because this one client also carries the full update download.
         var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd(
-            Platform.Current.UpdateEntry + "/" + UpdateCheck.SplitInformational(InformationalVersion).version);
+            Platform.Current.UpdateEntry + "/" + UpdateCheck.SplitInformational(InformationalVersion).Version);
         return http;
     }
 
