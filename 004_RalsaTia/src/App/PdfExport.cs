@@ -1,0 +1,51 @@
+using System.IO;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Media;
+using Avalonia.Skia.Helpers;
+using RalsaTia.App.Editor;
+using SkiaSharp;
+
+namespace RalsaTia.App;
+
+/// <summary>
+/// PDF-Export: jede Seite so, wie der Editor sie zeigt, über Skias PDF-Ausgabe. Schrift bleibt
+/// Text (durchsuchbar), Titel, Autor, Thema und Stichwörter kommen aus den Dokumenteinstellungen.
+/// </summary>
+public static class PdfExport
+{
+    /// <summary>PDF-Punkte (1/72 Zoll) je DIP (1/96 Zoll).</summary>
+    private const float PointsPerDip = 72f / 96f;
+
+    public static async Task<byte[]> ExportAsync(DocumentEditor editor)
+    {
+        var s = editor.Settings;
+        using var stream = new MemoryStream();
+        using (var pdf = SKDocument.CreatePdf(stream, new SKDocumentPdfMetadata
+               {
+                   Title = s.Title, Author = s.Author, Subject = s.Subject, Keywords = s.Keywords, Creator = "RalsaTia",
+               }))
+        {
+            var size = new Size(s.PageWidth, s.PageHeight);
+            for (int i = 0; i < editor.PageCount; i++)
+            {
+                var canvas = pdf.BeginPage((float)(s.PageWidth * PointsPerDip), (float)(s.PageHeight * PointsPerDip));
+                canvas.Scale(PointsPerDip);
+                var page = new PageVisual(editor, i);
+                page.Measure(size);
+                page.Arrange(new Rect(size));
+                await DrawingContextHelper.RenderAsync(canvas, page);
+                pdf.EndPage();
+            }
+            pdf.Close();
+        }
+        return stream.ToArray();
+    }
+
+    /// <summary>Eine Seite des Editors als Visual, damit Avalonia sie auf die PDF-Fläche zeichnet.</summary>
+    private sealed class PageVisual(DocumentEditor editor, int index) : Control
+    {
+        public override void Render(DrawingContext context) => editor.RenderPage(context, index);
+    }
+}
