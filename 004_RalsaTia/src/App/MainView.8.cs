@@ -149,7 +149,7 @@ public sealed partial class MainView : UserControl
             Tool(MaterialIconKind.FileDocumentOutline, "Querformat", () => SetOrientation(true), LayoutLabel("Quer")));
         // zweiten Eintrag drehen, damit das Icon „Querformat" zeigt
         if (orient.Children[1] is Button qb)
-            if (qb.Content is Control qc) qc.RenderTransform = new Avalonia.Media.RotateTransform(90);
+            if (qb.Content is Control qc) ((qc as Panel)?.Children[0] ?? qc).RenderTransform = new Avalonia.Media.RotateTransform(90);
 
         var margins = Menu(MaterialIconKind.PageLayoutBody, "Seitenränder", LayoutLabel("Ränder"),
             ("Normal (2,5 cm, unten 2 cm)", () => SetMargins(2.5, 2.5, 2.5, 2.0)),
