@@ -104,8 +104,8 @@ public class MainViewTests
         var (window, view) = await Start(NewFile("find.docx", "Apfel und Apfel und Birne"));
         window.KeyPressQwerty(PhysicalKey.H, RawInputModifiers.Control);
         var boxes = view.GetLogicalDescendants().OfType<TextBox>().ToList();
-        boxes.First(t => t.Watermark == "Suchen …").Text = "Apfel";
-        boxes.First(t => t.Watermark == "Ersetzen durch …").Text = "Pflaume";
+        boxes.First(t => t.PlaceholderText == "Suchen …").Text = "Apfel";
+        boxes.First(t => t.PlaceholderText == "Ersetzen durch …").Text = "Pflaume";
         Click(view, b => Shows(b, "Alle ersetzen"));
         Assert.Equal("Pflaume und Pflaume und Birne", Text(view));
     }

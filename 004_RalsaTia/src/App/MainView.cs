@@ -58,8 +58,8 @@ public sealed partial class MainView : UserControl
 
     // find bar
     readonly Border _find = new() { IsVisible = false, Padding = new Thickness(8, 4), BorderThickness = new Thickness(0, 0, 0, 1) };
-    readonly TextBox _findBox = new() { Width = 220, Watermark = "Suchen …" };
-    readonly TextBox _replaceBox = new() { Width = 220, Watermark = "Ersetzen durch …" };
+    readonly TextBox _findBox = new() { Width = 220, PlaceholderText = "Suchen …" };
+    readonly TextBox _replaceBox = new() { Width = 220, PlaceholderText = "Ersetzen durch …" };
     readonly TextBlock _findCount = new() { Classes = { "dim" }, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0) };
     readonly CheckBox _matchCase = new() { Content = "Groß-/Kleinschreibung", Margin = new Thickness(4, 0) };
     readonly CheckBox _wholeWord = new() { Content = "Ganzes Wort", Margin = new Thickness(4, 0) };
