@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Windows.Documents;
 using Avalonia.Headless.XUnit;
 using RalsaTia.App;
@@ -16,8 +18,8 @@ public class PdfExportTests
     {
         // A5: 148 x 210 mm, so the page size cannot come from the A4 default. Skia rounds it to whole points.
         var settings = new DocumentSettings { PageWidth = Units.MmToDip(148), PageHeight = Units.MmToDip(210), Title = "Bericht", Author = "Erika Muster" };
-        var heading = new Paragraph(new Run("Quartalsbericht"));
-        FlowFactory.ApplyStyle(heading, FlowFactory.FindStyle("Heading1"), settings);
+        var title = new Paragraph(new Run("Quartalsbericht"));
+        FlowFactory.ApplyStyle(title, FlowFactory.FindStyle("Heading1"), settings);
         var row = new TableRow();
         row.Cells.Add(new TableCell(new Paragraph(new Run("Umsatz"))));
         row.Cells.Add(new TableCell(new Paragraph(new Run("4711"))));
@@ -29,7 +31,9 @@ public class PdfExportTests
         var png = bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray();
         var doc = FlowFactory.CreateDocument(settings);
         doc.Blocks.Clear();
-        doc.Blocks.Add(heading);
+        doc.Blocks.Add(title);
+        // "ti" is one ligature glyph in Carlito; its letters must stay in the PDF.
+        doc.Blocks.Add(new Paragraph(new Run("Die Umsätze stiegen stark.")));
         doc.Blocks.Add(table);
         doc.Blocks.Add(new Paragraph(FlowFactory.CreateImage(png, "image/png", 64, 64)));
         doc.Blocks.Add(FlowFactory.CreatePageBreak());
@@ -39,18 +43,19 @@ public class PdfExportTests
 
         var path = Path.Combine(Path.GetTempPath(), $"pdfexport-{Guid.NewGuid():N}.pdf");
         File.WriteAllBytes(path, await PdfExport.ExportAsync(editor));
-        var info = Run("pdfinfo", path);
-        var pages = Run("pdftotext", "-layout", path, "-").Split('\f');
+        var html = Run("pdftotext", "-bbox", path, "-");
         var images = Run("pdfimages", "-list", path);
         File.Delete(path);
 
-        Assert.Contains("Pages:           2", info);
-        Assert.Contains("Page size:       420 x 595 pts", info);
-        Assert.Contains("Title:           Bericht", info);
-        Assert.Contains("Author:          Erika Muster", info);
-        Assert.Contains("Quartalsbericht", pages[0]);
-        Assert.Matches("Umsatz +4711", pages[0]);
-        Assert.Contains("Zweite Seite", pages[1]);
+        Assert.Contains("<title>Bericht</title>", html);
+        Assert.Contains("<meta name=\"Author\" content=\"Erika Muster\"/>", html);
+        var pages = html.Split("<page width=\"420.000000\" height=\"595.000000\">");
+        Assert.Equal(3, pages.Length);
+        // Text is placed in points: the heading starts at the left margin (94.49 DIP = 70.87 pt).
+        var heading = Regex.Match(pages[1], "xMin=\"([0-9.]+)\"[^>]*>Quartalsbericht<");
+        Assert.Equal(settings.MarginLeft * 0.75, double.Parse(heading.Groups[1].Value, CultureInfo.InvariantCulture), 0.5);
+        foreach (var word in new[] { ">Umsatz<", ">4711<", ">stiegen<" }) Assert.Contains(word, pages[1]);
+        Assert.Contains(">Zweite<", pages[2]);
         Assert.Contains(" image ", images);
     }
 

@@ -31,7 +31,6 @@ public static class PdfExport
             for (int i = 0; i < editor.PageCount; i++)
             {
                 var canvas = pdf.BeginPage((float)(s.PageWidth * PointsPerDip), (float)(s.PageHeight * PointsPerDip));
-                canvas.Scale(PointsPerDip);
                 var page = new PageVisual(editor, i);
                 page.Measure(size);
                 page.Arrange(new Rect(size));
@@ -43,9 +42,16 @@ public static class PdfExport
         return stream.ToArray();
     }
 
-    /// <summary>Eine Seite des Editors als Visual, damit Avalonia sie auf die PDF-Fläche zeichnet.</summary>
+    /// <summary>
+    /// Eine Seite des Editors als Visual, damit Avalonia sie auf die PDF-Fläche zeichnet. Avalonia
+    /// setzt die Matrix der Fläche selbst, daher steht die Umrechnung DIP → Punkt hier.
+    /// </summary>
     private sealed class PageVisual(DocumentEditor editor, int index) : Control
     {
-        public override void Render(DrawingContext context) => editor.RenderPage(context, index);
+        public override void Render(DrawingContext context)
+        {
+            using (context.PushTransform(Matrix.CreateScale(PointsPerDip, PointsPerDip)))
+                editor.RenderPage(context, index);
+        }
     }
 }

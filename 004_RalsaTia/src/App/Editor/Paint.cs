@@ -31,8 +31,11 @@ public static class Paint
             if (f.Strike) deco.AddRange(TextDecorations.Strikethrough);
         }
         return new GenericTextRunProperties(Typeface(f), f.Size, deco, Brush(f.Foreground),
-            f.Background is { } bg ? Brush(bg) : null, Enum.Parse<BaselineAlignment>(f.Baseline.ToString()));
+            f.Background is { } bg ? Brush(bg) : null, Enum.Parse<BaselineAlignment>(f.Baseline.ToString()), null, NoLigatures);
     }
+
+    /// <summary>Standard ligatures off, as Word sets text by default; a ligature glyph would also lose its letters in the PDF.</summary>
+    private static readonly FontFeatureCollection NoLigatures = [FontFeature.Parse("-liga")];
 }
 
 /// <summary>
