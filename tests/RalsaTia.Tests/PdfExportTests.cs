@@ -56,7 +56,8 @@ public class PdfExportTests
         Assert.Equal(settings.MarginLeft * 0.75, double.Parse(heading.Groups[1].Value, CultureInfo.InvariantCulture), 0.5);
         foreach (var word in new[] { ">Umsatz<", ">4711<", ">stiegen<" }) Assert.Contains(word, pages[1]);
         Assert.Contains(">Zweite<", pages[2]);
-        Assert.Contains(" image ", images);
+        // The 8 x 8 PNG is in the PDF and kept lossless (encoding "image", not "jpeg").
+        Assert.Matches(" image +8 +8 +rgb +3 +8 +image ", images);
     }
 
     private static string Run(string tool, params string[] args)

@@ -22,7 +22,9 @@ public static class PdfExport
     {
         var s = editor.Settings;
         using var stream = new MemoryStream();
-        using (var pdf = SKDocument.CreatePdf(stream, new SKDocumentPdfMetadata
+        // Der Konstruktor setzt Raster-DPI und Bildqualität auf Skias Vorgaben (verlustfrei);
+        // ohne ihn stünden beide auf 0 und Bilder würden zu grobem JPEG.
+        using (var pdf = SKDocument.CreatePdf(stream, new SKDocumentPdfMetadata(SKDocument.DefaultRasterDpi)
                {
                    Title = s.Title, Author = s.Author, Subject = s.Subject, Keywords = s.Keywords, Creator = "RalsaTia",
                }))
