@@ -97,6 +97,19 @@ public class EditorTests
     }
 
     [AvaloniaFact]
+    public void AClickInAnEmptyCellBesideItsCaretPutsTheCaretInThatCell()
+    {
+        var (w, e) = Open();
+        w.KeyTextInput("Ein Absatz über die ganze Breite, er steht über beiden Zellen der Tabelle.");
+        e.InsertTable(1, 2);
+        Key(w, Avalonia.Input.Key.Tab);
+        var cell = e.Caret.Para;
+        var r = e.CaretViewRect()!.Value;
+
+        Assert.Same(cell, e.HitTest(new Avalonia.Point(r.X + 150, r.Center.Y))!.Value.Para);
+    }
+
+    [AvaloniaFact]
     public void ReplaceAllReplacesEveryMatchInEveryParagraph()
     {
         var (_, e) = Open(new Paragraph(new Run("Der Hund bellt.")), new Paragraph(new Run("Ein Hund, kein hund.")));

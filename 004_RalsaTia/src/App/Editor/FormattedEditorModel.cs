@@ -72,8 +72,8 @@ public sealed class PlacedLine
 	/// <summary>Punkt, an dem der Text der Zeile gezeichnet wird.</summary>
 	public Avalonia.Point Origin => new(X + Box.X, Y + Box.TextTop);
 	/// <summary>
-	/// Width is at least 1 before Line.Start is added, so an empty line still gets a usable
-	/// rectangle. Height is Advance, which excludes paragraph spacing.
+	/// Spans the paragraph's width from the line's indent, so a click beside the text, as in an
+	/// empty table cell, still finds its own line. Height is Advance, which excludes paragraph spacing.
 	/// </summary>
-	public Avalonia.Rect Bounds => new(X + Box.X, Y, Math.Max(Box.Line.WidthIncludingTrailingWhitespace, 1) + Box.Line.Start, Box.Advance);
+	public Avalonia.Rect Bounds => new(X + Box.X, Y, Math.Max(Para.Width - Box.X, 1), Box.Advance);
 }
