@@ -12,8 +12,8 @@ public class FormatsTests
 {
     static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
 
-    /// <summary>A heading, a paragraph with bold, italic, underlined+struck text and an image, a
-    /// bulleted list and a 2×2 table.</summary>
+    /// <summary>A heading, a page break, a paragraph with bold, italic, underlined+struck text and
+    /// an image, a bulleted list and a 2×2 table.</summary>
     static FlowDocument Sample(DocumentSettings settings)
     {
         var doc = FlowFactory.CreateDocument(settings);
@@ -43,6 +43,7 @@ public class FormatsTests
         }
         table.RowGroups.Add(group);
         doc.Blocks.Add(heading);
+        doc.Blocks.Add(FlowFactory.CreatePageBreak());
         doc.Blocks.Add(body);
         doc.Blocks.Add(list);
         doc.Blocks.Add(table);
@@ -81,6 +82,8 @@ public class FormatsTests
         Assert.Equal(Units.PointsToDip(16), Inlines(heading.Inlines).OfType<Run>().First().FontSize, 1);
         var image = paras.SelectMany(p => Inlines(p.Inlines)).OfType<InlineUIContainer>().Single().Child as Image;
         Assert.Equal(Png, FlowFactory.GetImageData(image)!.Bytes);
+        var pageBreak = doc.Blocks.First(FlowFactory.IsPageBreak);
+        Assert.Equal("Kapitel", Text((Paragraph)pageBreak.PreviousBlock));
         var table = DocumentIO.Walk(doc.Blocks).OfType<Table>().Single();
         Assert.Equal(["A1", "B1", "A2", "B2"], table.RowGroups.SelectMany(g => g.Rows).SelectMany(r => r.Cells)
             .Select(c => string.Concat(c.Blocks.OfType<Paragraph>().Select(Text))));

@@ -856,10 +856,11 @@ public static class Rtf
                     break;
                 case "line": FlushText(); AddInline(new LineBreak()); break;
                 case "tab": AddChar('\t'); break;
-                // A page break ends the paragraph and any open table before the break block is
-                // added.
+                // A page break ends the paragraph (unless `\par` just ended it) and any open
+                // table before the break block is added.
                 case "page":
-                    Paragraph();
+                    FlushText();
+                    if (_para.Inlines.Count > 0 || _g.Dest != Dest.Normal) Paragraph();
                     if (_g.Dest == Dest.Normal)
                     {
                         FinishTable();
