@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Skia.Helpers;
 using RalsaTia.App.Editor;
+using RalsaTia.Core.Model;
 using SkiaSharp;
 
 namespace RalsaTia.App;
@@ -15,9 +16,6 @@ namespace RalsaTia.App;
 /// </summary>
 public static class PdfExport
 {
-    /// <summary>PDF-Punkte (1/72 Zoll) je DIP (1/96 Zoll).</summary>
-    private const float PointsPerDip = 72f / 96f;
-
     public static async Task<byte[]> ExportAsync(DocumentEditor editor)
     {
         var s = editor.Settings;
@@ -32,7 +30,7 @@ public static class PdfExport
             var size = new Size(s.PageWidth, s.PageHeight);
             for (int i = 0; i < editor.PageCount; i++)
             {
-                var canvas = pdf.BeginPage((float)(s.PageWidth * PointsPerDip), (float)(s.PageHeight * PointsPerDip));
+                var canvas = pdf.BeginPage((float)Units.DipToPoints(s.PageWidth), (float)Units.DipToPoints(s.PageHeight));
                 var page = new PageVisual(editor, i);
                 page.Measure(size);
                 page.Arrange(new Rect(size));
@@ -52,7 +50,7 @@ public static class PdfExport
     {
         public override void Render(DrawingContext context)
         {
-            using (context.PushTransform(Matrix.CreateScale(PointsPerDip, PointsPerDip)))
+            using (context.PushTransform(Matrix.CreateScale(1 / Units.DipPerPoint, 1 / Units.DipPerPoint)))
                 editor.RenderPage(context, index);
         }
     }
