@@ -83,7 +83,12 @@ public sealed class StorageLocation : DocumentLocation
     public override string? LocalPath => _file.TryGetLocalPath();
 
     public override Task CommitAsync(string workingFile)
-        => Platform.Current.WriteStorageFileAsync(_file, workingFile);
+    {
+        // With a local path the file was written there directly, so nothing is transferred.
+        if (LocalPath is { } local && System.String.Equals(System.IO.Path.GetFullPath(workingFile), System.IO.Path.GetFullPath(local), System.StringComparison.Ordinal))
+            return Task.CompletedTask;
+        return Platform.Current.WriteStorageFileAsync(_file, workingFile);
+    }
 
     public override async Task<RecentFile> ToRecentAsync()
     {

@@ -88,12 +88,12 @@ public class DesktopPlatform : IPlatform
 
     public virtual async Task WriteStorageFileAsync(IStorageFile target, string localFile)
     {
-        // With a local path a plain copy suffices, and none when the file was written there
-        // directly. Otherwise the content is streamed through the storage provider.
+        // With a local path a plain copy suffices. Otherwise the content is streamed through the
+        // storage provider.
         string? path = target.TryGetLocalPath();
         if (path is not null)
         {
-            if (Path.GetFullPath(localFile) != Path.GetFullPath(path)) File.Copy(localFile, path, overwrite: true);
+            File.Copy(localFile, path, overwrite: true);
             return;
         }
 
