@@ -242,7 +242,7 @@ public sealed partial class MainView : UserControl
         RedoButton = UiKit.Tool(MaterialIconKind.Redo, "Wiederholen (Strg+Y)", () => { Editor.Redo(); FocusEditor(); });
         actions.Children.Add(UndoButton);
         actions.Children.Add(RedoButton);
-        actions.Children.Add(UiKit.Tool(MaterialIconKind.ContentSave, "Speichern (Strg+S)", () => _ = SaveDocumentAsync(false)));
+        actions.Children.Add(UiKit.Tool(MaterialIconKind.ContentSave, "Speichern (Strg+S)", () => _ = SaveDocumentAsync(saveAs: false)));
         actions.Children.Add(UiKit.Tool(MaterialIconKind.Magnify, "Suchen (Strg+F)", () => ShowFind(false)));
         actions.Children.Add(UiKit.Tool(MaterialIconKind.Menu, "Datei-Menü", ShowBackstage));
         DockPanel.SetDock(actions, Dock.Right);
