@@ -124,4 +124,17 @@ public class MainViewTests
         await Until(() => closed);
         Assert.True(closed);
     }
+
+    [AvaloniaFact]
+    public async Task SymbolClickInsertsItAndClosesTheDialog()
+    {
+        var (_, view) = await Start(null);
+        view.GetLogicalDescendants().OfType<RadioButton>().First(r => (string)r.Tag == "Einfügen").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(view, b => AutomationProperties.GetName(b) == "Sonderzeichen");
+        await Until(() => view.GetLogicalDescendants().OfType<Button>().Any(b => Shows(b, "Schließen")));
+        Click(view, b => b.Content is "€");
+        await Until(() => Text(view).Contains('€'));
+        Assert.Contains("€", Text(view));
+        Assert.DoesNotContain(view.GetLogicalDescendants().OfType<Button>(), b => Shows(b, "Schließen"));
+    }
 }

@@ -346,7 +346,7 @@ public sealed partial class MainView : UserControl
             string s = rune.ToString();
             var b = new Button { Content = s, Width = _mobile ? 44 : 36, Height = _mobile ? 44 : 36, FontSize = 17, Padding = new Thickness(0), HorizontalContentAlignment = HorizontalAlignment.Center };
             b.Classes.Add("tool");
-            b.Click += (_, _) => { picked = s; Dialogs.AcceptTop(); };
+            b.Click += (_, _) => { picked = s; Dialogs.CancelTop(); };
             grid.Children.Add(b);
         }
         await Dialogs.ShowAsync("Sonderzeichen", new ScrollViewer { Content = grid, MaxHeight = 360 }, new[] { "Schließen" }, -1, 0, maxWidth: 520);
