@@ -14,16 +14,13 @@ using Xunit;
 
 namespace RalsaTia.Tests;
 
-/// <summary>The Linux program's main window, built as RalsaTiaApp builds it and driven through its own controls.</summary>
+/// <summary>The Linux program's main window, built as RalsaTiaApp builds it, in the program's own RalsaTiaApp (TestApp), and driven through its own controls.</summary>
 public class MainViewTests
 {
     static readonly string Dir = Directory.CreateTempSubdirectory("ralsatia-view").FullName;
 
     public MainViewTests()
     {
-        // Settings, recent files and working copies go to a folder of the test's own.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Dir);
-        Environment.SetEnvironmentVariable("XDG_CACHE_HOME", Dir);
         RalsaTiaApp.Settings.CheckUpdatesOnStartup = false;
     }
 

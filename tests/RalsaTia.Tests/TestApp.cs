@@ -1,19 +1,24 @@
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Themes.Fluent;
+using RalsaTia.App;
 
 [assembly: AvaloniaTestApplication(typeof(RalsaTia.Tests.TestApp))]
 
 namespace RalsaTia.Tests;
 
 /// <summary>
-/// The headless application the Avalonia tests run in: Skia draws and lays out text with the
-/// machine's fonts, as the program does.
+/// The headless tests run in the program's own RalsaTiaApp, configured by RalsaTiaApp.Configure as
+/// Program.Main does (App.axaml, the embedded fonts:RalsaTia, the palette), with Skia and the headless
+/// platform in place of the desktop. Settings and caches go to a folder of the tests' own.
 /// </summary>
-public class TestApp : Application
+public static class TestApp
 {
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
-        .UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
-
-    public override void Initialize() => Styles.Add(new FluentTheme());
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        var dir = Directory.CreateTempSubdirectory("ralsatia-app").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+        Environment.SetEnvironmentVariable("XDG_CACHE_HOME", dir);
+        return RalsaTiaApp.Configure(AppBuilder.Configure<RalsaTiaApp>())
+            .UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    }
 }
