@@ -57,6 +57,7 @@ public class MainViewTests
     static void Click(Control root, Func<Button, bool> which)
     {
         var b = root.GetLogicalDescendants().OfType<Button>().First(which);
+        b.Focus(); // as a pointer click does
         b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     }
 
@@ -126,12 +127,25 @@ public class MainViewTests
     public async Task SymbolClickInsertsItAndClosesTheDialog()
     {
         var (_, view) = await Start(null);
-        view.GetLogicalDescendants().OfType<RadioButton>().First(r => (string)r.Tag == "Einfügen").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(view, b => b is RadioButton { Tag: "Einfügen" });
         Click(view, b => AutomationProperties.GetName(b) == "Sonderzeichen");
         await Until(() => view.GetLogicalDescendants().OfType<Button>().Any(b => Shows(b, "Schließen")));
         Click(view, b => b.Content is "€");
         await Until(() => Text(view).Contains('€'));
         Assert.Contains("€", Text(view));
         Assert.DoesNotContain(view.GetLogicalDescendants().OfType<Button>(), b => Shows(b, "Schließen"));
+    }
+
+    [AvaloniaFact]
+    public async Task TypingAfterTheTableDialogGoesIntoTheDocument()
+    {
+        var (window, view) = await Start(null);
+        Click(view, b => b is RadioButton { Tag: "Einfügen" });
+        Click(view, b => AutomationProperties.GetName(b) == "Tabelle einfügen");
+        await Until(() => view.GetLogicalDescendants().OfType<Button>().Any(b => Shows(b, "Einfügen") && b.Classes.Contains("primary")));
+        Click(view, b => Shows(b, "Einfügen") && b.Classes.Contains("primary"));
+        await Until(() => view.Editor.Document.Blocks.OfType<Table>().Any());
+        window.KeyTextInput("Alpha");
+        Assert.Contains("Alpha", Text(view));
     }
 }

@@ -98,11 +98,12 @@ public sealed class DialogHost : Panel
 			Children.Remove(entry.Layer);
 			// The host stops catching input only when the last open dialog closes.
 			if (_open.Count == 0) IsHitTestVisible = false;
-			tcs.TrySetResult(result);
 			// Fokus zurück dahin, wo er vor dem Dialog war — nur, falls der alte Fokus
-			// noch im Visual-Tree sitzt.
+			// noch im Visual-Tree sitzt. Vor dem Ergebnis, damit der wartende Befehl den
+			// Fokus danach selbst setzen kann.
 			if (previousFocus is InputElement ie && TopLevel.GetTopLevel(ie) is not null)
 				ie.Focus();
+			tcs.TrySetResult(result);
 		}
 
 		// Hülle — im Phone-Klang Bottom-Sheet (flach, nur oben gerundet, mit Griff),
