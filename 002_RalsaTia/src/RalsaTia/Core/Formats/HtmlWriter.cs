@@ -168,7 +168,7 @@ public static class HtmlWriter
                 // SemiBold and anything heavier is written as bold.
                 if (r.FontWeight >= FontWeights.SemiBold && r.ReadLocalValue(TextElement.FontWeightProperty) != DependencyProperty.UnsetValue) style.Append("font-weight:bold;");
                 if (r.FontStyle != FontStyles.Normal && r.ReadLocalValue(TextElement.FontStyleProperty) != DependencyProperty.UnsetValue) style.Append("font-style:italic;");
-                bool under = r.TextDecorations?.Any(d => d.Location == System.Windows.TextDecorationLocation.Underline) == true, strike = r.TextDecorations?.Any(d => d.Location == System.Windows.TextDecorationLocation.Strikethrough) == true;
+                bool under = r.TextDecorations?.Has(TextDecorationLocation.Underline) == true, strike = r.TextDecorations?.Has(TextDecorationLocation.Strikethrough) == true;
                 if (under || strike) style.Append("text-decoration:").Append(under && strike ? "underline line-through" : under ? "underline" : "line-through").Append(';');
                 // The sup or sub element wraps the text inside any style span.
                 if (r.BaselineAlignment == System.Windows.BaselineAlignment.Superscript) text = "<sup>" + text + "</sup>"; else if (r.BaselineAlignment == System.Windows.BaselineAlignment.Subscript) text = "<sub>" + text + "</sub>";
