@@ -23,6 +23,10 @@ public abstract class DocumentLocation
     /// <summary>Überträgt die gespeicherte Arbeitsdatei an diesen Ort.</summary>
     public abstract Task CommitAsync(string workingFile);
 
+    /// <summary>True when the working file is this location's own local file, so nothing needs transferring.</summary>
+    protected bool WrittenInPlace(string workingFile) => LocalPath is { } local
+        && System.String.Equals(System.IO.Path.GetFullPath(workingFile), System.IO.Path.GetFullPath(local), System.StringComparison.Ordinal);
+
     /// <summary>Erstellt einen Eintrag, über den sich die Datei später ohne Dialog öffnen lässt; <c>null</c>, wenn das nicht geht.</summary>
     public abstract Task<RecentFile> ToRecentAsync();
 }
@@ -46,7 +50,7 @@ public sealed class LocalLocation : DocumentLocation
     {
         // SaveAsync writes directly to LocalPath when it exists, so no copy is needed in that
         // case.
-        if (!System.String.Equals(System.IO.Path.GetFullPath(workingFile), _path, System.StringComparison.Ordinal))
+        if (!WrittenInPlace(workingFile))
             System.IO.File.Copy(workingFile, _path, overwrite: true);
         return Task.CompletedTask;
     }
@@ -85,7 +89,7 @@ public sealed class StorageLocation : DocumentLocation
     public override Task CommitAsync(string workingFile)
     {
         // With a local path the file was written there directly, so nothing is transferred.
-        if (LocalPath is { } local && System.String.Equals(System.IO.Path.GetFullPath(workingFile), System.IO.Path.GetFullPath(local), System.StringComparison.Ordinal))
+        if (WrittenInPlace(workingFile))
             return Task.CompletedTask;
         return Platform.Current.WriteStorageFileAsync(_file, workingFile);
     }
