@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.IO.Compression;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -97,6 +99,74 @@ public class FormatsTests
         var list = DocumentIO.Walk(doc.Blocks).OfType<List>().Single();
         Assert.Equal(TextMarkerStyle.Disc, list.MarkerStyle);
         Assert.Equal(2, list.ListItems.Count);
+    }
+
+    [Fact]
+    public void NumberedParagraphWithAPageBreakBeforeStaysInItsList()
+    {
+        var settings = new DocumentSettings();
+        var doc = FlowFactory.CreateDocument(settings);
+        doc.Blocks.Clear();
+        var list = new List { MarkerStyle = TextMarkerStyle.Decimal };
+        list.ListItems.Add(new ListItem(new Paragraph(new Run("Eins"))));
+        list.ListItems.Add(new ListItem(new Paragraph(new Run("Zwei")) { BreakPageBefore = true }));
+        doc.Blocks.Add(list);
+        var back = DocumentIO.Read(DocumentIO.Write(doc, settings, "Liste.docx"), "Liste.docx").Document;
+        Assert.IsType<ListItem>(DocumentIO.Walk(back.Blocks).OfType<Paragraph>().Single(p => Text(p) == "Zwei").Parent);
+    }
+
+    [Fact]
+    public void OdtTableHeaderRowsStayOnTop_HeaderAlignmentIsReadBack()
+    {
+        var settings = new DocumentSettings { HeaderText = "Kopfzeile", HeaderAlign = HeaderFooterAlign.Right };
+        var written = DocumentIO.Read(DocumentIO.Write(FlowFactory.CreateDocument(settings), settings, "Kopf.odt"), "Kopf.odt");
+        Assert.Equal(HeaderFooterAlign.Right, written.Settings.HeaderAlign);
+
+        var content = new MemoryStream();
+        using (var zip = new ZipArchive(content, ZipArchiveMode.Create, true))
+        using (var w = new StreamWriter(zip.CreateEntry("content.xml").Open()))
+            w.Write("<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\" " +
+                "xmlns:table=\"urn:oasis:names:tc:opendocument:xmlns:table:1.0\"><office:body><office:text><table:table>" +
+                "<table:table-header-rows><table:table-row><table:table-cell><text:p>Monat</text:p></table:table-cell></table:table-row></table:table-header-rows>" +
+                "<table:table-row><table:table-cell><text:p>Januar</text:p></table:table-cell></table:table-row></table:table></office:text></office:body></office:document-content>");
+        var table = DocumentIO.Walk(DocumentIO.Read(content.ToArray(), "Tabelle.odt").Document.Blocks).OfType<Table>().Single();
+        Assert.Equal(["Monat", "Januar"], table.RowGroups[0].Rows.Select(r => Text((Paragraph)r.Cells[0].Blocks.FirstBlock)));
+    }
+
+    [Fact]
+    public void RtfKeepsFormattingUpToAPlainReset_AndOnlyTheBodysPicture()
+    {
+        // A header picture and Word's {\nonshppict} twin of a {\*\shppict} picture are not body text.
+        var pict = "{\\pict\\pngblip " + Convert.ToHexString(Png) + "}";
+        var rtf = "{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}{\\header Kopf " + pict + "}{\\b fett\\plain  normal}" +
+            "{\\*\\shppict" + pict + "}{\\nonshppict" + pict + "}\\par}";
+        var p = (Paragraph)DocumentIO.Read(Encoding.ASCII.GetBytes(rtf), "Brief.rtf").Document.Blocks.FirstBlock;
+        var runs = Inlines(p.Inlines).OfType<Run>().ToList();
+        Assert.Equal(FontWeights.Bold, runs.Single(r => r.Text == "fett").FontWeight);
+        Assert.Equal(FontWeights.Normal, runs.Single(r => r.Text == " normal").FontWeight);
+        Assert.Single(Inlines(p.Inlines).OfType<InlineUIContainer>());
+    }
+
+    [Fact]
+    public void HtmlFontSizesKeepTheirDecimalPointUnderAGermanCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var settings = new DocumentSettings { DefaultFontSize = Units.PointsToDip(10.5) };
+            var doc = FlowFactory.CreateDocument(settings);
+            doc.Blocks.Clear();
+            doc.Blocks.Add(new Paragraph(new Run("klein") { FontSize = Units.PointsToDip(8.5) }) { FontSize = Units.PointsToDip(9.5) });
+            var html = Encoding.UTF8.GetString(DocumentIO.Write(doc, settings, "Seite.html"));
+            Assert.Contains("body{font-family:'Calibri',Calibri,Arial,sans-serif;font-size:10.5pt;", html);
+            Assert.Contains("font-size:9.5pt;", html);
+            Assert.Contains("font-size:8.5pt;", html);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

@@ -278,8 +278,9 @@ public static partial class DocxReader
                             { inField = false; sb.Append(FieldPlaceholder(instr) ?? ""); break; }
                             // instr is cleared only at End, so a known field's cached result text
                             // (such as "3") is suppressed until then. Results of unknown fields
-                            // stay visible.
-                            if (fc.FieldCharType?.Value == FieldCharValues.End) instr = "";
+                            // stay visible. A field with no separator emits its placeholder here.
+                            if (fc.FieldCharType?.Value == FieldCharValues.End)
+                            { if (inField) sb.Append(FieldPlaceholder(instr) ?? ""); inField = false; instr = ""; }
                             break;
                         // Instruction text may be split over several instrText elements. Only its
                         // first word is matched, case-insensitively, so " page \* MERGEFORMAT"
@@ -379,9 +380,10 @@ public static partial class DocxReader
                                 para.BreakPageBefore = true;
                                 _pendingPageBreak = false;
                             }
-                            // Only the first piece of a split paragraph joins the list. Pieces
-                            // after an in-paragraph page break are added as plain blocks.
-                            if (numbered && i == 0)
+                            // Only the first piece of a split paragraph joins the list, also when
+                            // a leading page-break-before marker comes first. Pieces after an
+                            // in-paragraph page break are added as plain blocks.
+                            if (numbered && (i == 0 || i == 1 && paras[0] == null))
                             {
                                 var listId = pf.NumId!.Value;
                                 // Levels are clamped to 0–8, so an out-of-range ilvl still nests.

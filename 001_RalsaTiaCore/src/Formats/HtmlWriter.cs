@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows;
@@ -20,7 +21,7 @@ namespace RalsaTia.Core.Formats
             sb.AppendLine("<style>");
             // The content width is the page width minus the margins. WPF units and CSS px are both
             // 1/96 inch, so 816 - 96 - 96 gives 624px.
-            sb.AppendLine($"body{{font-family:'{CssFont(s.DefaultFont)}',Calibri,Arial,sans-serif;font-size:{Units.DipToPoints(s.DefaultFontSize):0.#}pt;max-width:{s.PageWidth - s.MarginLeft - s.MarginRight:0}px;margin:40px auto;color:#000;line-height:1.3}}");
+            sb.AppendLine(CultureInfo.InvariantCulture, $"body{{font-family:'{CssFont(s.DefaultFont)}',Calibri,Arial,sans-serif;font-size:{Units.DipToPoints(s.DefaultFontSize):0.#}pt;max-width:{s.PageWidth - s.MarginLeft - s.MarginRight:0}px;margin:40px auto;color:#000;line-height:1.3}}");
             // Headings are not bold by default, so boldness comes only from the document's own run
             // formatting.
             sb.AppendLine("p{margin:0 0 8pt 0}table{border-collapse:collapse}td{padding:2px 7px;vertical-align:top}h1,h2,h3,h4{font-weight:normal}");
@@ -79,7 +80,7 @@ namespace RalsaTia.Core.Formats
                     // example Justify becomes justify.
                     if (p.TextAlignment != TextAlignment.Left) st.Append($"text-align:{p.TextAlignment.ToString().ToLowerInvariant()};");
                     // A NaN font size means unset and is skipped.
-                    if (!double.IsNaN(p.FontSize)) st.Append($"font-size:{Units.DipToPoints(p.FontSize):0.#}pt;");
+                    if (!double.IsNaN(p.FontSize)) st.Append(CultureInfo.InvariantCulture, $"font-size:{Units.DipToPoints(p.FontSize):0.#}pt;");
                     if (p.Foreground is SolidColorBrush fg) st.Append($"color:{Css(fg.Color)};");
                     if (p.Background is SolidColorBrush bg) st.Append($"background:{Css(bg.Color)};");
                     if (!double.IsNaN(p.Margin.Left) && p.Margin.Left > 0) st.Append($"margin-left:{p.Margin.Left:0}px;");
@@ -175,7 +176,7 @@ namespace RalsaTia.Core.Formats
                     // colours come from the enclosing paragraph or the body rule. Only the first
                     // family of a fallback list is used, so "Segoe UI, Arial" gives "Segoe UI".
                     if (r.ReadLocalValue(TextElement.FontFamilyProperty) != DependencyProperty.UnsetValue) st.Append($"font-family:'{CssFont(r.FontFamily.Source.Split(',')[0])}';");
-                    if (r.ReadLocalValue(TextElement.FontSizeProperty) != DependencyProperty.UnsetValue) st.Append($"font-size:{Units.DipToPoints(r.FontSize):0.#}pt;");
+                    if (r.ReadLocalValue(TextElement.FontSizeProperty) != DependencyProperty.UnsetValue) st.Append(CultureInfo.InvariantCulture, $"font-size:{Units.DipToPoints(r.FontSize):0.#}pt;");
                     if (r.ReadLocalValue(TextElement.ForegroundProperty) != DependencyProperty.UnsetValue && r.Foreground is SolidColorBrush fg) st.Append($"color:{Css(fg.Color)};");
                     if (r.Background is SolidColorBrush bg) st.Append($"background:{Css(bg.Color)};");
                     // Weights compare by numeric weight, so SemiBold (600) and heavier become bold

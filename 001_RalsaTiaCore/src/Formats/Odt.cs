@@ -692,7 +692,7 @@ public static class Odt
     sealed class StyleInfo
     {
         public string Name = "", Parent;
-        public XElement Para, TextProps;
+        public XElement Source, Para, TextProps;
         public int Outline;
     }
 
@@ -738,6 +738,7 @@ public static class Odt
             // dc:creator is preferred over meta:initial-creator.
             _settings.Author = (string)meta?.Element(Dc + "creator") ?? (string)meta?.Element(Meta + "initial-creator") ?? "";
             _settings.Subject = (string)meta?.Element(Dc + "subject") ?? "";
+            _settings.Keywords = (string)meta?.Element(Meta + "keyword") ?? "";
 
             var doc = FlowFactory.CreateDocument(_settings);
             // Any blocks the factory adds are removed. The step below makes sure at least one
@@ -767,6 +768,7 @@ public static class Odt
                 {
                     Name = name,
                     Parent = (string)e.Attribute(Style + "parent-style-name"),
+                    Source = e,
                     Para = e.Element(Style + "paragraph-properties"),
                     TextProps = e.Element(Style + "text-properties"),
                     Outline = (int?)e.Attribute(Style + "default-outline-level") ?? 0,
@@ -799,7 +801,18 @@ public static class Odt
             }
             _settings.HeaderText = HeaderFooterText(master?.Element(Style + "header"));
             _settings.FooterText = HeaderFooterText(master?.Element(Style + "footer"));
+            _settings.HeaderAlign = HeaderFooterAlignment(master?.Element(Style + "header"), _settings.HeaderAlign);
+            _settings.FooterAlign = HeaderFooterAlignment(master?.Element(Style + "footer"), _settings.FooterAlign);
         }
+
+        /// <summary>The inverse of HFL/HFC/HFR: the alignment of the first paragraph's style.</summary>
+        HeaderFooterAlign HeaderFooterAlignment(XElement el, HeaderFooterAlign current) =>
+            (string)el?.Element(Text + "p")?.Attribute(Text + "style-name") is { } name && _styles.TryGetValue(name, out var st)
+                ? (string)st.Para?.Attribute(Fo + "text-align") switch
+                {
+                    "start" or "left" => HeaderFooterAlign.Left, "center" => HeaderFooterAlign.Center, "end" or "right" => HeaderFooterAlign.Right, _ => current,
+                }
+                : current;
 
         /// <summary>
         /// Each header or footer paragraph becomes one line. Fields return as the placeholders
@@ -1060,7 +1073,7 @@ public static class Odt
                 }
             }
             // List headers are appended after all list items.
-            foreach (var li in e.Elements(Text + "list-item").Concat(e.Elements(Text + "list-header")))
+            foreach (var li in e.Elements(Text + "list-header").Concat(e.Elements(Text + "list-item")))
             {
                 var item = new ListItem();
                 foreach (var c in li.Elements())
@@ -1086,7 +1099,7 @@ public static class Odt
         {
             var table = new Table { CellSpacing = 0 };
             // Only columns of this table are read, not those of nested tables.
-            foreach (var col in e.Descendants(TableNs + "table-column").Where(c => c.Parent == e || c.Parent?.Name == TableNs + "table-columns"))
+            foreach (var col in e.Descendants(TableNs + "table-column").Where(c => c.Parent == e || c.Parent?.Parent == e && c.Parent.Name == TableNs + "table-columns"))
             {
                 // The repeat count is clamped to 1..64 so that very large repeat counts cannot
                 // create huge column lists.
@@ -1094,7 +1107,7 @@ public static class Odt
                 double width = 0;
                 if ((string)col.Attribute(TableNs + "style-name") is { } cs && _styles.TryGetValue(cs, out var st))
                 {
-                    var cp = st.Para?.Parent?.Element(Style + "table-column-properties");
+                    var cp = st.Source?.Element(Style + "table-column-properties");
                     width = ParseLength((string)cp?.Attribute(Style + "column-width"));
                 }
                 for (int i = 0; i < rep; i++)
@@ -1102,8 +1115,8 @@ public static class Odt
             }
             var group = new TableRowGroup();
             table.RowGroups.Add(group);
-            // Header rows are appended after the body rows.
-            foreach (var er in e.Elements(TableNs + "table-row").Concat(e.Elements(TableNs + "table-header-rows").Elements(TableNs + "table-row")))
+            // Header rows come first, as they stand before the body rows in the file.
+            foreach (var er in e.Elements(TableNs + "table-header-rows").Elements(TableNs + "table-row").Concat(e.Elements(TableNs + "table-row")))
             {
                 var row = new TableRow();
                 foreach (var ec in er.Elements(TableNs + "table-cell"))

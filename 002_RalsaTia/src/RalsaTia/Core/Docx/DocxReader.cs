@@ -410,7 +410,8 @@ public static class DocxReader
 					{
 						if (fc.FieldCharType?.Value == FieldCharValues.Begin) { inField = true; instr = ""; }
 						else if (fc.FieldCharType?.Value == FieldCharValues.Separate) { inField = false; sb.Append(FieldPlaceholder(instr) ?? ""); }
-						else if (fc.FieldCharType?.Value == FieldCharValues.End) instr = "";
+						// A field with no separator has no result: End emits its placeholder.
+						else if (fc.FieldCharType?.Value == FieldCharValues.End) { if (inField) sb.Append(FieldPlaceholder(instr) ?? ""); inField = false; instr = ""; }
 					}
 					else if (e is FieldCode fcode && inField) instr += fcode.Text;
 					else if (e is SimpleField sf) sb.Append(FieldPlaceholder(sf.Instruction?.Value ?? "") ?? sf.InnerText);
@@ -504,9 +505,10 @@ public static class DocxReader
 							}
 							else if (_pendingPageBreak) { para.BreakPageBefore = true; _pendingPageBreak = false; }
 							// Only the first part of a paragraph split by page breaks joins the
-							// list. A null entry has already closed the lists, so the later parts
-							// go in as plain blocks.
-							if (isList && pi == 0)
+							// list, also when a leading page-break-before entry comes first. A null
+							// entry has already closed the lists, so the later parts go in as plain
+							// blocks.
+							if (isList && (pi == 0 || pi == 1 && paras[0] is null))
 							{
 								var nid = pf.NumId!.Value;
 								// Word has nine list levels, 0 to 8, and out-of-range values are

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -25,7 +26,7 @@ public static class HtmlWriter
         sb.AppendLine($"<title>{Enc(s.Title.Length > 0 ? s.Title : "Dokument")}</title>");
         sb.AppendLine("<style>");
         // The font name sits inside single quotes in CSS, so CssStr escapes it first.
-        sb.AppendLine($"body{{font-family:'{CssStr(s.DefaultFont)}',Calibri,Arial,sans-serif;font-size:{Units.DipToPoints(s.DefaultFontSize):0.#}pt;max-width:{s.PageWidth - s.MarginLeft - s.MarginRight:0}px;margin:40px auto;color:#000;line-height:1.3}}");
+        sb.AppendLine(CultureInfo.InvariantCulture, $"body{{font-family:'{CssStr(s.DefaultFont)}',Calibri,Arial,sans-serif;font-size:{Units.DipToPoints(s.DefaultFontSize):0.#}pt;max-width:{s.PageWidth - s.MarginLeft - s.MarginRight:0}px;margin:40px auto;color:#000;line-height:1.3}}");
         sb.AppendLine("p{margin:0 0 8pt 0}table{border-collapse:collapse}td{padding:2px 7px;vertical-align:top}h1,h2,h3,h4{font-weight:normal}");
         sb.AppendLine(".pagebreak{page-break-after:always;border:0;border-top:1px dashed #bbb;margin:16px 0}");
         sb.AppendLine("</style></head><body>");
@@ -83,7 +84,7 @@ public static class HtmlWriter
                 // values.
                 if (p.TextAlignment != TextAlignment.Left) style.Append($"text-align:{p.TextAlignment.ToString().ToLowerInvariant()};");
                 // NaN means no value was set, so no declaration is written.
-                if (!double.IsNaN(p.FontSize)) style.Append($"font-size:{Units.DipToPoints(p.FontSize):0.#}pt;");
+                if (!double.IsNaN(p.FontSize)) style.Append(CultureInfo.InvariantCulture, $"font-size:{Units.DipToPoints(p.FontSize):0.#}pt;");
                 if (p.Foreground is SolidColorBrush fg) style.Append($"color:{Css(fg.Color)};");
                 if (p.Background is SolidColorBrush bg) style.Append($"background:{Css(bg.Color)};");
                 if (!double.IsNaN(p.Margin.Left) && p.Margin.Left > 0) style.Append($"margin-left:{p.Margin.Left:0}px;");
@@ -162,7 +163,7 @@ public static class HtmlWriter
                 // paragraph styling is not repeated. Only the first family of a fallback list is
                 // kept.
                 if (r.ReadLocalValue(TextElement.FontFamilyProperty) != DependencyProperty.UnsetValue) style.Append($"font-family:'{CssStr(r.FontFamily.Source.Split(',')[0])}';");
-                if (r.ReadLocalValue(TextElement.FontSizeProperty) != DependencyProperty.UnsetValue) style.Append($"font-size:{Units.DipToPoints(r.FontSize):0.#}pt;");
+                if (r.ReadLocalValue(TextElement.FontSizeProperty) != DependencyProperty.UnsetValue) style.Append(CultureInfo.InvariantCulture, $"font-size:{Units.DipToPoints(r.FontSize):0.#}pt;");
                 if (r.ReadLocalValue(TextElement.ForegroundProperty) != DependencyProperty.UnsetValue && r.Foreground is SolidColorBrush fg) style.Append($"color:{Css(fg.Color)};");
                 if (r.Background is SolidColorBrush bg) style.Append($"background:{Css(bg.Color)};");
                 // SemiBold and anything heavier is written as bold.

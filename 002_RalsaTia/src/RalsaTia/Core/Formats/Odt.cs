@@ -705,6 +705,7 @@ public static class Odt
             // dc:creator is preferred over meta:initial-creator.
             _settings.Author = (string?)meta?.Element(Dc + "creator") ?? (string?)meta?.Element(Meta + "initial-creator") ?? "";
             _settings.Subject = (string?)meta?.Element(Dc + "subject") ?? "";
+            _settings.Keywords = (string?)meta?.Element(Meta + "keyword") ?? "";
 
             var doc = FlowFactory.CreateDocument(_settings);
             // Only blocks read from the file remain in the document.
@@ -758,7 +759,18 @@ public static class Odt
             }
             _settings.HeaderText = FlatText(master?.Element(Style + "header"));
             _settings.FooterText = FlatText(master?.Element(Style + "footer"));
+            _settings.HeaderAlign = FlatAlign(master?.Element(Style + "header"), _settings.HeaderAlign);
+            _settings.FooterAlign = FlatAlign(master?.Element(Style + "footer"), _settings.FooterAlign);
         }
+
+        /// <summary>The inverse of HeaderFooter's HFL/HFC/HFR: the alignment of the first paragraph's style.</summary>
+        HeaderFooterAlign FlatAlign(XElement? el, HeaderFooterAlign current) =>
+            (string?)el?.Element(Text + "p")?.Attribute(Text + "style-name") is { } name && _styles.TryGetValue(name, out var st)
+                ? (string?)st.Para?.Attribute(Fo + "text-align") switch
+                {
+                    "start" or "left" => HeaderFooterAlign.Left, "center" => HeaderFooterAlign.Center, "end" or "right" => HeaderFooterAlign.Right, _ => current,
+                }
+                : current;
 
         /// <summary>
         /// The inverse of HeaderFooter: field elements become their {…} tokens, paragraphs are
@@ -1000,7 +1012,7 @@ public static class Odt
                         "◦" or "○" => TextMarkerStyle.Circle, "▪" or "■" => TextMarkerStyle.Square, _ => TextMarkerStyle.Disc,
                     };
             }
-            foreach (var li in e.Elements(Text + "list-item").Concat(e.Elements(Text + "list-header")))
+            foreach (var li in e.Elements(Text + "list-header").Concat(e.Elements(Text + "list-item")))
             {
                 var item = new ListItem();
                 foreach (var b in li.Elements())
@@ -1025,7 +1037,7 @@ public static class Odt
         {
             var t = new Table { CellSpacing = 0 };
             // Only columns of this table count, not those of tables nested in its cells.
-            foreach (var c in e.Descendants(TableNs + "table-column").Where(c => c.Parent == e || c.Parent?.Name == TableNs + "table-columns"))
+            foreach (var c in e.Descendants(TableNs + "table-column").Where(c => c.Parent == e || c.Parent?.Parent == e && c.Parent.Name == TableNs + "table-columns"))
             {
                 // A repeat count is clamped to 1..64, so a large repeat value yields at most 64
                 // columns.
@@ -1038,7 +1050,8 @@ public static class Odt
             }
             var group = new TableRowGroup();
             t.RowGroups.Add(group);
-            foreach (var row in e.Elements(TableNs + "table-row").Concat(e.Elements(TableNs + "table-header-rows").Elements(TableNs + "table-row")))
+            // Header rows come first, as they stand before the body rows in the file.
+            foreach (var row in e.Elements(TableNs + "table-header-rows").Elements(TableNs + "table-row").Concat(e.Elements(TableNs + "table-row")))
             {
                 var tr = new TableRow();
                 // covered-table-cell elements are skipped, because a WPF cell's ColumnSpan and

@@ -472,7 +472,8 @@ public static class Rtf
         private readonly DocumentSettings _settings = new();
         private readonly Dictionary<int, string> _fonts = new();
         private readonly List<Color?> _colors = new();
-        private Encoding _codepage = Encoding.Latin1;
+        // A decoder, not an encoding, so the two bytes of a double-byte character join into one.
+        private Decoder _codepage = Encoding.Latin1.GetDecoder();
 
         private struct CharState
         {
@@ -598,7 +599,7 @@ public static class Rtf
             {
                 switch (leaving)
                 {
-                    case Dest.Pict: FinishPicture(); break;
+                    case Dest.Pict: FinishPicture(left.Dest); break;
                     case Dest.Header: _settings.HeaderText = _hfText.ToString().Trim('\n'); _settings.HeaderAlign = _hfAlign; _hfText.Clear(); break;
                     case Dest.Footer: _settings.FooterText = _hfText.ToString().Trim('\n'); _settings.FooterAlign = _hfAlign; _hfText.Clear(); break;
                     case Dest.FieldInst: OnFieldInstruction(_fieldInst.ToString(), left.Dest); _fieldInst.Clear(); break;
@@ -691,7 +692,8 @@ public static class Rtf
                             _pos += 2;
                             if (_g.Dest == Dest.Pict) break;    // hex picture data, not text
                             if (_skipChars > 0) { _skipChars--; break; }
-                            AddChar(_codepage.GetString(new[] { (byte)hb })[0], fromFallback: true);
+                            var chars = new char[2];
+                            if (_codepage.GetChars(new[] { (byte)hb }, 0, 1, chars, 0) > 0) AddChar(chars[0], fromFallback: true);
                         }
                         break;
                     // Backslash followed by a line break is the same as `\par`.
@@ -743,6 +745,8 @@ public static class Rtf
                 case "header" or "headerr": _g.Dest = Dest.Header; _hfText.Clear(); return;
                 case "footer" or "footerr": _g.Dest = Dest.Footer; _hfText.Clear(); return;
                 case "fldinst": _g.Dest = Dest.FieldInst; _fieldInst.Clear(); return;
+                // `{\*\shppict{\pict …}}` is the picture itself; its `{\nonshppict …}` twin stays skipped.
+                case "shppict" when _g.Dest == Dest.Skip: _g.Dest = _stack.Count > 0 ? _stack.Peek().Dest : Dest.Normal; return;
                 case "fldrslt":
                     // A field result inside a skipped group goes back to the enclosing
                     // destination, so hyperlink text and body text stay visible.
@@ -776,8 +780,9 @@ public static class Rtf
                 return;
             }
 
-            // font and colour tables
-            if (_g.Dest == Dest.FontTable)
+            // font and colour tables; `\u` in a font name goes on to the switch below, which adds
+            // its character to the name.
+            if (_g.Dest == Dest.FontTable && word != "u")
             {
                 // `\f` selects the slot; the text up to the next ';' is its name.
                 if (word == "f") _curFont = p;
@@ -799,7 +804,7 @@ public static class Rtf
             {
                 // metadata
                 case "ansicpg":
-                    try { _codepage = Encoding.GetEncoding(p); } catch { _codepage = Encoding.Latin1; }
+                    try { _codepage = Encoding.GetEncoding(p).GetDecoder(); } catch { _codepage = Encoding.Latin1.GetDecoder(); }
                     break;
                 case "uc": _g.Chars.Uc = Math.Max(0, p); break;
                 case "u": AddChar((char)(p < 0 ? p + 65536 : p), true); _skipChars = _g.Chars.Uc; break;
@@ -811,7 +816,7 @@ public static class Rtf
                 case "margb": _settings.MarginBottom = Units.TwipsToDip(p); break;
 
                 // character formatting
-                case "plain": _g.Chars = new CharState { SizeHp = 24, Uc = _g.Chars.Uc }; break;
+                case "plain": FlushText(); _g.Chars = new CharState { SizeHp = 24, Uc = _g.Chars.Uc }; break;
                 // Flush first so text already buffered keeps the old formatting. Paragraph words
                 // need no flush because they are applied only when the paragraph is committed.
                 case "f": FlushText(); _g.Chars.Font = p; break;
@@ -1092,7 +1097,7 @@ public static class Rtf
             _table = null; _row = null; _cell = null;
         }
 
-        private void FinishPicture()
+        private void FinishPicture(Dest outerDest)
         {
             // A picture needs a known blip type and at least 8 bytes of hex. An odd trailing
             // nibble is dropped before decoding.
@@ -1111,7 +1116,7 @@ public static class Rtf
             var container = FlowFactory.CreateImage(bytes, _pictType, w, h);
             // A picture is added only when the group around `\pict` is body text. Pictures in
             // headers, footers or skipped groups are decoded and discarded.
-            if (_stack.Count > 0 && _stack.Peek().Dest == Dest.Normal)
+            if (outerDest == Dest.Normal)
                 _para.Inlines.Add(container);
         }
     }
