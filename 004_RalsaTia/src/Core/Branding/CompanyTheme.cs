@@ -58,7 +58,7 @@ public static class CompanyTheme
         var pack = Str(root, "pack");
         var sha = Str(root, "sha256").ToLowerInvariant();
         // A missing or non-integer size becomes 0, which the size check then rejects.
-        var size = root.TryGetProperty("size", out var sEl) && sEl.TryGetInt64(out var s) ? s : 0L;
+        var size = root.TryGetProperty("size", out var sEl) && sEl.ValueKind == JsonValueKind.Number && sEl.TryGetInt64(out var s) ? s : 0L;
         // Only absolute https addresses are accepted, and any rejection returns null rather than
         // throwing.
         if (!Uri.TryCreate(pack, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps) return null;
@@ -136,5 +136,5 @@ public static class CompanyTheme
             : "";
 
     static int Int(JsonElement? e, string name, int fallback = 0) =>
-        e is { ValueKind: JsonValueKind.Object } o && o.TryGetProperty(name, out var v) && v.TryGetInt32(out var i) ? i : fallback;
+        e is { ValueKind: JsonValueKind.Object } o && o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i) ? i : fallback;
 }

@@ -80,7 +80,7 @@ public static class UpdateCheck
             return null;
         }
         // The size falls back to 0 when it is absent or not an Int64.
-        long size = exe.TryGetProperty("size", out JsonElement sizeEl) && sizeEl.TryGetInt64(out long s) ? s : 0;
+        long size = exe.TryGetProperty("size", out JsonElement sizeEl) && sizeEl.ValueKind == JsonValueKind.Number && sizeEl.TryGetInt64(out long s) ? s : 0;
         DateTimeOffset? builtAt = DateTimeOffset.TryParse(Str(root, "built_at"), out DateTimeOffset parsed)
             ? parsed
             : null;
