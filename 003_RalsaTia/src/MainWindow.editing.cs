@@ -49,9 +49,10 @@ public partial class MainWindow
             }
             else if (e.Key is Key.Escape)
             {
-                // Escape drops the typed text by re-reading the value from the selection.
-                UpdateSelectionUi();
+                // Escape drops the typed text by re-reading the value from the selection, once
+                // the box has lost the focus that keeps UpdateSelectionUi off it.
                 Editor.Focus();
+                UpdateSelectionUi();
                 e.Handled = true;
             }
         };
@@ -60,14 +61,15 @@ public partial class MainWindow
         {
             if (e.Key is Key.Enter)
             {
-                ApplyFontSize();
+                // Focus first, so invalid input can be replaced by the current size.
                 Editor.Focus();
+                ApplyFontSize();
                 e.Handled = true;
             }
             else if (e.Key is Key.Escape)
             {
-                UpdateSelectionUi();
                 Editor.Focus();
+                UpdateSelectionUi();
                 e.Handled = true;
             }
         };

@@ -545,7 +545,7 @@ public partial class MainWindow
         var result = new List<int>();
         var comparison = matchCase ? StringComparison.Ordinal : StringComparison.CurrentCultureIgnoreCase;
         var index = 0;
-        while ((index = text.IndexOf(find, index, comparison)) >= 0)
+        while (index < text.Length && (index = text.IndexOf(find, index, comparison)) >= 0)
         {
             // "Whole word" means neither neighbour is a letter or digit.
             if (!wholeWord || ((index == 0 || !char.IsLetterOrDigit(text[index - 1])) &&
@@ -554,7 +554,7 @@ public partial class MainWindow
                 result.Add(index);
             }
             // Matches don't overlap: searching "aaa" for "aa" matches once, at 0. The Max call
-            // keeps an empty search from looping forever.
+            // keeps an empty search from looping forever, and the loop ends at the text's end.
             index += Math.Max(1, find.Length);
         }
         return result;

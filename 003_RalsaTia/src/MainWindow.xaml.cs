@@ -337,11 +337,12 @@ public partial class MainWindow : Window
             // Templates open as an untitled document (path null). Save then goes through Save As
             // and never overwrites the template file.
             var isTemplate = extension is ".dotx" or ".dotm" or ".ott";
-            SetDocument(result.Document, result.Settings, isTemplate ? null : path);
+            // The counter rises before SetDocument, whose title then shows the new name.
             if (isTemplate)
             {
                 _untitledCounter++;
             }
+            SetDocument(result.Document, result.Settings, isTemplate ? null : path);
             // The opened file goes to the recent list whether or not it is a template.
             _app.AddRecent(path);
             RefreshRecent();

@@ -44,7 +44,7 @@ internal sealed class LinuxPlatform : DesktopPlatform
             if (path is null) return false;
             var start = new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = false };
             foreach (var arg in args) start.ArgumentList.Add(arg);
-            System.Diagnostics.Process.Start(start);
+            System.Diagnostics.Process.Start(start)?.Dispose();
             // True means only that the process started; its exit code is never checked.
             await Task.Delay(300); return true;
         }
