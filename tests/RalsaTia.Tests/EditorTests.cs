@@ -96,6 +96,38 @@ public class EditorTests
         Assert.Equal("A1", ParaModel.Text((Paragraph)rows[0].Cells[0].Blocks.FirstBlock));
     }
 
+    [AvaloniaTheory]
+    [InlineData("DeleteRow")]
+    [InlineData("DeleteCol")]
+    [InlineData("DeleteTable")]
+    public void DeletingTheLastRowOrColumnOfTheOnlyTableLeavesOneEmptyParagraph(string command)
+    {
+        var cell = new Paragraph(new Run("A1"));
+        var (_, e) = Open(new Table { RowGroups = { new TableRowGroup { Rows = { new TableRow { Cells = { new TableCell(cell) } } } } } });
+        e.SetCaret(new TextPos(cell, 0));
+        e.TableCommand(command);
+
+        Assert.Equal("", ParaModel.Text(Assert.IsType<Paragraph>(Assert.Single(e.Document.Blocks))));
+        Assert.Same(e.Document.Blocks.FirstBlock, e.Caret.Para);
+    }
+
+    [AvaloniaFact]
+    public void DeletingAColumnBesideACellSpanningTwoRowsRemovesThatColumnInBothRows()
+    {
+        // A spans both rows, so D and E stand in the second and third columns.
+        var cellE = new Paragraph(new Run("E"));
+        var (_, e) = Open(new Table { RowGroups = { new TableRowGroup { Rows =
+        {
+            new TableRow { Cells = { new TableCell(new Paragraph(new Run("A"))) { RowSpan = 2 }, new TableCell(new Paragraph(new Run("B"))), new TableCell(new Paragraph(new Run("C"))) } },
+            new TableRow { Cells = { new TableCell(new Paragraph(new Run("D"))), new TableCell(cellE) } },
+        } } } }, new Paragraph());
+        e.SetCaret(new TextPos(cellE, 0));
+        e.TableCommand("DeleteCol");
+
+        var rows = e.Document.Blocks.OfType<Table>().Single().RowGroups[0].Rows;
+        Assert.Equal(["A B", "D"], rows.Select(r => string.Join(" ", r.Cells.Select(c => ParaModel.Text((Paragraph)c.Blocks.FirstBlock)))));
+    }
+
     [AvaloniaFact]
     public void AClickInAnEmptyCellBesideItsCaretPutsTheCaretInThatCell()
     {

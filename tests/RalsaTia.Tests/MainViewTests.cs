@@ -4,8 +4,10 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using RalsaTia.App;
 using RalsaTia.Core.Formats;
@@ -147,5 +149,21 @@ public class MainViewTests
         await Until(() => view.Editor.Document.Blocks.OfType<Table>().Any());
         window.KeyTextInput("Alpha");
         Assert.Contains("Alpha", Text(view));
+    }
+
+    [AvaloniaFact]
+    public async Task ADroppedPictureThatCannotBeReadShowsAMessage()
+    {
+        var (window, view) = await Start(null);
+        var path = Path.Combine(Dir, "entfernt.png");
+        File.WriteAllBytes(path, [1]);
+        var file = await window.StorageProvider.TryGetFileFromPathAsync(path);
+        File.Delete(path);
+        var data = new DataTransfer();
+        data.Add(DataTransferItem.CreateFile(file!));
+        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.Drop })
+            window.DragDrop(new Avalonia.Point(400, 300), step, data, DragDropEffects.Copy);
+        await Until(() => view.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.Contains("„entfernt.png“ konnte nicht gelesen werden.") == true));
+        Assert.Contains(view.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.Contains("„entfernt.png“ konnte nicht gelesen werden.") == true);
     }
 }

@@ -336,12 +336,21 @@ namespace RalsaTia.App
                 // cannot await the reads.
                 Dispatcher.UIThread.Post(async () =>
                 {
+                    // As with "Bild einfügen", an unreadable file shows a message and the rest
+                    // are still inserted.
                     foreach (var img in images)
                     {
-                        using var s = await img.OpenReadAsync();
-                        using var ms = new MemoryStream();
-                        await s.CopyToAsync(ms);
-                        this.InsertImageBytes(ms.ToArray());
+                        try
+                        {
+                            using var s = await img.OpenReadAsync();
+                            using var ms = new MemoryStream();
+                            await s.CopyToAsync(ms);
+                            this.InsertImageBytes(ms.ToArray());
+                        }
+                        catch (Exception ex)
+                        {
+                            await ShowError("„" + img.Name + "“ konnte nicht gelesen werden.\n\nDetails: " + ex.Message);
+                        }
                     }
                 });
             }

@@ -173,6 +173,7 @@ public sealed partial class MainView : UserControl
         menu.Items.Add(linkOpen);
         linkEdit = new MenuItem { Header = Strings.Get("Context.EditLink"), IsEnabled = false };
         linkEdit.Click += (_, _) => InsertLinkAsync();
+        menu.Items.Add(linkEdit);
         MenuItem insertLink = new() { Header = Strings.Get("Context.InsertLink") };
         insertLink.Click += (_, _) => InsertLinkAsync();
         menu.Items.Add(insertLink);
@@ -296,9 +297,9 @@ public sealed partial class MainView : UserControl
         // This is read after ApplyLocation, so the format follows the title as it stands after
         // that call.
         string format = FormatRegistry.ForPath(DocumentTitle);
-        FlowDocument doc = Editor.Document;
-        // Serialising and the atomic write run off the UI thread, and the working file is named
-        // from the location id.
+        // Serialising and the atomic write run off the UI thread on a copy, as edits go on, and
+        // the working file is named from the location id.
+        FlowDocument doc = Editor.Document.Clone();
         await Task.Run(() => DocumentIO.WriteAtomic(working, DocumentIO.Write(doc, settings, format)));
         await Storage.SaveWorkingCopyAsync(location.Id, working);
         // The document is marked saved only after the working copy has been handed to storage. If
@@ -327,8 +328,8 @@ public sealed partial class MainView : UserControl
         // This fallback runs before the SelectionChanged handler below is attached, so it does not
         // overwrite the width and height boxes with the first paper size.
         if (size.SelectedIndex < 0) size.SelectedIndex = 0;
-        // Page sides are limited to 30–120 cm in the boxes. Margins below are limited to 0–10 cm.
-        NumericUpDown width = NumberBox(30, 120, Units.DipToCm(_settings.PageWidth), "0.0") , height = NumberBox(30, 120, Units.DipToCm(_settings.PageHeight), "0.0");
+        // Page sides are limited to 5–120 cm in the boxes. Margins below are limited to 0–10 cm.
+        NumericUpDown width = NumberBox(5, 120, Units.DipToCm(_settings.PageWidth), "0.0") , height = NumberBox(5, 120, Units.DipToCm(_settings.PageHeight), "0.0");
         size.SelectionChanged += (_, _) =>
         {
             // Paper sizes are in millimetres and the boxes are in centimetres, so 297 becomes
@@ -337,7 +338,7 @@ public sealed partial class MainView : UserControl
         };
         NumericUpDown ml = NumberBox(0, 10, Units.DipToCm(_settings.MarginLeft), "0.0"), mr = NumberBox(0, 10, Units.DipToCm(_settings.MarginRight), "0.0"),
             mt = NumberBox(0, 10, Units.DipToCm(_settings.MarginTop), "0.0"), mb = NumberBox(0, 10, Units.DipToCm(_settings.MarginBottom), "0.0");
-        Grid mg = new() { ColumnDefinitions = new ColumnDefinitions(_mobile ? "*,*" : "*,*"), RowDefinitions = new RowDefinitions(_mobile ? "Auto,Auto" : "Auto,Auto,Auto,Auto,Auto"), ColumnSpacing = 16, RowSpacing = 14 };
+        Grid mg = new() { ColumnDefinitions = new ColumnDefinitions(_mobile ? "*,*" : "*,*"), RowDefinitions = new RowDefinitions(_mobile ? "Auto,Auto,Auto" : "Auto,Auto,Auto,Auto,Auto"), ColumnSpacing = 16, RowSpacing = 14 };
         // Orientation is taken from the settings before the dialog opens. On confirm the two sides
         // are reordered to keep it: a landscape page entered as 21 × 29.7 cm is stored as 29.7 ×
         // 21. A square page counts as portrait.

@@ -338,6 +338,8 @@ public sealed partial class DocumentEditor : Control
     public void EditSettings(Action<DocumentSettings> change)
     {
         PushUndo();
+        // A settings change ends a typing group, as any edit that is not typing does.
+        _typingPara = null;
         change(_settings);
         IsModified = true;
         SettingsChanged();

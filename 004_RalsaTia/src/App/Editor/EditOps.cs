@@ -1032,7 +1032,7 @@ public sealed class EditOps
         var fallback = row.NextRow() ?? row.PreviousRow();
         group.Rows.Remove(row);
         if (group.Rows.Count == 0)
-            return DeleteTable(p);
+            return DeleteTable(p, t);
         TouchTable(t);
         return fallback?.Cells.FirstOrDefault()?.Blocks.FirstBlock as Paragraph;
     }
@@ -1096,12 +1096,16 @@ public sealed class EditOps
     {
         var (t, row, cell) = TableContext(p)!.Value;
         int col = GridColumn(t, row, cell);
-        foreach (var r in t.RowGroups.SelectMany(g => g.Rows).ToList())
+        // Grid columns are taken before any cell goes, so cells beside one spanning rows from
+        // above keep their own columns.
+        var rows = t.RowGroups.SelectMany(g => g.Rows).ToList();
+        var columnOf = rows.SelectMany(r => r.Cells).ToDictionary(c => c, c => GridColumn(t, c.Row, c));
+        foreach (var r in rows)
         {
-            int x = 0;
             foreach (var c in r.Cells.ToList())
             {
                 int span = Math.Max(1, c.ColumnSpan);
+                int x = columnOf[c];
                 // A merged cell covering the column loses one span, while a single cell is
                 // removed.
                 if (col >= x && col < x + span)
@@ -1110,7 +1114,6 @@ public sealed class EditOps
                     else r.Cells.Remove(c);
                     break;
                 }
-                x += span;
             }
         }
         if (col < t.Columns.Count)
@@ -1129,7 +1132,7 @@ public sealed class EditOps
         foreach (var r in t.RowGroups.SelectMany(g => g.Rows).Where(r => r.Cells.Count == 0).ToList())
             r.RowGroup!.Rows.Remove(r);
         if (!t.RowGroups.SelectMany(g => g.Rows).Any())
-            return DeleteTable(p);
+            return DeleteTable(p, t);
         TouchTable(t);
         // Null if the caret's own row was removed.
         return row.Cells.FirstOrDefault()?.Blocks.FirstBlock as Paragraph;
@@ -1176,19 +1179,22 @@ public sealed class EditOps
         return true;
     }
 
-    public Paragraph? DeleteTable(Paragraph p)
+    /// <summary>Deletes the table around p, or the given one when p has already left it.</summary>
+    public Paragraph? DeleteTable(Paragraph p, Table? table = null)
     {
-        var t = TableContext(p)?.table ?? TopBlock(p) as Table;
+        var t = table ?? TableContext(p)?.table ?? TopBlock(p) as Table;
         if (t == null) return null;
         var siblings = t.SiblingBlocks;
         // The neighbour is read before removal, since the table's siblings change afterwards.
         var neighbour = t.NextBlock as Paragraph ?? t.PreviousBlock as Paragraph;
-        RemoveBlock(t);
+        // Without a neighbour the new paragraph goes in before the table is removed, so the
+        // container is never left empty for RemoveBlock's cleanup to fill or remove.
         if (neighbour == null || neighbour.Parent == null)
         {
             neighbour = FlowFactory.CreateParagraph(Settings);
             siblings!.Add(neighbour);
         }
+        RemoveBlock(t);
         Touch(neighbour);
         return neighbour;
     }
