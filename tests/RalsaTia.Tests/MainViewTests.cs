@@ -99,6 +99,19 @@ public class MainViewTests
     }
 
     [AvaloniaFact]
+    public async Task TypingWhileTheFileIsWrittenKeepsTheUnsavedMark()
+    {
+        var path = NewFile("weiter.docx", "Anfang");
+        var (window, view) = await Start(path);
+        view.Editor.InsertText("gespeichert ");
+        window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
+        view.Editor.InsertText("danach getippt ");
+        await Until(() => view.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith("Gespeichert: weiter.docx") == true));
+        Assert.Equal("gespeichert Anfang", DocumentIO.PlainText(DocumentIO.Open(path).Document));
+        Assert.True(view.Editor.IsModified);
+    }
+
+    [AvaloniaFact]
     public async Task FindAndReplaceThroughTheFindBar()
     {
         var (window, view) = await Start(NewFile("find.docx", "Apfel und Apfel und Birne"));

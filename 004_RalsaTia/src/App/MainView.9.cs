@@ -300,11 +300,22 @@ public sealed partial class MainView : UserControl
         // Serialising and the atomic write run off the UI thread on a copy, as edits go on, and
         // the working file is named from the location id.
         FlowDocument doc = Editor.Document.Clone();
-        await Task.Run(() => DocumentIO.WriteAtomic(working, DocumentIO.Write(doc, settings, format)));
-        await Storage.SaveWorkingCopyAsync(location.Id, working);
-        // The document is marked saved only after the working copy has been handed to storage. If
-        // either step throws, the document stays dirty and the recovery entry is kept.
-        Editor.MarkSaved();
+        bool editedMeanwhile = false;
+        EventHandler onEdit = (_, _) => editedMeanwhile = true;
+        Editor.Changed += onEdit;
+        try
+        {
+            await Task.Run(() => DocumentIO.WriteAtomic(working, DocumentIO.Write(doc, settings, format)));
+            await Storage.SaveWorkingCopyAsync(location.Id, working);
+        }
+        finally
+        {
+            Editor.Changed -= onEdit;
+        }
+        // The document is marked saved only after the working copy has been handed to storage, and
+        // only when no edit came in meanwhile. If either step throws, the document stays dirty and
+        // the recovery entry is kept.
+        if (!editedMeanwhile) Editor.MarkSaved();
         // When there is no recovery path, the entry is keyed by the editor's auto-save key.
         _recovery.Remove(_recoveryPath ?? Editor.AutoSaveKey);
         return true;

@@ -93,8 +93,20 @@ public sealed partial class MainView
             var doc = Editor.Document.Clone();
             var settings = Editor.Settings.Clone();
             if (settings.Author.Length == 0) settings.Author = _settings.AuthorName;
-            await Task.Run(() => DocumentIO.WriteAtomic(working, DocumentIO.Write(doc, settings, format)));
-            await target.CommitAsync(working);
+            // Edits made while the copies are written are not in the file, so they keep the
+            // unsaved mark.
+            var editedMeanwhile = false;
+            EventHandler onEdit = (_, _) => editedMeanwhile = true;
+            Editor.Changed += onEdit;
+            try
+            {
+                await Task.Run(() => DocumentIO.WriteAtomic(working, DocumentIO.Write(doc, settings, format)));
+                await target.CommitAsync(working);
+            }
+            finally
+            {
+                Editor.Changed -= onEdit;
+            }
 
             // State changes only after CommitAsync succeeded, so a failed save keeps the previous
             // location and the unsaved mark.
@@ -104,7 +116,7 @@ public sealed partial class MainView
             // ToRecentAsync can yield null when the file can neither be reached by path nor by
             // bookmark. The recent list then stays unchanged.
             if (recent != null) _settings.AddRecent(recent);
-            Editor.MarkSaved();
+            if (!editedMeanwhile) Editor.MarkSaved();
             UpdateTitle();
             SetStatus($"Gespeichert: {target.FileName} · {DateTime.Now:HH:mm:ss}");
             return true;
