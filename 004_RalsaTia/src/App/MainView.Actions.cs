@@ -102,20 +102,20 @@ public sealed partial class MainView
             {
                 await Task.Run(() => DocumentIO.WriteAtomic(working, DocumentIO.Write(doc, settings, format)));
                 await target.CommitAsync(working);
+
+                // State changes only after CommitAsync succeeded, so a failed save keeps the
+                // previous location and the unsaved mark.
+                _location = target;
+                _docName = target.FileName;
+                var recent = await target.ToRecentAsync();
+                // ToRecentAsync can yield null when the file can neither be reached by path nor
+                // by bookmark. The recent list then stays unchanged.
+                if (recent != null) _settings.AddRecent(recent);
             }
             finally
             {
                 Editor.Changed -= onEdit;
             }
-
-            // State changes only after CommitAsync succeeded, so a failed save keeps the previous
-            // location and the unsaved mark.
-            _location = target;
-            _docName = target.FileName;
-            var recent = await target.ToRecentAsync();
-            // ToRecentAsync can yield null when the file can neither be reached by path nor by
-            // bookmark. The recent list then stays unchanged.
-            if (recent != null) _settings.AddRecent(recent);
             if (!editedMeanwhile) Editor.MarkSaved();
             UpdateTitle();
             SetStatus($"Gespeichert: {target.FileName} · {DateTime.Now:HH:mm:ss}");
