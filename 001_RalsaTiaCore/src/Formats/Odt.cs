@@ -1072,7 +1072,7 @@ public static class Odt
                     list.MarkerStyle = ch switch { "◦" or "○" => TextMarkerStyle.Circle, "▪" or "■" => TextMarkerStyle.Square, _ => TextMarkerStyle.Disc };
                 }
             }
-            // List headers are appended after all list items.
+            // The list header comes first, as it stands before the list items in the file.
             foreach (var li in e.Elements(Text + "list-header").Concat(e.Elements(Text + "list-item")))
             {
                 var item = new ListItem();
