@@ -454,14 +454,14 @@ public static partial class DocxReader
                     // Einzug und Abstand in DIP: die Nummer steht im Padding links vom
                     // Textanfang; die Breite folgt dem hängenden Einzug
                     Margin = new Thickness(0),
-                    Padding = new Thickness(Math.Max(18, (def.Hanging ?? 360) / 15d + 6), 0, 0, 0)
+                    Padding = new Thickness(Math.Max(18, Units.TwipsToDip(def.Hanging ?? 360) + 6), 0, 0, 0)
                 };
                 if (lists.Count == 0)
                 {
                     // Only the outermost list is shifted, so that text starts at the level's left
                     // indent: 720 twips → 48 − 30 = 18 DIP, clamped at 0. Nested lists get their
                     // offset from the parent's padding.
-                    var left = (def.IndLeft ?? 720) / 15d - list.Padding.Left;
+                    var left = Units.TwipsToDip(def.IndLeft ?? 720) - list.Padding.Left;
                     list.Margin = new Thickness(Math.Max(0, left), 0, 0, 0);
                     target.Add(list);
                 }
@@ -598,7 +598,7 @@ public static partial class DocxReader
             };
 
             // Einzüge in DIP; übergroße Werte begrenzen.
-            double Safe(double? twips) => Math.Clamp((twips ?? 0) / 15d, -2000, 2000);
+            double Safe(double? twips) => Math.Clamp(Units.TwipsToDip(twips ?? 0), -2000, 2000);
             // Twips convert to DIP by /15 (1440 twips and 96 DIP per inch), clamped to ±2000 DIP.
             // Negative left and right indents end at 0, while the first-line indent may stay
             // negative.
@@ -619,7 +619,7 @@ public static partial class DocxReader
             {
                 // Exact and at-least heights are in twips (300 → 20 DIP), and both are applied as
                 // a fixed height.
-                if (pf.LineRule is "exact" or "atLeast") para.LineHeight = Math.Clamp(ln / 15, 1, 500);
+                if (pf.LineRule is "exact" or "atLeast") para.LineHeight = Math.Clamp(Units.TwipsToDip(ln), 1, 500);
                 else if (Math.Abs(ln - 240) > 1) // 240 = einfacher Abstand → Standardwert
                     para.LineHeight = Math.Clamp(sizeDip * 1.17 * ln / 240, 1, 500);
             }
@@ -909,7 +909,7 @@ public static partial class DocxReader
         private static double Ep(System.ValueTuple<string, double, string>? b) =>
             b == null || b.Value.Item1 is "nil" or "none"
                 ? 0
-                : Math.Max(0.75, b.Value.Item2 / 8d * 1.3333333333333333);
+                : Math.Max(0.75, b.Value.Item2 / 8d * Units.DipPerPoint);
 
         /// <summary>Liest eine Tabelle samt Spaltenbreiten, Rahmen und verbundenen Zellen.</summary>
         private System.Windows.Documents.Table ReadTable(Table t)
@@ -919,7 +919,7 @@ public static partial class DocxReader
 
             // Spaltenbreiten aus dem Raster
             var cols = t.GetFirstChild<TableGrid>()?.Elements<GridColumn>()
-                .Select(g => double.TryParse(g.Width?.Value, out var w) ? w / 15d : 100).ToList() ?? new List<double>();
+                .Select(g => double.TryParse(g.Width?.Value, out var w) ? Units.TwipsToDip(w) : 100).ToList() ?? new List<double>();
             // The column count is the larger of the grid and the widest row, with gridSpan summed.
             // An empty table still gets one column. Columns beyond the grid are Auto; unreadable
             // widths become 100 DIP, with a minimum of 10 DIP.
@@ -958,7 +958,7 @@ public static partial class DocxReader
             var oneBrush = FlowFactory.Brush(TryColor(borderColor ?? "", out var bc) ? bc : 0);
             // The default width comes from the first side with a size: sz 4 → 0.67 DIP.
             var borderSize = (tblBorders?.ChildElements.Select(b => Num(b, "sz")).FirstOrDefault(s => s != null) ?? 4) / 8d
-                * 1.3333333333333333;
+                * Units.DipPerPoint;
 
             var rowGroup = new System.Windows.Documents.TableRowGroup();
             table.RowGroups.Add(rowGroup);
@@ -1000,7 +1000,7 @@ public static partial class DocxReader
                         double Ce(OpenXmlElement? b) => b == null
                             ? (hasBorders ? Math.Max(0.5, borderSize) / 2 : 0)
                             : (Attr(b, "val") is "nil" or "none" ? 0
-                                : Math.Max(0.5, (Num(b, "sz") ?? 4) / 8d * 1.3333333333333333) / 2);
+                                : Math.Max(0.5, (Num(b, "sz") ?? 4) / 8d * Units.DipPerPoint) / 2);
                         cell.BorderThickness = new Thickness(Ce((OpenXmlElement?)cb.LeftBorder ?? cb.StartBorder),
                             Ce(cb.TopBorder), Ce((OpenXmlElement?)cb.RightBorder ?? cb.EndBorder), Ce(cb.BottomBorder));
                         cell.BorderBrush ??= oneBrush;

@@ -57,7 +57,7 @@ public static class Odt
         // Results are in DIP at 96 per inch. For example, 1in gives 96, and 1pc gives 12 pt.
         return u switch
         {
-            "cm" => Units.MmToDip(v * 10),
+            "cm" => Units.CmToDip(v),
             "mm" => Units.MmToDip(v),
             "in" or "inch" => v * 96,
             "pt" => Units.PointsToDip(v),
