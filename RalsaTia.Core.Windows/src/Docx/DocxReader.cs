@@ -25,8 +25,7 @@ public static partial class DocxReader
         ms.Write(bytes, 0, bytes.Length);
         ms.Position = 0;
         using var pkg = WordprocessingDocument.Open(ms, false);
-        var r = new ReadContext(pkg, forPrint);
-        return r.Read();
+        return new ReadContext(pkg, forPrint).Read();
     }
 
     /// <summary>Liefert einen Attributwert eines Elements anhand des lokalen Namens.</summary>

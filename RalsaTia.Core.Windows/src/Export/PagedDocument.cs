@@ -20,8 +20,7 @@ public static class PagedDocument
         var copy = DocxReader.Read(docxBytes, true).Document;
         copy.PageWidth = s.PageWidth;
         copy.PageHeight = s.PageHeight;
-        double headerReserve = (s.HeaderText.Trim().Length > 0 ? 0 : 0); // 헤더/푸터는 별도 그리기
-        copy.PagePadding = new Thickness(s.MarginLeft, s.MarginTop + headerReserve, s.MarginRight, s.MarginBottom);
+        copy.PagePadding = new Thickness(s.MarginLeft, s.MarginTop, s.MarginRight, s.MarginBottom);
         // A fixed column as wide as the page, with no gap, keeps FlowDocument from splitting a
         // wide page into several columns.
         copy.ColumnWidth = s.PageWidth;

@@ -685,8 +685,7 @@ public static class Odt
         // The archive lives only for this call. Images are copied into arrays while reading, so
         // the result holds no reference to it.
         using var zip = new ZipArchive(new MemoryStream(bytes), ZipArchiveMode.Read);
-        var reader = new OdtReader(zip);
-        return reader.Read();
+        return new OdtReader(zip).Read();
     }
 
     sealed class StyleInfo
