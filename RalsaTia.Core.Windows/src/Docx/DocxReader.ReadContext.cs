@@ -631,7 +631,7 @@ public static partial class DocxReader
             {
                 // Border widths go from eighth-points to points to DIP, at least 0.75: sz 4 → 0.67
                 // → 0.75 DIP, sz 12 → 2 DIP. Nil and none sides are 0.
-                para.BorderThickness = new Thickness(Ep(pf.BLeft), Ep(pf.BTop), Ep(pf.BRight), Ep(pf.BBottom));
+                para.BorderThickness = new Thickness(BorderWidth(pf.BLeft), BorderWidth(pf.BTop), BorderWidth(pf.BRight), BorderWidth(pf.BBottom));
                 // One brush is used for all sides, taken from the first set side in the order
                 // bottom, top, left, right. An unreadable colour gives black.
                 var any = pf.BBottom ?? pf.BTop ?? pf.BLeft ?? pf.BRight!.Value;
@@ -906,7 +906,7 @@ public static partial class DocxReader
         }
 
         /// <summary>Rahmenstärke einer Absatzkante in DIP (Achtelpunkt → DIP).</summary>
-        private static double Ep(System.ValueTuple<string, double, string>? b) =>
+        private static double BorderWidth(System.ValueTuple<string, double, string>? b) =>
             b == null || b.Value.Item1 is "nil" or "none"
                 ? 0
                 : Math.Max(0.75, b.Value.Item2 / 8d * Units.DipPerPoint);
@@ -997,12 +997,12 @@ public static partial class DocxReader
                     {
                         // Sides the cell names override the table default, and sides it doesn't
                         // name fall back to it. Start and end stand in for left and right.
-                        double Ce(OpenXmlElement? b) => b == null
+                        double CellBorderWidth(OpenXmlElement? b) => b == null
                             ? (hasBorders ? Math.Max(0.5, borderSize) / 2 : 0)
                             : (Attr(b, "val") is "nil" or "none" ? 0
                                 : Math.Max(0.5, (Num(b, "sz") ?? 4) / 8d * Units.DipPerPoint) / 2);
-                        cell.BorderThickness = new Thickness(Ce((OpenXmlElement?)cb.LeftBorder ?? cb.StartBorder),
-                            Ce(cb.TopBorder), Ce((OpenXmlElement?)cb.RightBorder ?? cb.EndBorder), Ce(cb.BottomBorder));
+                        cell.BorderThickness = new Thickness(CellBorderWidth((OpenXmlElement?)cb.LeftBorder ?? cb.StartBorder),
+                            CellBorderWidth(cb.TopBorder), CellBorderWidth((OpenXmlElement?)cb.RightBorder ?? cb.EndBorder), CellBorderWidth(cb.BottomBorder));
                         cell.BorderBrush ??= oneBrush;
                     }
                     if (tcp?.Shading?.Fill?.Value is { } fill && fill != "auto" && TryColor(fill, out var fRgb))
