@@ -1,5 +1,12 @@
 namespace System.Windows.Documents
 {
+    internal interface ITextElementCollection
+    {
+        bool RemoveElement(TextElement item);
+        int IndexOfElement(TextElement item);
+        TextElement? ElementAtOrNull(int index);
+    }
+
     /// <summary>
     /// An ordered list of child elements. Adding sets the element's Owner to this collection and
     /// its Parent to the collection's owner; removing clears both. An element still held by another

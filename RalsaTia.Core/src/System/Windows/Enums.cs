@@ -24,13 +24,3 @@ namespace System.Windows.Media
 {
     public enum Stretch { None, Fill, Uniform, UniformToFill }
 }
-
-namespace System.Windows.Documents
-{
-    internal interface ITextElementCollection
-    {
-        bool RemoveElement(TextElement item);
-        int IndexOfElement(TextElement item);
-        TextElement? ElementAtOrNull(int index);
-    }
-}
