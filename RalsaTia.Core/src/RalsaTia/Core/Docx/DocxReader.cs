@@ -624,27 +624,27 @@ public static class DocxReader
 
 		private ParaFmt EffectivePara(RDoc.Paragraph p)
 		{
-			var eff = new ParaFmt();
-			MergePara(eff, p.ParagraphProperties);
+			var direct = new ParaFmt();
+			MergePara(direct, p.ParagraphProperties);
 			// Kaskade: Dokumentdefaults → Stilkette → Listenebene →
 			// direkte Absatzeigenschaften.
-			var stageB = _defaultPara.Clone();
+			var effective = _defaultPara.Clone();
 			// Numbering found in the document defaults is dropped. Only the style chain or the
 			// paragraph itself can make a paragraph a list item.
-			stageB.NumId = null; stageB.Ilvl = null;
-			foreach (var st in StyleChain(eff.StyleId))
-				MergePara(stageB, st.StyleParagraphProperties);
+			effective.NumId = null; effective.Ilvl = null;
+			foreach (var st in StyleChain(direct.StyleId))
+				MergePara(effective, st.StyleParagraphProperties);
 			// Level indentation goes in after the style chain but before the direct properties, so
 			// an explicit w:ind on the paragraph still wins.
-			if ((eff.NumId ?? stageB.NumId) is > 0 and var nid)
+			if ((direct.NumId ?? effective.NumId) is > 0 and var nid)
 			{
-				var lvl = LevelFor(nid, eff.Ilvl ?? stageB.Ilvl ?? 0);
-				stageB.IndLeft = lvl.IndLeft ?? stageB.IndLeft;
-				stageB.Hanging = lvl.Hanging ?? stageB.Hanging;
+				var lvl = LevelFor(nid, direct.Ilvl ?? effective.Ilvl ?? 0);
+				effective.IndLeft = lvl.IndLeft ?? effective.IndLeft;
+				effective.Hanging = lvl.Hanging ?? effective.Hanging;
 			}
-			MergePara(stageB, p.ParagraphProperties);
-			stageB.StyleId = eff.StyleId;
-			return stageB;
+			MergePara(effective, p.ParagraphProperties);
+			effective.StyleId = direct.StyleId;
+			return effective;
 		}
 
 		// Schriftkaskade eines Absatzes: Dokument-Defaults → Stilkette.

@@ -101,12 +101,12 @@ public static class DocxWriter
 
         // ---------------- Numeric helpers ----------------
 
-        private static double V(double x) => (double.IsNaN(x) || double.IsInfinity(x)) ? 0 : x;
+        private static double Finite(double x) => (double.IsNaN(x) || double.IsInfinity(x)) ? 0 : x;
         /// <summary>
         /// NaN and infinity become 0, and the dip value is clamped before conversion. Invariant
         /// culture keeps locale separators out of the number.
         /// </summary>
-        private static string Tw(double dip) => Units.DipToTwips(Math.Clamp(V(dip), -31680, 31680)).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        private static string Tw(double dip) => Units.DipToTwips(Math.Clamp(Finite(dip), -31680, 31680)).ToString(System.Globalization.CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Alpha is dropped, so callers that care check it separately.
@@ -331,7 +331,7 @@ public static class DocxWriter
                 ppr.Append(new Shading { Val = ShadingPatternValues.Clear, Color = "auto", Fill = Hex(bgcb.Color) });
 
             var sp = new SpacingBetweenLines();
-            sp.Before = Tw(Math.Max(0.0, V(p.Margin.Top)));
+            sp.Before = Tw(Math.Max(0.0, Finite(p.Margin.Top)));
             // A NaN bottom margin falls back to 8 pt after the paragraph.
             sp.After = Tw(double.IsNaN(p.Margin.Bottom) ? Units.PointsToDip(8) : Math.Max(0.0, p.Margin.Bottom));
             if (!double.IsNaN(p.LineHeight) && p.LineHeight > 0 && !double.IsNaN(p.FontSize))
@@ -353,7 +353,7 @@ public static class DocxWriter
             }
             ppr.Append(sp);
 
-            var leftIndent = V(p.Margin.Left); var rightIndent = V(p.Margin.Right); var firstLine = V(p.TextIndent);
+            var leftIndent = Finite(p.Margin.Left); var rightIndent = Finite(p.Margin.Right); var firstLine = Finite(p.TextIndent);
             if (list == null && continuationLevel >= 0)
                 leftIndent += 36 * (continuationLevel + 1);
             // Numbered paragraphs get no indentation of their own, because the numbering level

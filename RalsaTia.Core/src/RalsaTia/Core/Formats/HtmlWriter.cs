@@ -102,10 +102,10 @@ public static class HtmlWriter
             {
                 // Letter, roman and decimal markers make an ordered list. Every other marker
                 // becomes ul.
-                bool isKeil = list.MarkerStyle is TextMarkerStyle.Decimal or TextMarkerStyle.LowerLatin or TextMarkerStyle.UpperLatin or TextMarkerStyle.LowerRoman or TextMarkerStyle.UpperRoman;
+                bool ordered = list.MarkerStyle is TextMarkerStyle.Decimal or TextMarkerStyle.LowerLatin or TextMarkerStyle.UpperLatin or TextMarkerStyle.LowerRoman or TextMarkerStyle.UpperRoman;
                 // Decimal and Disc need no attribute because they are the browser defaults.
-                string tag = isKeil ? "ol" : "ul"; string beginning = list.MarkerStyle switch { TextMarkerStyle.LowerLatin => " type=\"a\"", TextMarkerStyle.UpperLatin => " type=\"A\"", TextMarkerStyle.LowerRoman => " type=\"i\"", TextMarkerStyle.UpperRoman => " type=\"I\"", TextMarkerStyle.Circle => " style=\"list-style-type:circle\"", TextMarkerStyle.Square => " style=\"list-style-type:square\"", _ => "" };
-                sb.Append('<').Append(tag).Append(beginning).AppendLine(">");
+                string tag = ordered ? "ol" : "ul"; string attributes = list.MarkerStyle switch { TextMarkerStyle.LowerLatin => " type=\"a\"", TextMarkerStyle.UpperLatin => " type=\"A\"", TextMarkerStyle.LowerRoman => " type=\"i\"", TextMarkerStyle.UpperRoman => " type=\"I\"", TextMarkerStyle.Circle => " style=\"list-style-type:circle\"", TextMarkerStyle.Square => " style=\"list-style-type:square\"", _ => "" };
+                sb.Append('<').Append(tag).Append(attributes).AppendLine(">");
                 // Items recurse through WriteBlocks, so nested lists and tables inside items are
                 // kept.
                 foreach (var item in list.ListItems) { sb.Append("<li>"); WriteBlocks(item.Blocks, sb); sb.AppendLine("</li>"); }

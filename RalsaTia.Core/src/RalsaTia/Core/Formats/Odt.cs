@@ -538,17 +538,17 @@ public static class Odt
                     new XElement(Style + "text-properties", new XAttribute(Style + "font-name", s.DefaultFont),
                         new XAttribute(Fo + "font-family", s.DefaultFont), new XAttribute(Fo + "font-size", Pt(s.DefaultFontSize)),
                         new XAttribute(Fo + "language", "de"), new XAttribute(Fo + "country", "DE"))),
-                Ez("Standard", "Standard", null, Units.DipToPoints(s.DefaultFontSize), false, false, "#000000", 0, 8),
-                Ez("Title", "Titel", "Standard", 28, false, false, "#1f2a44", 0, 4, font: "Calibri Light"),
-                Ez("Subtitle", "Untertitel", "Standard", 15, false, false, "#5a5a5a", 0, 8),
-                Ez("Heading_20_1", "Überschrift 1", "Standard", 16, false, false, "#2f5496", 12, 4, 1, "Calibri Light"),
-                Ez("Heading_20_2", "Überschrift 2", "Standard", 13, false, false, "#2f5496", 6, 3, 2, "Calibri Light"),
-                Ez("Heading_20_3", "Überschrift 3", "Standard", 12, false, false, "#1f3763", 4, 2, 3, "Calibri Light"),
-                Ez("Heading_20_4", "Überschrift 4", "Standard", 11, false, true, "#2f5496", 4, 2, 4, "Calibri Light"),
-                Ez("Quotations", "Zitat", "Standard", 11, false, true, "#404040", 10, 8),
-                Ez("Preformatted_20_Text", "Code", "Standard", 10, false, false, "#1e293b", 2, 2, font: "Consolas"),
-                Ez("Header", "Kopfzeile", "Standard", Units.DipToPoints(s.HeaderFooterFontSize), false, false, "#404040", 0, 0),
-                Ez("Footer", "Fußzeile", "Standard", Units.DipToPoints(s.HeaderFooterFontSize), false, false, "#404040", 0, 0));
+                ParagraphStyle("Standard", "Standard", null, Units.DipToPoints(s.DefaultFontSize), false, false, "#000000", 0, 8),
+                ParagraphStyle("Title", "Titel", "Standard", 28, false, false, "#1f2a44", 0, 4, font: "Calibri Light"),
+                ParagraphStyle("Subtitle", "Untertitel", "Standard", 15, false, false, "#5a5a5a", 0, 8),
+                ParagraphStyle("Heading_20_1", "Überschrift 1", "Standard", 16, false, false, "#2f5496", 12, 4, 1, "Calibri Light"),
+                ParagraphStyle("Heading_20_2", "Überschrift 2", "Standard", 13, false, false, "#2f5496", 6, 3, 2, "Calibri Light"),
+                ParagraphStyle("Heading_20_3", "Überschrift 3", "Standard", 12, false, false, "#1f3763", 4, 2, 3, "Calibri Light"),
+                ParagraphStyle("Heading_20_4", "Überschrift 4", "Standard", 11, false, true, "#2f5496", 4, 2, 4, "Calibri Light"),
+                ParagraphStyle("Quotations", "Zitat", "Standard", 11, false, true, "#404040", 10, 8),
+                ParagraphStyle("Preformatted_20_Text", "Code", "Standard", 10, false, false, "#1e293b", 2, 2, font: "Consolas"),
+                ParagraphStyle("Header", "Kopfzeile", "Standard", Units.DipToPoints(s.HeaderFooterFontSize), false, false, "#404040", 0, 0),
+                ParagraphStyle("Footer", "Fußzeile", "Standard", Units.DipToPoints(s.HeaderFooterFontSize), false, false, "#404040", 0, 0));
 
             // The master page links to this layout by the name "pm1". The reader follows the same
             // link to find page size and margins.
@@ -621,7 +621,7 @@ public static class Odt
                 new XElement(Meta + "keyword", s.Keywords),
                 new XElement(Dc + "date", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss")))));
 
-        internal static XElement Ez(string name, string display, string? parent, double sizePt, bool bold, bool italic, string color,
+        internal static XElement ParagraphStyle(string name, string display, string? parent, double sizePt, bool bold, bool italic, string color,
             double before, double after, int outline = 0, string? font = null)
         {
             var e = new XElement(Style + "style", new XAttribute(Style + "name", name), new XAttribute(Style + "display-name", display),
