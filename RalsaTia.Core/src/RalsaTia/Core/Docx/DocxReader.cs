@@ -908,8 +908,7 @@ public static class DocxReader
 			if (ResolveFont(f) is { } font) el.FontFamily = new FontFamily(font + ", Calibri, Arial");
 			if (f.SizeHp is { } hp)
 			{
-				var size = hp;
-				el.FontSize = Math.Max(1, Units.HalfPointsToDip(size * (f.VertAlign is "superscript" or "subscript" && !isParagraph ? 1 : 1)));
+				el.FontSize = Math.Max(1, Units.HalfPointsToDip(hp));
 			}
 			if (f.Bold is { } b) el.FontWeight = b ? FontWeights.Bold : FontWeights.Normal;
 			if (f.Italic is { } it) el.FontStyle = it ? FontStyles.Italic : FontStyles.Normal;

@@ -262,7 +262,7 @@ public static class Rtf
             WriteInlines(p.Inlines);
             // WriteTable depends on every paragraph ending in `\par`, since it rewrites the last
             // one in a cell to `\cell`.
-            sb.Append(inTable ? @"\par" : @"\par").Append('\n');
+            sb.Append(@"\par").Append('\n');
         }
 
         private string CharProps(TextElement e, Inline? inline)
