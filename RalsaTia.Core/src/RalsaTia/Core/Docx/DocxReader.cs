@@ -46,9 +46,8 @@ public static class DocxReader
 
 	private static bool OnOff(OpenXmlElement e)
 	{
-		var av = e.GetAttributes().FirstOrDefault(a => a.LocalName == "val");
 		// `<w:b/>` ohne val = an.
-		var v = av.Value;
+		var v = e.GetAttributes().FirstOrDefault(a => a.LocalName == "val").Value;
 		// A missing val means on. Only "1", "true" and "on" count as on; "0", "false", "off" and
 		// anything else mean off.
 		return v is null || v == "1" || v == "true" || v == "on";
@@ -1079,7 +1078,7 @@ public static class DocxReader
 				group.Rows.Add(tr);
 				// gridBefore shifts the first cell's grid column, so merge heads stay keyed by
 				// their true grid position.
-				var col = (int)(row.TableRowProperties?.GetFirstChild<GridBefore>()?.Val?.Value ?? 0);
+				var col = row.TableRowProperties?.GetFirstChild<GridBefore>()?.Val?.Value ?? 0;
 				foreach (var cell in row.Elements<RDoc.TableCell>())
 				{
 					var tcPr = cell.TableCellProperties;

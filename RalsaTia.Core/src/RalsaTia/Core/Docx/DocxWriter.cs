@@ -146,7 +146,7 @@ public static class DocxWriter
                     rpr.Append(new W.Bold());
                 if (s.Italic)
                     rpr.Append(new W.Italic());
-                rpr.Append(new W.Color { Val = (s.Color).ToString("X6") });
+                rpr.Append(new W.Color { Val = s.Color.ToString("X6") });
                 // Size is in half-points, truncated, so 10.5 pt gives 21.
                 rpr.Append(new FontSize { Val = ((int)(s.SizePt * 2)).ToString() });
 
@@ -564,7 +564,7 @@ public static class DocxWriter
                 "noProof", "snapToGrid", "vanish", "webHidden", "color", "spacing", "w", "kern", "position", "sz", "szCs", "highlight", "u", "effect", "bdr", "shd", "fitText", "vertAlign", "rtl", "cs", "em", "lang", "eastAsianLayout", "specVanish", "oMath" };
             // Elements already attached to rpr cannot be appended under a second parent, so each
             // is cloned. Names missing from the list sort last.
-            var children = rpr.ChildElements.OrderBy(c => { var i = Array.IndexOf(order, c.LocalName); return i < 0 ? 99 : i; }).Select(c => (OpenXmlElement)c.CloneNode(true)).ToList();
+            var children = rpr.ChildElements.OrderBy(c => { var i = Array.IndexOf(order, c.LocalName); return i < 0 ? 99 : i; }).Select(c => c.CloneNode(true)).ToList();
             var sorted = new RunProperties();
             foreach (var c in children)
                 sorted.Append(c);
