@@ -574,14 +574,14 @@ public static class DocxReader
 					MarkerStyle = MarkerFor(lvl),
 					StartIndex = Math.Max(1, lvl.Start),
 					Margin = default,
-					Padding = new Thickness(Math.Max(18, (lvl.Hanging ?? 360) / 15 + 6), 0, 0, 0)
+					Padding = new Thickness(Math.Max(18, Units.TwipsToDip(lvl.Hanging ?? 360) + 6), 0, 0, 0)
 				};
 				if (lists.Count == 0)
 				{
 					// Only the outermost list gets a margin, chosen so the text starts near Word's
 					// left indent. For example, 720 twips gives 48 − 30 = 18 DIP. Nested lists
 					// indent through their padding alone.
-					var ml = (lvl.IndLeft ?? 720) / 15 - list.Padding.Left;
+					var ml = Units.TwipsToDip(lvl.IndLeft ?? 720) - list.Padding.Left;
 					list.Margin = new Thickness(Math.Max(0, ml), 0, 0, 0);
 					target.Add(list);
 				}
@@ -693,7 +693,7 @@ public static class DocxReader
 			// Converts twips to DIP and limits the result to ±2000 DIP. Left and right margins and
 			// spacing are additionally kept at zero or above, while the first-line indent may go
 			// negative for a hanging line.
-			static double Safe(double? twips) => Math.Clamp((twips ?? 0) / 15, -safe, safe);
+			static double Safe(double? twips) => Math.Clamp(Units.TwipsToDip(twips ?? 0), -safe, safe);
 			var para = new Paragraph();
 
 			// Bekannte Absatzstile außer Standard werden am Absatz als Tag vermerkt.
@@ -722,7 +722,7 @@ public static class DocxReader
 			if (pf.Line is { } line)
 			{
 				if (pf.LineRule == "exact" || pf.LineRule == "atLeast")
-					para.LineHeight = Math.Clamp(line / 15, 1, 500);
+					para.LineHeight = Math.Clamp(Units.TwipsToDip(line), 1, 500);
 				else if (Math.Abs(line - 240) > 1)
 					para.LineHeight = Math.Clamp(fontDip * 1.17 * line / 240, 1, 500);
 			}
@@ -732,7 +732,7 @@ public static class DocxReader
 			if (pf.BTop is not null || pf.BBottom is not null || pf.BLeft is not null || pf.BRight is not null)
 			{
 				double Bd((string Val, double Sz, string Color)? b) => b is { } bb && bb.Val != "nil" && bb.Val != "none"
-					? Math.Max(0.75, bb.Sz / 8 * (4.0 / 3)) : 0;
+					? Math.Max(0.75, bb.Sz / 8 * Units.DipPerPoint) : 0;
 				para.BorderThickness = new Thickness(Bd(pf.BLeft), Bd(pf.BTop), Bd(pf.BRight), Bd(pf.BBottom));
 				// The colour is taken from the bottom border first. If it is not six hex digits
 				// the border is black.
@@ -1037,7 +1037,7 @@ public static class DocxReader
 			var table = new Table { CellSpacing = 0, Margin = new Thickness(0, 0, 0, Units.PointsToDip(8)) };
 			var grid = t.GetFirstChild<TableGrid>();
 			var widths = grid?.Elements<GridColumn>()
-				.Select(g => double.TryParse(g.Width?.Value, out var w) ? w / 15 : 100.0).ToList() ?? [];
+				.Select(g => double.TryParse(g.Width?.Value, out var w) ? Units.TwipsToDip(w) : 100.0).ToList() ?? [];
 			// Spaltenzahl aus dem Raster oder der breitesten Zeile; Spalten ohne Rasterbreite automatisch.
 			var cols = Math.Max(widths.Count, t.Elements<TableRow>().Select(r => r.Elements<RDoc.TableCell>().Sum(c => c.TableCellProperties?.GridSpan?.Val?.Value ?? 1)).DefaultIfEmpty(1).Max());
 			for (var i = 0; i < cols; i++)
@@ -1066,7 +1066,7 @@ public static class DocxReader
 			// With no sz anywhere the default is 4 eighths of a point, which is 0.67 DIP after
 			// conversion.
 			borderSize = borders?.ChildElements.Select(b => Num(b, "sz")).FirstOrDefault(s => s is not null) ?? 4;
-			borderSize = borderSize / 8 * (4.0 / 3);
+			borderSize = borderSize / 8 * Units.DipPerPoint;
 
 			var group = new TableRowGroup();
 			table.RowGroups.Add(group);
@@ -1105,7 +1105,7 @@ public static class DocxReader
 							if (e is null) return hasBorders ? Math.Max(0.5, borderSize) / 2 : 0;
 							var v = Attr(e, "val");
 							if (v == "nil" || v == "none") return 0;
-							return Math.Max(0.5, (Num(e, "sz") ?? 4) / 8 * (4.0 / 3)) / 2;
+							return Math.Max(0.5, (Num(e, "sz") ?? 4) / 8 * Units.DipPerPoint) / 2;
 						}
 						// Both cells along a shared edge draw their own border, so each draws
 						// half. For example, sz 4 gives 4 / 8 × 4/3 ≈ 0.67 DIP, which becomes 0.33

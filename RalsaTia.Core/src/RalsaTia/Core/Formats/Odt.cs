@@ -43,7 +43,7 @@ public static class Odt
         // does a bare number.
         return unit switch
         {
-            "cm" => Units.MmToDip(v * 10), "mm" => Units.MmToDip(v), "in" or "inch" => v * 96,
+            "cm" => Units.CmToDip(v), "mm" => Units.MmToDip(v), "in" or "inch" => v * 96,
             "pt" => Units.PointsToDip(v), "pc" => Units.PointsToDip(v * 12), "px" => v, _ => fallback,
         };
     }

@@ -8,7 +8,7 @@ namespace System.Windows.Documents
         public static readonly DependencyProperty CellSpacingProperty =
             DependencyProperty.Register("CellSpacing", typeof(double), 0d, false);
 
-        internal static readonly Thickness DefaultMargin = new Thickness(0d, 0d, 0d, 10.666666666666666);
+        internal static readonly Thickness DefaultMargin = Paragraph.DefaultMargin;
 
         public Table()
         {
