@@ -32,21 +32,21 @@ public static class CompanyTheme
         var root = doc.RootElement;
         if (root.ValueKind != JsonValueKind.Object || Int(root, "schema") != 1)
             throw new FormatException("Unbekanntes Theme-Format.");
-        var cols = new Dictionary<string, uint>(StringComparer.Ordinal);
+        var colors = new Dictionary<string, uint>(StringComparer.Ordinal);
         // Colour entries that are not strings or fail to parse are skipped silently, and a
         // repeated name keeps its last value.
-        if (root.TryGetProperty("colors", out var cEl) && cEl.ValueKind == JsonValueKind.Object)
-            foreach (var p in cEl.EnumerateObject())
-                if (p.Value.ValueKind == JsonValueKind.String && TryParseColor(p.Value.GetString(), out var a))
-                    cols[p.Name] = a;
+        if (root.TryGetProperty("colors", out var colorsEl) && colorsEl.ValueKind == JsonValueKind.Object)
+            foreach (var p in colorsEl.EnumerateObject())
+                if (p.Value.ValueKind == JsonValueKind.String && TryParseColor(p.Value.GetString(), out var argb))
+                    colors[p.Name] = argb;
         // Without a "company" object, the id and name become empty strings.
-        var co = root.TryGetProperty("company", out var cEl2) ? cEl2 : (JsonElement?)null;
+        var company = root.TryGetProperty("company", out var companyEl) ? companyEl : (JsonElement?)null;
         return new CompanyThemeData
         {
             Version = Int(root, "version"),
-            CompanyId = Str(co, "id"),
-            CompanyName = Str(co, "name"),
-            Colors = cols,
+            CompanyId = Str(company, "id"),
+            CompanyName = Str(company, "name"),
+            Colors = colors,
         };
     }
 
