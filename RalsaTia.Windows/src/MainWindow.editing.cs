@@ -616,20 +616,18 @@ public partial class MainWindow
                 ToolTip = $"Formatvorlage „{style.Name}“ anwenden",
                 Style = (Style)FindResource("StyleTile"),
             };
-            // Local copy for the click handler.
-            var styleDef = style;
-            tile.Click += (_, _) => ApplyParagraphStyle(styleDef);
+            tile.Click += (_, _) => ApplyParagraphStyle(style);
             StylesPanel.Children.Add(tile);
         }
     }
 
     private void ApplyParagraphStyle(ParagraphStyleDef style)
     {
-        ForParagraphs(p => FlowFactory.ApplyStyle(p, style!, _settings));
+        ForParagraphs(p => FlowFactory.ApplyStyle(p, style, _settings));
         // A style change can add or remove headings, so the list is rebuilt at once instead of
         // waiting for the timer.
         RefreshNavigation();
-        Status($"Formatvorlage „{style!.Name}“ angewendet");
+        Status($"Formatvorlage „{style.Name}“ angewendet");
     }
 
     /// <summary>Usable text-area width in DIP for tables and images.</summary>
@@ -859,13 +857,12 @@ public partial class MainWindow
     /// </summary>
     private static TableCell NewCell(TableCell? template = null)
     {
-        var cell = new TableCell(new Paragraph { Margin = new Thickness(0) })
+        return new TableCell(new Paragraph { Margin = new Thickness(0) })
         {
             BorderBrush = template?.BorderBrush ?? Brushes.Black,
             BorderThickness = template?.BorderThickness ?? new Thickness(0.5),
             Padding = template?.Padding ?? new Thickness(5, 2, 5, 2),
         };
-        return cell;
     }
 
     private TableCell? CurrentCell()
@@ -1450,8 +1447,7 @@ public partial class MainWindow
     {
         // The link is replaced by a plain run holding its text; formatting inside the link is not
         // kept.
-        var content = new TextRange(link.ContentStart, link.ContentEnd);
-        var text = content.Text;
+        var text = new TextRange(link.ContentStart, link.ContentEnd).Text;
         var caret = link.ElementStart;
         if (link.Parent is Paragraph paragraph)
         {

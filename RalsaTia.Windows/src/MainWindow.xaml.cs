@@ -113,10 +113,9 @@ public partial class MainWindow : Window
         RefreshRecent();
         NewDocument();
 
-        var zoom = _app.Zoom;
         // A stored zoom outside 0.2 to 4 is treated as unusable and replaced by 100 %. SetZoom
         // clamps everything else to 0.3–3.
-        SetZoom(zoom is > 0.2 and < 4 ? _app.Zoom : 1);
+        SetZoom(_app.Zoom is > 0.2 and < 4 ? _app.Zoom : 1);
 
         Closing += OnWindowClosing;
         StateChanged += (_, _) => MaxButton.Content = WindowState == WindowState.Maximized ? "\uE923" : "\uE922";
