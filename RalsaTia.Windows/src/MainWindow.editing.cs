@@ -1330,8 +1330,7 @@ public partial class MainWindow
                 {
                     return;
                 }
-                // Centimetres × 10 gives millimetres before the conversion.
-                width = Units.MmToDip(double.Parse(result.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture) * 10);
+                width = Units.CmToDip(double.Parse(result.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture));
                 break;
             default:
                 // Percent entries scale the natural size, not the current one, so "1" restores the

@@ -83,11 +83,10 @@ public sealed class PageSetupDialog : FormDialog
             }
             s.PageWidth = Units.MmToDip(pw);
             s.PageHeight = Units.MmToDip(ph);
-            // Centimetres are multiplied by 10 back to millimetres before converting to DIPs.
-            s.MarginTop = Units.MmToDip(mt * 10);
-            s.MarginBottom = Units.MmToDip(mb * 10);
-            s.MarginLeft = Units.MmToDip(ml * 10);
-            s.MarginRight = Units.MmToDip(mr * 10);
+            s.MarginTop = Units.CmToDip(mt);
+            s.MarginBottom = Units.CmToDip(mb);
+            s.MarginLeft = Units.CmToDip(ml);
+            s.MarginRight = Units.CmToDip(mr);
             Accept();
         }));
         Content = panel;

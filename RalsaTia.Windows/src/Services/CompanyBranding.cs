@@ -232,7 +232,7 @@ namespace RalsaTia.Services
         private static CompanyThemeData? ReadPack(byte[] data)
         {
             // Packs over 40 MiB (41,943,040 bytes) are treated as no theme.
-            if (data.Length > 40 * 1024 * 1024) return null;
+            if (data.Length > CompanyTheme.MaxPackSize) return null;
             try
             {
                 using var zip = new ZipArchive(new MemoryStream(data), ZipArchiveMode.Read);
