@@ -52,13 +52,13 @@ public sealed class PageSetupDialog : FormDialog
         var width = Number(paper, "Breite", Units.DipToMm(s.PageWidth), "0.#");
         var height = Number(paper, "Höhe", Units.DipToMm(s.PageHeight), "0.#");
         panel.Children.Add(Caption("SEITENRÄNDER (CM)"));
-        var outer1 = Row(panel);
+        var topBottom = Row(panel);
         // Stored in DIPs and shown in centimetres: DIP to mm, then divided by 10.
-        var top = Number(outer1, "Oben", Units.DipToMm(s.MarginTop) / 10, "0.##");
-        var bottom = Number(outer1, "Unten", Units.DipToMm(s.MarginBottom) / 10, "0.##");
-        var outer2 = Row(panel);
-        var left = Number(outer2, "Links", Units.DipToMm(s.MarginLeft) / 10, "0.##");
-        var right = Number(outer2, "Rechts", Units.DipToMm(s.MarginRight) / 10, "0.##");
+        var top = Number(topBottom, "Oben", Units.DipToMm(s.MarginTop) / 10, "0.##");
+        var bottom = Number(topBottom, "Unten", Units.DipToMm(s.MarginBottom) / 10, "0.##");
+        var leftRight = Row(panel);
+        var left = Number(leftRight, "Links", Units.DipToMm(s.MarginLeft) / 10, "0.##");
+        var right = Number(leftRight, "Rechts", Units.DipToMm(s.MarginRight) / 10, "0.##");
         panel.Children.Add(ErrorText);
         panel.Children.Add(Buttons("Übernehmen", () =>
         {

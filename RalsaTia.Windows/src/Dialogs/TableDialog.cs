@@ -47,9 +47,9 @@ public sealed class TableDialog : FormDialog
             {
                 foreach (var c in cells)
                 {
-                    var (cr, cc2) = ((int, int))c.Tag;
+                    var (cellRow, cellCol) = ((int, int))c.Tag;
                     // Highlights the rectangle from the top-left cell to the hovered cell.
-                    bool inSel = cr <= row && cc2 <= col;
+                    bool inSel = cellRow <= row && cellCol <= col;
                     c.SetResourceReference(Border.BackgroundProperty, inSel ? "AccentSoft" : "Bg0");
                     c.SetResourceReference(Border.BorderBrushProperty, inSel ? "Accent" : "LineBright");
                 }
