@@ -348,7 +348,7 @@ public sealed partial class DocumentEditor
         _pending = null;
     }
 
-    /// <summary>Format copy (A1): character format along with the paragraph mark's alignment/border.</summary>
+    /// <summary>Format copy: character format along with the paragraph mark's alignment/border.</summary>
     public (Run Char, Paragraph Para) CaptureFormat()
     {
         var template = new Run("");

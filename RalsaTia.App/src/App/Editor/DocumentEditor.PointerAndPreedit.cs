@@ -59,7 +59,7 @@ public sealed partial class DocumentEditor
         }
         if (!props.IsLeftButtonPressed) return;
 
-        // Strg+Klick auf einen Verweis (B9): öffnet ihn statt die Einfügemarke zu setzen.
+        // Strg+Klick auf einen Verweis: öffnet ihn statt die Einfügemarke zu setzen.
         if (e.KeyModifiers.HasFlag(KeyModifiers.Control) && LinkAt(pos) is { } uri)
         {
             LinkActivated?.Invoke(this, uri);
@@ -95,7 +95,7 @@ public sealed partial class DocumentEditor
         if (e.Pointer.Type == PointerType.Touch) { TouchMoved(e, pt); return; }
         if (!_mouseSelecting)
         {
-            // Mauszeiger als Hand über einem Verweis (B9): Strg+Klick öffnet ihn.
+            // Mauszeiger als Hand über einem Verweis: Strg+Klick öffnet ihn.
             if (HitTest(pt) is { } p && LinkAt(p) != null && e.KeyModifiers.HasFlag(KeyModifiers.Control))
                 Cursor = new Cursor(StandardCursorType.Hand);
             else

@@ -46,7 +46,7 @@ public sealed partial class DocumentEditor
         _velocity = default; _lastMove = DateTime.Now; _longPressed = false;
         _touch = TouchMode_.Pending;
 
-        // Anfasser (A2): ein Druck in der Nähe eines Anfassers greift ihn.
+        // Anfasser: ein Druck in der Nähe eines Anfassers greift ihn.
         foreach (var (p, start) in HandlePositions())
             if (Distance(new Point(p.X, p.Y + HandleRadius), pt) < HandleRadius * 2.4)
             {

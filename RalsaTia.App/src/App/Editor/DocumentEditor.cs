@@ -758,7 +758,7 @@ public sealed partial class DocumentEditor : Control
         _caretLayer.InvalidateVisual();
     }
 
-    /// <summary>Position der Anfasser (A2): am Anfang und Ende der Auswahl.</summary>
+    /// <summary>Position der Anfasser: am Anfang und Ende der Auswahl.</summary>
     internal IEnumerable<(Point P, bool Start)> HandlePositions()
     {
         // Gives the bottom-left of the caret rectangle at each selection end, in view coordinates.
