@@ -390,7 +390,7 @@ public sealed class EditOps
             if (list != null && list.ListItems is { Count: 0 })
             {
                 var siblings = list.SiblingBlocks;
-                var parent = ((TextElement)list).Parent;
+                var parent = list.Parent;
                 siblings?.Remove(list);
                 CleanupContainer(siblings, parent);
             }
@@ -410,7 +410,7 @@ public sealed class EditOps
         // The owner and parent are read before removal, because the cleanup needs the container
         // the block was in.
         var owner = b.SiblingBlocks;
-        var ownerParent = ((TextElement)b).Parent;
+        var ownerParent = b.Parent;
         owner?.Remove(b);
         CleanupContainer(owner, ownerParent);
     }
@@ -426,7 +426,7 @@ public sealed class EditOps
         var tail = new Paragraph();
         // Tag and KeepWithNext are copied separately alongside CopyValuesFrom.
         tail.CopyValuesFrom(p); // block level properties
-        ((TextElement)tail).Tag = ((TextElement)p).Tag;
+        tail.Tag = p.Tag;
         tail.KeepWithNext = p.KeepWithNext;
         var moved = p.Inlines.Skip(index).ToList();
         foreach (var m in moved)
@@ -446,7 +446,7 @@ public sealed class EditOps
             tail.Inlines.Add(r);
         }
         // Enter at the end of a styled paragraph (other than quote or code) yields a Normal paragraph.
-        if (offset >= length && (((TextElement)p).Tag as string) is { } tag
+        if (offset >= length && (p.Tag as string) is { } tag
             && tag != "Quote" && tag != "Code")
         {
             // The tag is read from p before the style is applied. Clearing the tail's paragraph
@@ -465,7 +465,7 @@ public sealed class EditOps
                         r.ClearValue(prop);
             }
         }
-        if (((TextElement)p).Parent is ListItem li && li.List is { } list)
+        if (p.Parent is ListItem li && li.List is { } list)
         {
             var newItem = new ListItem();
             newItem.Blocks.Add(tail);
@@ -497,7 +497,7 @@ public sealed class EditOps
         foreach (var inline in next.Inlines.ToList())
             p.Inlines.Add(inline);
         var siblings = next.SiblingBlocks;
-        var parent = ((TextElement)next).Parent;
+        var parent = next.Parent;
         // Removing next may empty a list item or cell, and the cleanup tidies that container.
         siblings?.Remove(next);
         CleanupContainer(siblings, parent);
@@ -1275,7 +1275,7 @@ public sealed class EditOps
             owner.Insert(idx + i, children[i]);
         // The paragraph is found by walking up from the first remaining inline, so it can be
         // touched.
-        var container = owner.Count > 0 ? ((TextElement)owner[0]).Parent : null;
+        var container = owner.Count > 0 ? owner[0].Parent : null;
         while (container != null)
         {
             if (container is Paragraph para) { Touch(para); break; }
