@@ -453,10 +453,9 @@ public sealed class DocLayout
         {
             var rect = new Avalonia.Rect(x + pl.BoxLeft, y, Math.Max(1, pl.BoxRight - pl.BoxLeft), li.Height);
             var paraSource = pl.Para;
-            var back = paraSource.Background;
             // Consecutive fills of the same paragraph merge into one rectangle, so no seams appear
             // between lines.
-            if (back is System.Windows.Media.SolidColorBrush bg && bg.Color.A > 0) MergeDeco(page.Under, pl, rect, r => new FillDeco(r, bg.Color.Rgb));
+            if (paraSource.Background is System.Windows.Media.SolidColorBrush bg && bg.Color.A > 0) MergeDeco(page.Under, pl, rect, r => new FillDeco(r, bg.Color.Rgb));
             if (paraSource.BorderBrush is not null && paraSource.BorderThickness != default)
             {
                 // Top and bottom borders are drawn only on the first and last line. A paragraph

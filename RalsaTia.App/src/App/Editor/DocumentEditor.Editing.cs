@@ -186,8 +186,7 @@ public sealed partial class DocumentEditor
             {
                 Edit(ops =>
                 {
-                    var cs = cells;
-                    var last = cs[^1].Blocks.OfType<Paragraph>().LastOrDefault() ?? p;
+                    var last = cells[^1].Blocks.OfType<Paragraph>().LastOrDefault() ?? p;
                     return (new TextPos(ops.InsertRow(last, below: true), 0), null);
                 });
             }

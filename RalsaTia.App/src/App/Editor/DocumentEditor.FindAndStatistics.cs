@@ -80,7 +80,6 @@ public sealed partial class DocumentEditor
         if (HasSelection && string.Equals(SelectedText(), query,
             matchCase ? StringComparison.Ordinal : StringComparison.CurrentCultureIgnoreCase))
         {
-            var (_, _) = SelectionRange;
             Edit(ops =>
             {
                 var start = DeleteSelection(ops)!;
