@@ -23,7 +23,7 @@ public sealed partial class DocumentEditor
         var template = _pending;
         Edit(ops =>
         {
-            var p = DeleteSelection(ops)!;
+            var p = DeleteSelection(ops);
             int off = ops.InsertText(p.Para, p.Offset, text, template);
             return (new TextPos(p.Para, off), null);
         }, typing: !HasSelection);
@@ -33,7 +33,7 @@ public sealed partial class DocumentEditor
     public void NewParagraph()
         => Edit(ops =>
         {
-            var p = DeleteSelection(ops)!;
+            var p = DeleteSelection(ops);
             var para = p.Para;
             // Enter in an empty list item leaves that list level instead of adding another empty
             // item.
@@ -49,7 +49,7 @@ public sealed partial class DocumentEditor
     public void InsertLineBreak()
         => Edit(ops =>
         {
-            var p = DeleteSelection(ops)!;
+            var p = DeleteSelection(ops);
             int off = ops.InsertInlines(p.Para, p.Offset, new Inline[] { new LineBreak() });
             return (new TextPos(p.Para, off), null);
         });
@@ -57,7 +57,7 @@ public sealed partial class DocumentEditor
     public void InsertPageBreak()
         => Edit(ops =>
         {
-            var p = DeleteSelection(ops)!;
+            var p = DeleteSelection(ops);
             var para = ops.InsertPageBreak(p);
             return (new TextPos(para, 0), null);
         });
@@ -89,7 +89,7 @@ public sealed partial class DocumentEditor
     public void Backspace(bool word)
     {
         // With a selection, Backspace only deletes it.
-        if (HasSelection) { Edit(ops => (DeleteSelection(ops)!, null), typing: true); return; }
+        if (HasSelection) { Edit(ops => (DeleteSelection(ops), null), typing: true); return; }
         var p = _caret;
         if (p.Offset > 0)
         {
@@ -134,7 +134,7 @@ public sealed partial class DocumentEditor
 
     public void DeleteForward(bool word)
     {
-        if (HasSelection) { Edit(ops => (DeleteSelection(ops)!, null), typing: true); return; }
+        if (HasSelection) { Edit(ops => (DeleteSelection(ops), null), typing: true); return; }
         var p = _caret;
         int len = ParaModel.Length(p.Para);
         if (p.Offset < len)
@@ -510,7 +510,7 @@ public sealed partial class DocumentEditor
     public void InsertTable(int rows, int cols)
         => Edit(ops =>
         {
-            var p = DeleteSelection(ops)!;
+            var p = DeleteSelection(ops);
             double left = p.Para.Margin.Left;
             // The table fills the content width less the paragraph's left indent.
             var table = ops.InsertTable(p, rows, cols, _layout.ContentWidth - (double.IsNaN(left) ? 0 : left));
@@ -589,7 +589,7 @@ public sealed partial class DocumentEditor
     public void InsertImage(byte[] bytes)
         => Edit(ops =>
         {
-            var at = DeleteSelection(ops)!;
+            var at = DeleteSelection(ops);
             int off = ops.InsertImage(at, bytes, _layout.ContentWidth);
             return (new TextPos(at.Para, off), null);
         });
@@ -639,7 +639,7 @@ public sealed partial class DocumentEditor
             // selection and becomes the link.
             if (!string.IsNullOrEmpty(text) && (s == e || s.Para != e.Para))
             {
-                var start = DeleteSelection(ops)!;
+                var start = DeleteSelection(ops);
                 int end = ops.InsertText(start.Para, start.Offset, text, null);
                 ops.SetLink(start.Para, start.Offset, end, uri);
                 return (new TextPos(start.Para, end), null);
@@ -738,7 +738,7 @@ public sealed partial class DocumentEditor
     {
         if (!HasSelection) return;
         await CopyAsync();
-        Edit(ops => (DeleteSelection(ops)!, null));
+        Edit(ops => (DeleteSelection(ops), null));
     }
 
     /// <summary>Pastes from the system clipboard; on our own fragment, includes its formatting.</summary>
@@ -770,7 +770,7 @@ public sealed partial class DocumentEditor
         var template = _pending;
         Edit(ops =>
         {
-            var p = DeleteSelection(ops)!;
+            var p = DeleteSelection(ops);
             var para = p.Para;
             int off = p.Offset;
             for (int i = 0; i < lines.Length; i++)
@@ -790,7 +790,7 @@ public sealed partial class DocumentEditor
         if (blocks.Count == 0) return;
         Edit(ops =>
         {
-            var p = DeleteSelection(ops)!;
+            var p = DeleteSelection(ops);
             var para = p.Para;
             // A single pasted paragraph is merged inline at the caret without splitting.
             if (blocks.Count == 1 && blocks[0] is Paragraph single)

@@ -82,7 +82,7 @@ public sealed partial class DocumentEditor
         {
             Edit(ops =>
             {
-                var start = DeleteSelection(ops)!;
+                var start = DeleteSelection(ops);
                 int end = ops.InsertText(start.Para, start.Offset, replacement, null);
                 return (new TextPos(start.Para, end), null);
             });
