@@ -12,8 +12,8 @@ public sealed partial class DocumentEditor
     /// Pending means one finger is down but has not yet moved 8 units or been held long enough for
     /// a long press.
     /// </summary>
-    private enum TouchMode_ { None, Pending, Pan, Pinch, HandleStart, HandleEnd, SelectDrag }
-    private TouchMode_ _touch;
+    private enum TouchGesture { None, Pending, Pan, Pinch, HandleStart, HandleEnd, SelectDrag }
+    private TouchGesture _touch;
     private Point _touchStart, _touchLast;
     private double _pinchDistance, _pinchZoom;
     private Vector _velocity;
@@ -36,7 +36,7 @@ public sealed partial class DocumentEditor
             // ratio.
             _pinchDistance = Math.Max(10, Distance(pts[0], pts[1]));
             _pinchZoom = _zoom;
-            _touch = TouchMode_.Pinch;
+            _touch = TouchGesture.Pinch;
             _longPress?.Stop();
             return;
         }
@@ -44,13 +44,13 @@ public sealed partial class DocumentEditor
         if (_touches.Count > 2) return;
         _touchStart = _touchLast = pt;
         _velocity = default; _lastMove = DateTime.Now; _longPressed = false;
-        _touch = TouchMode_.Pending;
+        _touch = TouchGesture.Pending;
 
         // Anfasser: ein Druck in der Nähe eines Anfassers greift ihn.
         foreach (var (p, start) in HandlePositions())
             if (Distance(new Point(p.X, p.Y + HandleRadius), pt) < HandleRadius * 2.4)
             {
-                _touch = start ? TouchMode_.HandleStart : TouchMode_.HandleEnd;
+                _touch = start ? TouchGesture.HandleStart : TouchGesture.HandleEnd;
                 return;
             }
         _longPress ??= new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(480) };
@@ -66,7 +66,7 @@ public sealed partial class DocumentEditor
         _longPress?.Stop();
         // The long press counts only if the finger is still pending, not panning, pinching or
         // dragging a handle.
-        if (_touch != TouchMode_.Pending) return;
+        if (_touch != TouchGesture.Pending) return;
         _longPressed = true;
         if (HitTest(_touchStart) is not { } pos) return;
         Focus();
@@ -77,7 +77,7 @@ public sealed partial class DocumentEditor
             var (s, en) = WordBounds(pos);
             SetSelection(s, en);
         }
-        _touch = TouchMode_.SelectDrag;
+        _touch = TouchGesture.SelectDrag;
         _caretLayer.InvalidateVisual();
         MenuRequested?.Invoke(this, _touchStart);
     }
@@ -88,7 +88,7 @@ public sealed partial class DocumentEditor
         _touches[e.Pointer.Id] = pt;
         switch (_touch)
         {
-            case TouchMode_.Pinch when _touches.Count >= 2:
+            case TouchGesture.Pinch when _touches.Count >= 2:
                 var pts = _touches.Values.Take(2).ToArray();
                 double d = Distance(pts[0], pts[1]);
                 var mid = new Point((pts[0].X + pts[1].X) / 2, (pts[0].Y + pts[1].Y) / 2);
@@ -97,16 +97,16 @@ public sealed partial class DocumentEditor
                 SetZoom(_pinchZoom * d / _pinchDistance, mid);
                 break;
 
-            case TouchMode_.Pending:
+            case TouchGesture.Pending:
                 if (Distance(pt, _touchStart) > 8)
                 {
                     _longPress?.Stop();
-                    _touch = TouchMode_.Pan;
+                    _touch = TouchGesture.Pan;
                     _touchLast = pt;
                 }
                 break;
 
-            case TouchMode_.Pan:
+            case TouchGesture.Pan:
                 var delta = _touchLast - pt;
                 var now = DateTime.Now;
                 // Geschwindigkeit in Punkten pro 16 ms; exponentiell geglättet.
@@ -116,19 +116,19 @@ public sealed partial class DocumentEditor
                 ScrollBy(delta.X, delta.Y);
                 break;
 
-            case TouchMode_.HandleStart or TouchMode_.HandleEnd:
+            case TouchGesture.HandleStart or TouchGesture.HandleEnd:
                 // Die Stelle liegt oberhalb des Fingers, damit dieser sie beim Ziehen nicht verdeckt.
                 if (HitTest(new Point(pt.X, pt.Y - HandleRadius * 2 - 6)) is { } pos)
                 {
                     var (s, en) = SelectionRange;
                     // A handle cannot cross the other end of the selection. Such moves are
                     // ignored.
-                    if (_touch == TouchMode_.HandleStart) { if (Compare(pos, en) < 0) SetSelection(en, pos, keepGoal: false); }
+                    if (_touch == TouchGesture.HandleStart) { if (Compare(pos, en) < 0) SetSelection(en, pos, keepGoal: false); }
                     else if (Compare(pos, s) > 0) SetSelection(s, pos, keepGoal: false);
                 }
                 break;
 
-            case TouchMode_.SelectDrag:
+            case TouchGesture.SelectDrag:
                 if (HitTest(pt) is { } pos2)
                 {
                     var (ws, we) = WordBounds(pos2);
@@ -145,18 +145,18 @@ public sealed partial class DocumentEditor
         _touches.Remove(e.Pointer.Id);
         e.Pointer.Capture(null);
         _longPress?.Stop();
-        if (_touch == TouchMode_.Pinch)
+        if (_touch == TouchGesture.Pinch)
         {
             // A pinch ends only when every finger has lifted, so lifting one finger turns into
             // neither a pan nor a tap.
-            if (_touches.Count == 0) _touch = TouchMode_.None;
+            if (_touches.Count == 0) _touch = TouchGesture.None;
             return;
         }
         var mode = _touch;
-        _touch = TouchMode_.None;
+        _touch = TouchGesture.None;
         switch (mode)
         {
-            case TouchMode_.Pending:
+            case TouchGesture.Pending:
                 if (_longPressed) break;
                 if (HitTest(pt) is { } tapped)
                 {
@@ -168,12 +168,12 @@ public sealed partial class DocumentEditor
                     _ime.RequestKeyboard();
                 }
                 break;
-            case TouchMode_.Pan:
+            case TouchGesture.Pan:
                 // Only a fling faster than 2 units per 16 ms keeps scrolling after release.
                 if (_velocity.Length > 2) StartKinetic();
                 break;
-            case TouchMode_.HandleStart:
-            case TouchMode_.HandleEnd:
+            case TouchGesture.HandleStart:
+            case TouchGesture.HandleEnd:
                 MenuRequested?.Invoke(this, pt);
                 break;
         }

@@ -463,7 +463,7 @@ public sealed partial class DocumentEditor : Control
             // One page wide plus a gap on each side. Pages are stacked with a gap above each and
             // one below the last. With PageHeight 1000, zoom 0.5, gap 24 and 3 pages, the height
             // is 3 × (500 + 24) + 24 = 1596.
-            return new Size(_settings.PageWidth * _zoom + 2 * _gap, pages * (_settings.PageHeight * _zoom + _gap) + _gap);
+            return new Size(_settings.PageWidth * _zoom + 2 * PageGap, pages * (_settings.PageHeight * _zoom + PageGap) + PageGap);
         }
     }
     public event EventHandler? ScrollChanged;
@@ -495,7 +495,7 @@ public sealed partial class DocumentEditor : Control
         if (_viewport.Width <= 10) return;
         // Zoom that fits one page plus a gap on each side. A viewport of 840 with gap 24 and page
         // width 792 gives 1.0.
-        double z = Math.Clamp((_viewport.Width - 2 * _gap) / _settings.PageWidth, 0.2, 5);
+        double z = Math.Clamp((_viewport.Width - 2 * PageGap) / _settings.PageWidth, 0.2, 5);
         if (Math.Abs(z - _zoom) < 0.0005) return;
         // Extent is read before and after the zoom change, so the vertical offset stays at the
         // same fraction of the document height.
@@ -510,13 +510,13 @@ public sealed partial class DocumentEditor : Control
     /// <summary>
     /// Touch mode uses smaller gaps between and around pages.
     /// </summary>
-    private double _gap => TouchMode ? 10 : 24;
+    private double PageGap => TouchMode ? 10 : 24;
     /// <summary>
     /// A page narrower than the viewport is centred, otherwise it starts one gap from the left
     /// edge. It is then shifted by the horizontal scroll.
     /// </summary>
-    private double PageX => Math.Max(_gap, (_viewport.Width - _settings.PageWidth * _zoom) / 2) - _offset.X;
-    private double PageTop(int index) => _gap + index * (_settings.PageHeight * _zoom + _gap) - _offset.Y;
+    private double PageX => Math.Max(PageGap, (_viewport.Width - _settings.PageWidth * _zoom) / 2) - _offset.X;
+    private double PageTop(int index) => PageGap + index * (_settings.PageHeight * _zoom + PageGap) - _offset.Y;
 
     public Point ToView(int page, Point p) => new(PageX + p.X * _zoom, PageTop(page) + p.Y * _zoom);
 
@@ -525,11 +525,11 @@ public sealed partial class DocumentEditor : Control
     public (int Page, Point Doc) FromView(Point v)
     {
         EnsureLayout();
-        double pitch = _settings.PageHeight * _zoom + _gap;
+        double pitch = _settings.PageHeight * _zoom + PageGap;
         // Half a gap is subtracted, so a point in the gap belongs to the nearer page. With pitch
         // 524 and gap 24, y = 530 maps to page 0 and y = 540 to page 1. The result is then clamped
         // to existing pages.
-        int page = (int)Math.Floor((v.Y + _offset.Y - _gap / 2) / pitch);
+        int page = (int)Math.Floor((v.Y + _offset.Y - PageGap / 2) / pitch);
         page = Math.Clamp(page, 0, Math.Max(0, _layout.Pages.Count - 1));
         return (page, new Point((v.X - PageX) / _zoom, (v.Y - PageTop(page)) / _zoom));
     }
