@@ -58,7 +58,7 @@ public sealed class DocLayout
     /// <summary>
     /// Maps NaN and infinite thickness values to 0, so unset margins add no offset.
     /// </summary>
-    private static double V(double d) => double.IsNaN(d) || double.IsInfinity(d) ? 0 : d;
+    private static double Finite(double d) => double.IsNaN(d) || double.IsInfinity(d) ? 0 : d;
 
     public ParaLayout Measure(Paragraph p, double width)
     {
@@ -71,10 +71,10 @@ public sealed class DocLayout
         var padding = p.Padding;
         var border = p.BorderBrush is null ? default : p.BorderThickness;
         bool hasBox = border != default || (p.Background is System.Windows.Media.SolidColorBrush sb && sb.Color.A > 0);
-        double marginLeft = Math.Max(0, V(margin.Left));
-        double marginRight = Math.Max(0, V(margin.Right));
+        double marginLeft = Math.Max(0, Finite(margin.Left));
+        double marginRight = Math.Max(0, Finite(margin.Right));
         double boxLeft = marginLeft;
-        double boxRight = width - Math.Max(0, V(margin.Right));
+        double boxRight = width - Math.Max(0, Finite(margin.Right));
         double textLeft = marginLeft + border.Left + padding.Left;
         double right = marginRight + border.Right + padding.Right;
         double textWidth = Math.Max(20, width - textLeft - right);
@@ -87,13 +87,13 @@ public sealed class DocLayout
 
         // The indent is clamped so a hanging indent never starts left of the paragraph's outer
         // edge (X = 0). A positive indent always leaves at least 20 of text width.
-        double firstIndent = Math.Clamp(V(p.TextIndent), -textLeft, textWidth - 20);
+        double firstIndent = Math.Clamp(Finite(p.TextIndent), -textLeft, textWidth - 20);
         var layout = new ParaLayout
         {
             Para = p,
             Source = src,
             Width = width,
-            SpaceBefore = Math.Max(0, V(margin.Top)),
+            SpaceBefore = Math.Max(0, Finite(margin.Top)),
             SpaceAfter = double.IsNaN(margin.Bottom) ? Units.PointsToDip(8) : Math.Max(0, margin.Bottom),
             PadTop = border.Top + padding.Top,
             PadBottom = border.Bottom + padding.Bottom,
@@ -123,15 +123,15 @@ public sealed class DocLayout
             // A fixed LineHeight applies unless the line is more than 25% taller. With LineHeight
             // 16, a 19 high line keeps 16 and a 21 high line advances 21. When the advance is
             // smaller, TextTop goes negative.
-            double Advance = double.IsNaN(lineHeight) || lineHeight <= 0 ? line.Height : Math.Max(1, lineHeight);
-            if (line.Height > Advance * 1.25) Advance = line.Height;
+            double advance = double.IsNaN(lineHeight) || lineHeight <= 0 ? line.Height : Math.Max(1, lineHeight);
+            if (line.Height > advance * 1.25) advance = line.Height;
             layout.Lines.Add(new LineBox
             {
                 Line = line, Start = pos, Length = line.Length,
                 X = textLeft + (firstLine ? firstIndent : 0),
-                Y = y, Advance = Advance, TextTop = Advance - line.Height,
+                Y = y, Advance = advance, TextTop = advance - line.Height,
             });
-            y += Advance;
+            y += advance;
             pos += line.Length;
             prevBreak = line.TextLineBreak;
         }
@@ -215,8 +215,8 @@ public sealed class DocLayout
                 int mark = items.Count;
                 // Children are built at the section's inner width and then shifted right by its
                 // left margin.
-                items.AddRange(Build(s.Blocks, width - V(s.Margin.Left) - V(s.Margin.Right)));
-                for (int i = mark; i < items.Count; i++) items[i].X += V(s.Margin.Left);
+                items.AddRange(Build(s.Blocks, width - Finite(s.Margin.Left) - Finite(s.Margin.Right)));
+                for (int i = mark; i < items.Count; i++) items[i].X += Finite(s.Margin.Left);
             }
             else if (block is BlockUIContainer && FlowFactory.IsPageBreak(block))
                 items.Add(new BreakItem());
@@ -248,7 +248,7 @@ public sealed class DocLayout
     private void AddList(List<Item> items, System.Windows.Documents.List l, double width)
     {
         // At least 12 of indent is always reserved so the marker has room left of the text.
-        double lmargin = Math.Max(0, V(l.Margin.Left)) + Math.Max(12, V(l.Padding.Left));
+        double lmargin = Math.Max(0, Finite(l.Margin.Left)) + Math.Max(12, Finite(l.Padding.Left));
         double avail = Math.Max(40, width - lmargin);
         int n = l.StartIndex;
         int mark = items.Count;
@@ -273,15 +273,15 @@ public sealed class DocLayout
         if (items.Count > mark)
         {
             // The list's own margins add to the spacing of its first and last items.
-            items[mark].SpaceBefore += Math.Max(0, V(l.Margin.Top));
-            items[^1].SpaceAfter += Math.Max(0, V(l.Margin.Bottom));
+            items[mark].SpaceBefore += Math.Max(0, Finite(l.Margin.Top));
+            items[^1].SpaceAfter += Math.Max(0, Finite(l.Margin.Bottom));
         }
     }
 
     private void AddTable(List<Item> items, Table t, double width)
     {
-        double left = Math.Max(0, V(t.Margin.Left));
-        var layout = MeasureTable(t, Math.Max(40, width - left - Math.Max(0, V(t.Margin.Right))));
+        double left = Math.Max(0, Finite(t.Margin.Left));
+        var layout = MeasureTable(t, Math.Max(40, width - left - Math.Max(0, Finite(t.Margin.Right))));
         if (layout.Rows.Count == 0) return;
         int row = 0;
         bool firstGroup = true;
@@ -294,7 +294,7 @@ public sealed class DocLayout
                 foreach (var c in layout.Rows[r].Cells) next = Math.Max(next, Math.Min(layout.Rows.Count, r + c.RowSpan));
             var group = new RowGroupItem { Table = layout, FirstRow = row, Count = next - row, X = left };
             for (int r = row; r < next; r++) group.Height += layout.Rows[r].Height;
-            if (firstGroup) group.SpaceBefore = Math.Max(0, V(t.Margin.Top));
+            if (firstGroup) group.SpaceBefore = Math.Max(0, Finite(t.Margin.Top));
             firstGroup = false;
             items.Add(group);
             row = next;
@@ -452,17 +452,17 @@ public sealed class DocLayout
         if (pl.HasBox)
         {
             var rect = new Avalonia.Rect(x + pl.BoxLeft, y, Math.Max(1, pl.BoxRight - pl.BoxLeft), li.Height);
-            var paraSource = pl.Para;
+            var para = pl.Para;
             // Consecutive fills of the same paragraph merge into one rectangle, so no seams appear
             // between lines.
-            if (paraSource.Background is System.Windows.Media.SolidColorBrush bg && bg.Color.A > 0) MergeDeco(page.Under, pl, rect, r => new FillDeco(r, bg.Color.Rgb));
-            if (paraSource.BorderBrush is not null && paraSource.BorderThickness != default)
+            if (para.Background is System.Windows.Media.SolidColorBrush bg && bg.Color.A > 0) MergeDeco(page.Under, pl, rect, r => new FillDeco(r, bg.Color.Rgb));
+            if (para.BorderBrush is not null && para.BorderThickness != default)
             {
                 // Top and bottom borders are drawn only on the first and last line. A paragraph
                 // split across pages shows open edges at the split.
-                var mask = new System.Windows.Thickness(paraSource.BorderThickness.Left, first ? paraSource.BorderThickness.Top : 0,
-                    paraSource.BorderThickness.Right, last ? paraSource.BorderThickness.Bottom : 0);
-                page.Over.Add(new BorderDeco(rect, mask, ParaModel.Rgb(paraSource.BorderBrush)));
+                var mask = new System.Windows.Thickness(para.BorderThickness.Left, first ? para.BorderThickness.Top : 0,
+                    para.BorderThickness.Right, last ? para.BorderThickness.Bottom : 0);
+                page.Over.Add(new BorderDeco(rect, mask, ParaModel.Rgb(para.BorderBrush)));
             }
         }
         if (li.Marker is { } mk)

@@ -603,9 +603,9 @@ public sealed partial class DocumentEditor
             {
                 // With a selection, the image must lie wholly inside it within the start
                 // paragraph. Without one, the image must touch the caret on either side.
-                bool Hit = HasSelection ? leaf.Start >= s.Offset && leaf.End <= (ReferenceEquals(e.Para, s.Para) ? e.Offset : int.MaxValue)
+                bool hit = HasSelection ? leaf.Start >= s.Offset && leaf.End <= (ReferenceEquals(e.Para, s.Para) ? e.Offset : int.MaxValue)
                                         : leaf.End == s.Offset || leaf.Start == s.Offset;
-                if (Hit) return c;
+                if (hit) return c;
             }
         return null;
     }
