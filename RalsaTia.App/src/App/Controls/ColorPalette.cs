@@ -99,16 +99,16 @@ public static class ColorPalette
             if (t.Length == 6 && uint.TryParse(t, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var v))
                 Finish(flyout, onPick, Color.FromRgb((byte)(v >> 16), (byte)(v >> 8), (byte)v));
         }
-        var z = new DockPanel
+        var hexRow = new DockPanel
         {
             Margin = new Thickness(0, 10, 0, 0),
         };
         // DockPanel lets its last child fill the remaining space. So "OK" must be docked and added
         // before the text box, which then takes the rest of the width.
         Avalonia.Controls.DockPanel.SetDock(ok, Avalonia.Controls.Dock.Right);
-        z.Children.Add(ok);
-        z.Children.Add(hex);
-        box.Children.Add(z);
+        hexRow.Children.Add(ok);
+        hexRow.Children.Add(hex);
+        box.Children.Add(hexRow);
 
         flyout.Content = box;
         flyout.ShowAt(target);
@@ -178,9 +178,9 @@ public static class ColorPalette
     /// </summary>
     static uint Tint(uint argb, double tint)
     {
-        static byte T(uint v, double t) => (byte)Math.Round(t < 0 ? v * (1 + t) : v + (255 - v) * t);
+        static byte Channel(uint v, double t) => (byte)Math.Round(t < 0 ? v * (1 + t) : v + (255 - v) * t);
 
-        return 0xFF000000u | (uint)(T((argb >> 16) & 255, tint) << 16) | (uint)(T((argb >> 8) & 255, tint) << 8) | T(argb & 255, tint);
+        return 0xFF000000u | (uint)(Channel((argb >> 16) & 255, tint) << 16) | (uint)(Channel((argb >> 8) & 255, tint) << 8) | Channel(argb & 255, tint);
     }
 
     /// <summary>Musterfeld einer Farbe; ohne Farbe ein roter Diagonalstrich wie in Excel.</summary>
