@@ -162,7 +162,7 @@ public sealed partial class DocumentEditor
         EnsureLayout();
         bool shift = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
         // Meta counts as Control, so the same shortcuts work with either key.
-        bool word = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta);
+        bool ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta);
         bool alt = e.KeyModifiers.HasFlag(KeyModifiers.Alt);
 
         // Navigation
@@ -172,12 +172,12 @@ public sealed partial class DocumentEditor
         {
             // With a selection and no Shift, Left and Right collapse to the selection's edge
             // instead of moving.
-            case Key.Left: nav = HasSelection && !shift ? SelectionRange.Start : word ? MoveWord(_caret, -1) : MoveChar(_caret, -1); break;
-            case Key.Right: nav = HasSelection && !shift ? SelectionRange.End : word ? MoveWord(_caret, 1) : MoveChar(_caret, 1); break;
+            case Key.Left: nav = HasSelection && !shift ? SelectionRange.Start : ctrl ? MoveWord(_caret, -1) : MoveChar(_caret, -1); break;
+            case Key.Right: nav = HasSelection && !shift ? SelectionRange.End : ctrl ? MoveWord(_caret, 1) : MoveChar(_caret, 1); break;
             case Key.Up: nav = MoveLine(_caret, -1); vertical = true; break;
             case Key.Down: nav = MoveLine(_caret, 1); vertical = true; break;
-            case Key.Home: nav = word ? new TextPos(_layout.Order[0], 0) : LineEdge(_caret, false); break;
-            case Key.End: nav = word ? new TextPos(_layout.Order[^1], ParaModel.Length(_layout.Order[^1])) : LineEdge(_caret, true); break;
+            case Key.Home: nav = ctrl ? new TextPos(_layout.Order[0], 0) : LineEdge(_caret, false); break;
+            case Key.End: nav = ctrl ? new TextPos(_layout.Order[^1], ParaModel.Length(_layout.Order[^1])) : LineEdge(_caret, true); break;
             case Key.PageUp: nav = MovePage(_caret, -1); break;
             case Key.PageDown: nav = MovePage(_caret, 1); break;
         }
@@ -194,14 +194,14 @@ public sealed partial class DocumentEditor
         if (ReadOnly) return;
         switch (e.Key)
         {
-            case Key.Back: Backspace(word); e.Handled = true; return;
+            case Key.Back: Backspace(ctrl); e.Handled = true; return;
             case Key.Delete:
                 // Shift+Delete cuts. Ctrl+Delete deletes the next word.
-                if (shift && !word) { _ = CutAsync(); e.Handled = true; }
-                else { DeleteForward(word); e.Handled = true; }
+                if (shift && !ctrl) { _ = CutAsync(); e.Handled = true; }
+                else { DeleteForward(ctrl); e.Handled = true; }
                 return;
             case Key.Enter:
-                if (word) InsertPageBreak();
+                if (ctrl) InsertPageBreak();
                 else if (shift) InsertLineBreak();
                 else NewParagraph();
                 e.Handled = true;
@@ -209,12 +209,12 @@ public sealed partial class DocumentEditor
             case Key.Tab: TabKey(shift); e.Handled = true; return;
             case Key.Insert:
                 if (shift) { _ = PasteAsync(false); e.Handled = true; return; }
-                if (word) { _ = CopyAsync(); e.Handled = true; }
+                if (ctrl) { _ = CopyAsync(); e.Handled = true; }
                 return;
         }
 
         // Strg-Kombinationen
-        if (!word || alt) return;
+        if (!ctrl || alt) return;
         switch (e.Key)
         {
             case Key.A: SelectAll(); break;
