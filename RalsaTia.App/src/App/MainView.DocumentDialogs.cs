@@ -275,10 +275,9 @@ public sealed partial class MainView : UserControl
         var styles = new WrapPanel();
         foreach (var style in FlowFactory.Styles)
         {
-            var style_ = style;
             var b = UiKit.Ghost(style.Name, () =>
             {
-                Editor.SetStyle(style_.Id);
+                Editor.SetStyle(style.Id);
                 FocusEditor();
             });
             b.Margin = new Thickness(0, 0, 6, 6);

@@ -35,9 +35,8 @@ public sealed partial class MainView : UserControl
             });
             return;
         }
-        foreach (var (para, level, text) in headings)
+        foreach (var (target, level, text) in headings)
         {
-            var target = para;
             // Indent grows 14 per level below the first, with the left padding starting at 8:
             // level 1 gives 8, level 3 gives 36. Levels of 0 or less get no extra indent.
             var button = new Button
@@ -59,9 +58,8 @@ public sealed partial class MainView : UserControl
         var list = new StackPanel { Spacing = 1 };
         var headings = Editor.Headings();
         if (headings.Count == 0) list.Children.Add(new TextBlock { Text = "Keine Überschriften im Dokument.", Classes = { "mute" } });
-        foreach (var (para, level, text) in headings)
+        foreach (var (target, level, text) in headings)
         {
-            var target = para;
             list.Children.Add(Neo.Ui.UiKit.Row(level <= 1 ? Material.Icons.MaterialIconKind.FormatHeader1 : Material.Icons.MaterialIconKind.FormatHeader2,
                 new string(' ', Math.Max(0, level - 1) * 2) + text, null, () =>
                 {

@@ -51,10 +51,8 @@ public sealed partial class MainView : UserControl
         var de = CultureInfo.GetCultureInfo("de-DE");
         string[] formats = { "dd.MM.yyyy", "d. MMMM yyyy", "dddd, d. MMMM yyyy", "HH:mm", "dd.MM.yyyy HH:mm" };
         var items = new List<(string, Action)>();
-        foreach (string f in formats)
+        foreach (string fmt in formats)
         {
-            // Per-iteration copy captured by both lambdas.
-            string fmt = f;
             // The menu label shows the time when the menu was built. The inserted text is
             // formatted at click time, so the two can differ. The German culture is fixed,
             // whatever the UI culture.
