@@ -68,12 +68,12 @@ namespace RalsaTia.App
             // Otherwise (e.g. Android content:// URIs) work on a local copy.
             try
             {
-                var local2 = WorkingCopyPath(file.Name);
+                var workingCopy = WorkingCopyPath(file.Name);
                 // The stream is copied fully and closed before the working copy is loaded.
                 using (var src = await file.OpenReadAsync())
-                using (var dst = File.Create(local2))
+                using (var dst = File.Create(workingCopy))
                     await src.CopyToAsync(dst);
-                await OpenLocalPathAsync(local2, new StorageLocation(file));
+                await OpenLocalPathAsync(workingCopy, new StorageLocation(file));
             }
             catch (Exception ex)
             {

@@ -15,7 +15,6 @@ using Neo.Ui;
 using static Neo.Ui.UiKit;
 using RalsaTia.Core.Model;
 using RalsaTia.App.Editor;
-using TB = Avalonia.Controls.TextBox;
 using BaselineAlignment = System.Windows.BaselineAlignment;
 using TextAlignment = System.Windows.TextAlignment;
 using TextMarkerStyle = System.Windows.TextMarkerStyle;
@@ -263,11 +262,11 @@ public sealed partial class MainView : UserControl
                 FontFamilyBox.Text = FontMap.PrimaryName(fmt.Family);
             // Hoch-/Tiefgestelltes wird auf 75 % verkleinert dargestellt; hier auf die Grundgröße
             // zurückgerechnet und auf 0,5 pt gerundet.
-            bool qs = fmt.Baseline is BaselineAlignment.Superscript or BaselineAlignment.Subscript;
+            bool superOrSub = fmt.Baseline is BaselineAlignment.Superscript or BaselineAlignment.Subscript;
             // Superscript and subscript text is stored at 75 % of its base size, so it is divided
             // back before rounding to the nearest 0.5 pt. For example, a stored 7.5 pt superscript
             // shows as 10, and 10.7 pt becomes 21.4, then 21, then 10.5.
-            double show = Math.Round(Units.DipToPoints(qs ? fmt.Size / 0.75 : fmt.Size) * 2) / 2;
+            double show = Math.Round(Units.DipToPoints(superOrSub ? fmt.Size / 0.75 : fmt.Size) * 2) / 2;
             if (FontSizeBox != null)
             {
                 string txt = show.ToString(CultureInfo.CurrentCulture);
@@ -351,7 +350,7 @@ public sealed partial class MainView : UserControl
 
     // ---------------------------------------------------------------- Hilfen
 
-    internal static TB MultiLineBox(string text) => new TB { Text = text, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 56 };
+    internal static TextBox MultiLineBox(string text) => new TextBox { Text = text, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 56 };
 
     internal static ComboBox AlignBox(HeaderFooterAlign a)
     {
@@ -368,7 +367,7 @@ public sealed partial class MainView : UserControl
     internal static NumericUpDown CmBox(double dip) =>
         Number(Units.DipToMm(dip) / 10.0, 0, 10, 0.1, "0.00");
 
-    internal static TB TextField(string t) => new TB { Text = t };
+    internal static TextBox TextField(string t) => new TextBox { Text = t };
 
     // Schmale Breite: Beschriftung am Knopf weglassen (Tooltip bleibt)
     private string? StartLabel(string s) => _compact ? null : s;
