@@ -163,9 +163,9 @@ public sealed partial class MainView : UserControl
             new[] { "Übernehmen", "Abbrechen" }) != 0) return;
 
         // Values are edited in centimetres; the document stores device-independent units.
-        double pageWidth = Units.MmToDip((double)(width.Value ?? 21m) * 10);
+        double pageWidth = Units.CmToDip((double)(width.Value ?? 21m));
         // An empty field falls back to 21 × 29.7 cm instead of zero.
-        double pageHeight = Units.MmToDip((double)(height.Value ?? 29.7m) * 10);
+        double pageHeight = Units.CmToDip((double)(height.Value ?? 29.7m));
         bool landscape = orient.SelectedIndex == 1;
         Editor.EditSettings(x =>
         {
@@ -181,7 +181,7 @@ public sealed partial class MainView : UserControl
 
         // An empty margin field keeps the current margin rather than setting it to zero.
         static double MarginDip(decimal? cm, double current)
-            => cm is { } value ? Units.MmToDip((double)value * 10) : current;
+            => cm is { } value ? Units.CmToDip((double)value) : current;
 
         void Cell(string text, Control box, int row, int column)
         {
