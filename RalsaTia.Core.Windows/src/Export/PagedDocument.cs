@@ -6,8 +6,8 @@ using RalsaTia.Core.Model;
 
 namespace RalsaTia.Core.Export;
 
-// 페이지 분할 파이프라인. EditorDocument의 상태를 건드리지 않도록 반드시
-// DocX 직렬화를 거친 한번 더 로드된 사본에만 페이지폭/여백/헤더푸터를 입힌다.
+// Page splitting. So that the editor's document keeps its state, page width, margins and
+// header/footer are only ever set on a copy loaded anew through a DocX round trip.
 public static class PagedDocument
 {
     /// <summary>

@@ -11,7 +11,7 @@ using RalsaTia.Core.Model;
 
 namespace RalsaTia.Core.Export;
 
-// 논리 렌더 트리(페이지 Visual)를 WPF 좌표 그대로 PDF에 기록한다.
+// Writes the rendered tree (each page's Visual) into the PDF in WPF coordinates as they are.
 public static class PdfExporter
 {
     public static byte[] Export(FlowDocument editorDocument, DocumentSettings s, string fileName)
@@ -37,7 +37,7 @@ public static class PdfExporter
             pg.Width = XUnit.FromPoint(s.PageWidth * 0.75);
             pg.Height = XUnit.FromPoint(s.PageHeight * 0.75);
             using var gfx = XGraphics.FromPdfPage(pg);
-            // 트리는 WPF 단위(1/96")로 배치되어 있으므로 0.75배로 포인트(1/72")에 맞춘다.
+            // The tree is laid out in WPF units (1/96"), so a scale of 0.75 brings it to points (1/72").
             gfx.ScaleTransform(0.75);
             var renderer = new VisualRenderer(gfx);
             renderer.RenderVisual(page.Visual);
@@ -145,7 +145,7 @@ public static class PdfExporter
             _ => null
         };
 
-        // WPF family 이름은 SystemFontResolver로 해석한 뒤 XFont를 만들어 캐시한다.
+        // The WPF family name is resolved through SystemFontResolver, then the XFont is made and cached.
         private XFont FontFor(GlyphTypeface tf, double size)
         {
             // The en-US family name is preferred, then any name, then Arial.
@@ -179,11 +179,12 @@ public static class PdfExporter
             Point origin = run.BaselineOrigin;
             var chars = run.Characters;
 
-            // 공백마다 run을 나눠 단어 단위로 그린다.
+            // The run is split at each space and drawn word by word.
             int i = 0;
             int segStart = 0;
-            // ClusterMap은 글자 index -> glyph cluster index다. UTF-16 길이로 advance를
-            // 찾으면 surrogate pair나 복합 클러스터에서 뒤쪽 글자의 x 위치가 밀린다.
+            // ClusterMap maps a character index to a glyph cluster index. Looking up advances by UTF-16
+            // length would shift the x position of later characters after a surrogate pair or a
+            // combined cluster.
             var glyphX = new double[run.GlyphIndices.Count + 1];
             double CharX(int charIndex)
             {
@@ -231,7 +232,7 @@ public static class PdfExporter
             }
             if (fill is null && pen is null) return;
 
-            // 단순 사각형(밑줄/표 칸/실행 배경)은 경로 대신 사각형으로 그린다.
+            // Plain rectangles (underlines, table cells, run backgrounds) are drawn as rectangles, not paths.
             if (gd.Geometry is RectangleGeometry { RadiusX: 0 } rect
                 && (rect.Transform is null || rect.Transform.Value.IsIdentity))
             {
@@ -250,7 +251,7 @@ public static class PdfExporter
             else _g.DrawPath(pen, path);
         }
 
-        // WPF Geometry를 평평화해 PdfSharp XGraphicsPath(선분 근사)로 옮긴다.
+        // Flattens a WPF Geometry into a PdfSharp XGraphicsPath (approximated by line segments).
         private static XGraphicsPath? ToPath(Geometry geometry)
         {
             // Flattening turns curves into line and polyline segments, the only segment kinds
