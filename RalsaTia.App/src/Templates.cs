@@ -6,12 +6,12 @@ using RalsaTia.Core.Model;
 
 namespace RalsaTia
 {
-    /// <summary>Ingebouwde documentvormen (brief, rapport, protocol, curriculum vitae)
-    /// met voorbeeldtekst en invulvelden.</summary>
+    /// <summary>Eingebaute Dokumentvorlagen (Brief, Bericht, Protokoll, Lebenslauf)
+    /// mit Beispieltext und Ausfüllfeldern.</summary>
     static class Templates
     {
-        /// <summary>Maakt een document van de gekozen soort. <paramref name="author"/> wordt
-        /// bij voorkeur als naam genomen (anders een invulveld).</summary>
+        /// <summary>Erstellt ein Dokument der gewählten Art. <paramref name="author"/> wird
+        /// bevorzugt als Name genommen (sonst ein Ausfüllfeld).</summary>
         public static FlowDocument Create(string kind, DocumentSettings s, string author)
         {
             var doc = FlowFactory.CreateDocument(s);
@@ -147,7 +147,7 @@ namespace RalsaTia
             return p;
         }
 
-        /// <summary>Tweekoloms tabel (30/70) voor label en waarde.</summary>
+        /// <summary>Zweispaltige Tabelle (30/70) für Bezeichnung und Wert.</summary>
         static Table InfoTable(DocumentSettings s, params (string Left, string Right)[] rows)
         {
             // The usable width is the page width minus the side margins, read from the settings at
@@ -176,7 +176,7 @@ namespace RalsaTia
             return table;
         }
 
-        /// <summary>Beschlüsse-tabel met drie kolommen (taak, verantwoordelijke, termijn).</summary>
+        /// <summary>Beschlüsse-Tabelle mit drei Spalten (Aufgabe, Verantwortlich, Termin).</summary>
         static Table TaskTable(DocumentSettings s)
         {
             var pageWidth = s.PageWidth - s.MarginLeft - s.MarginRight;

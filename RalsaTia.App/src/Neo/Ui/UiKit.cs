@@ -12,13 +12,13 @@ using Material.Icons.Avalonia;
 
 namespace Neo.Ui
 {
-    /// <summary>Helpers voor de NEO-look (pictogrammen, knoppen, rijen).</summary>
+    /// <summary>Helfer für den NEO-Look (Symbole, Schaltflächen, Zeilen).</summary>
     public static class UiKit
     {
         public static MaterialIcon Icon(MaterialIconKind kind, double size = 18)
             => new() { Kind = kind, Width = size, Height = size };
 
-        /// <summary>Pictogram met label — horizontaal of verticaal (werkbalkknop).</summary>
+        /// <summary>Symbol mit Beschriftung – waagrecht oder senkrecht (Symbolleisten-Schaltfläche).</summary>
         public static Control IconLabel(MaterialIconKind kind, string label,
                                         double size = 18, bool vertical = false)
         {
@@ -43,7 +43,7 @@ namespace Neo.Ui
             return panel;
         }
 
-        /// <summary>Werkbalkknop met pictogram (en optioneel verticaal label).</summary>
+        /// <summary>Symbolleisten-Schaltfläche mit Symbol (und wahlweise senkrechter Beschriftung).</summary>
         public static Button Tool(MaterialIconKind kind, string tip, Action onClick,
                                   string? label = null, bool vertical = false)
         {
@@ -59,7 +59,7 @@ namespace Neo.Ui
             return b;
         }
 
-        /// <summary>Schakelknop met pictogram (bijv. alinea-tekens).</summary>
+        /// <summary>Umschaltknopf mit Symbol (z. B. Absatzmarken).</summary>
         public static ToggleButton Toggle(MaterialIconKind kind, string tip, Action onClick,
                                           string? label = null)
         {
@@ -74,7 +74,7 @@ namespace Neo.Ui
             return t;
         }
 
-        /// <summary>Werkbalkknop met tekst (voor het stijlvak e.d.).</summary>
+        /// <summary>Symbolleisten-Schaltfläche mit Text (für das Formatvorlagenfeld u. Ä.).</summary>
         public static Button TextTool(string text, string tip, Action onClick,
                                       double fontSize = 13, FontWeight? weight = null)
         {
@@ -93,7 +93,7 @@ namespace Neo.Ui
             return b;
         }
 
-        /// <summary>Verticale scheiding tussen knopgroepen.</summary>
+        /// <summary>Senkrechte Trennlinie zwischen Schaltflächengruppen.</summary>
         public static Control VSep()
         {
             var sep = new Border
@@ -139,7 +139,7 @@ namespace Neo.Ui
             return b;
         }
 
-        /// <summary>Rij voor een zijpaneellijst (icoon + titel + ondertitel).</summary>
+        /// <summary>Zeile für eine Seitenleistenliste (Symbol + Titel + Untertitel).</summary>
         public static Button Row(MaterialIconKind kind, string title, string? subtitle, Action onClick)
         {
             // The icon column takes only the icon's width, and the text gets the rest, so trimming
@@ -180,7 +180,7 @@ namespace Neo.Ui
             return b;
         }
 
-        /// <summary>Horizontaal scrollende container (werkbalken/tabbalk op smalle vensters).</summary>
+        /// <summary>Waagrecht scrollender Container (Symbolleisten/Registerleiste in schmalen Fenstern).</summary>
         public static ScrollViewer HScroll(Control content)
         {
             var sv = new ScrollViewer
@@ -189,7 +189,7 @@ namespace Neo.Ui
                 HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Hidden,
                 VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
             };
-            // Verticaal wieldraaien scrollt de inhoud horizontaal.
+            // Senkrechtes Mausrad scrollt den Inhalt waagrecht.
             sv.PointerWheelChanged += (_, e) =>
             {
                 // Wheel events that carry a horizontal component keep their default handling; only

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace RalsaTia.Core.Branding
 {
-    /// <summary>Merkthemadata: versie, bedrijf en kleuren.</summary>
+    /// <summary>Firmen-Theme: Version, Firma und Farben.</summary>
     public sealed class CompanyThemeData
     {
         public int Version { get; init; }
