@@ -447,7 +447,7 @@ public partial class MainWindow
 
     private void OnAlign(object sender, RoutedEventArgs e)
     {
-        var command = (sender as FrameworkElement)?.Tag as string switch
+        var command = ((sender as FrameworkElement)?.Tag as string) switch
         {
             "Center" => EditingCommands.AlignCenter,
             "Right" => EditingCommands.AlignRight,

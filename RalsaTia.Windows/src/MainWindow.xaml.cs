@@ -1019,7 +1019,7 @@ public partial class MainWindow : Window
         foreach (var paragraph in AllParagraphs(Editor.Document.Blocks))
         {
             // Only these paragraph tags count as headings; Title is level 0.
-            var level = paragraph.Tag as string switch
+            var level = (paragraph.Tag as string) switch
             {
                 "Title" => 0,
                 "Heading1" => 1,
