@@ -811,8 +811,7 @@ public static partial class DocxReader
             if (ResolveFont(f) is { } fn)
                 el.FontFamily = new FontFamily(fn + ", Calibri, Arial");
             if (f.SizeHp is { } hp)
-                el.FontSize = Math.Max(1, Units.HalfPointsToDip(hp *
-                    (f.VertAlign is "superscript" or "subscript" && !isParagraph ? 1 : 1)));
+                el.FontSize = Math.Max(1, Units.HalfPointsToDip(hp));
             if (f.Bold is { } b)
                 el.FontWeight = b ? FontWeights.Bold : FontWeights.Normal;
             if (f.Italic is { } i)
