@@ -225,12 +225,12 @@ public static class Odt
                 pp.Add(new XAttribute(Fo + "text-align", p.TextAlignment switch
                 { TextAlignment.Right => "end", TextAlignment.Center => "center", _ => "justify" }));
             // A NaN margin means the value was not set. It is treated as 0.
-            double V(double declared) => double.IsNaN(declared) ? 0 : declared;
-            pp.Add(new XAttribute(Fo + "margin-top", Cm(V(p.Margin.Top))),
+            double OrZero(double value) => double.IsNaN(value) ? 0 : value;
+            pp.Add(new XAttribute(Fo + "margin-top", Cm(OrZero(p.Margin.Top))),
                    new XAttribute(Fo + "margin-bottom", Cm(double.IsNaN(p.Margin.Bottom) ? 10.67 : p.Margin.Bottom)));
-            if (V(p.Margin.Left) > 0) pp.Add(new XAttribute(Fo + "margin-left", Cm(p.Margin.Left)));
-            if (V(p.Margin.Right) > 0) pp.Add(new XAttribute(Fo + "margin-right", Cm(p.Margin.Right)));
-            if (V(p.TextIndent) != 0) pp.Add(new XAttribute(Fo + "text-indent", Cm(p.TextIndent)));
+            if (OrZero(p.Margin.Left) > 0) pp.Add(new XAttribute(Fo + "margin-left", Cm(p.Margin.Left)));
+            if (OrZero(p.Margin.Right) > 0) pp.Add(new XAttribute(Fo + "margin-right", Cm(p.Margin.Right)));
+            if (OrZero(p.TextIndent) != 0) pp.Add(new XAttribute(Fo + "text-indent", Cm(p.TextIndent)));
             if (p.Background is System.Windows.Media.SolidColorBrush pbg)
                 pp.Add(new XAttribute(Fo + "background-color", Hex(pbg.Color)));
             if (p.BreakPageBefore || _breakNext)

@@ -216,7 +216,7 @@ public static class Odt
 
         XElement WriteParagraph(Paragraph p)
         {
-            double V(double hp) => double.IsNaN(hp) ? 0 : hp;
+            double OrZero(double value) => double.IsNaN(value) ? 0 : value;
             var pp = new XElement(Style + "paragraph-properties");
             if (p.TextAlignment != TextAlignment.Left)
                 pp.Add(new XAttribute(Fo + "text-align", p.TextAlignment switch
@@ -225,11 +225,11 @@ public static class Odt
                 }));
             // margin-top is always written, even 0, so the paragraph's own value replaces the
             // spacing of the parent named style.
-            pp.Add(new XAttribute(Fo + "margin-top", Cm(V(p.Margin.Top))),
+            pp.Add(new XAttribute(Fo + "margin-top", Cm(OrZero(p.Margin.Top))),
                 new XAttribute(Fo + "margin-bottom", Cm(double.IsNaN(p.Margin.Bottom) ? 10.67 : p.Margin.Bottom)));
-            if (V(p.Margin.Left) > 0) pp.Add(new XAttribute(Fo + "margin-left", Cm(p.Margin.Left)));
-            if (V(p.Margin.Right) > 0) pp.Add(new XAttribute(Fo + "margin-right", Cm(p.Margin.Right)));
-            if (V(p.TextIndent) != 0) pp.Add(new XAttribute(Fo + "text-indent", Cm(p.TextIndent)));
+            if (OrZero(p.Margin.Left) > 0) pp.Add(new XAttribute(Fo + "margin-left", Cm(p.Margin.Left)));
+            if (OrZero(p.Margin.Right) > 0) pp.Add(new XAttribute(Fo + "margin-right", Cm(p.Margin.Right)));
+            if (OrZero(p.TextIndent) != 0) pp.Add(new XAttribute(Fo + "text-indent", Cm(p.TextIndent)));
             if (p.Background is SolidColorBrush pbrush) pp.Add(new XAttribute(Fo + "background-color", Hex(pbrush.Color)));
             // A pending page-break marker is consumed only by the next paragraph written. If a
             // table or list follows the marker, the break lands on the first paragraph inside it.
