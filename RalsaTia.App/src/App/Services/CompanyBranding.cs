@@ -178,7 +178,7 @@ public static class CompanyBranding
     {
         // Limits are 40 MiB for the archive and 1 MiB for theme.json, checked before anything is
         // read.
-        if (data.Length > 40L * 1024 * 1024) return null;
+        if (data.Length > CompanyTheme.MaxPackSize) return null;
         try
         {
             using var zip = new ZipArchive(new MemoryStream(data), ZipArchiveMode.Read);
