@@ -759,12 +759,12 @@ public static class Odt
             }
             _settings.HeaderText = FlatText(master?.Element(Style + "header"));
             _settings.FooterText = FlatText(master?.Element(Style + "footer"));
-            _settings.HeaderAlign = FlatAlign(master?.Element(Style + "header"), _settings.HeaderAlign);
-            _settings.FooterAlign = FlatAlign(master?.Element(Style + "footer"), _settings.FooterAlign);
+            _settings.HeaderAlign = HeaderFooterAlignment(master?.Element(Style + "header"), _settings.HeaderAlign);
+            _settings.FooterAlign = HeaderFooterAlignment(master?.Element(Style + "footer"), _settings.FooterAlign);
         }
 
         /// <summary>The inverse of HeaderFooter's HFL/HFC/HFR: the alignment of the first paragraph's style.</summary>
-        HeaderFooterAlign FlatAlign(XElement? el, HeaderFooterAlign current) =>
+        HeaderFooterAlign HeaderFooterAlignment(XElement? el, HeaderFooterAlign current) =>
             (string?)el?.Element(Text + "p")?.Attribute(Text + "style-name") is { } name && _styles.TryGetValue(name, out var st)
                 ? (string?)st.Para?.Attribute(Fo + "text-align") switch
                 {
